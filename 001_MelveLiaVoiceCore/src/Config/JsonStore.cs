@@ -66,7 +66,7 @@ internal static class JsonStore
             // Moved aside, the path is free and saves may proceed; if the move fails, saves stay
             // blocked so the bad file is not silently overwritten.
             return QuarantineCorrupt(path, label)
-                ? JsonReadState.Quarantined
+                ? JsonReadState.Corrupt
                 : JsonReadState.Unreadable;
         }
     }

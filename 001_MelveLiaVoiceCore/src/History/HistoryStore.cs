@@ -560,7 +560,7 @@ public static class HistoryStore
         _cache = null;
         var file = Store.Read();
         Interlocked.Increment(ref _diskReads);
-        if (Store.LastState is not (JsonReadState.Ok or JsonReadState.Missing))
+        if (Store.LastState is not (JsonReadState.Loaded or JsonReadState.Missing))
         {
             // A corrupt or unreadable file is passed back uncached, so every read tries again
             // until the file decodes.

@@ -26,16 +26,3 @@ public interface IJournalApi
     /// </summary>
     string OpenUrl(long noteId);
 }
-// Why a journal send is waiting.
-public enum JournalWait
-{
-    /// <summary>
-    /// Each reason is a separate member so the UI can name why a send is waiting.
-    /// </summary>
-    Offline,
-    SignedOut,
-    Reconnect,
-    NotesLimit,
-    NoNotes,
-    Refused
-}

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MelveLia.Voice.Core.Diagnostics;
 using MelveLia.Voice.Core;
 
 namespace MelveLia.Voice.Core.Packs

@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using MelveLia.Voice.Core.Diagnostics;
 using MelveLia.Voice.Core;
 
 namespace MelveLia.Voice.Core.Packs

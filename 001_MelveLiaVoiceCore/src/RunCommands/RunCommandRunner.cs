@@ -1,7 +1,6 @@
 using System.Diagnostics;
-using MelveLia.Voice.Core.Diagnostics;
 
-namespace MelveLia.Voice.Core.RunCommands;
+namespace MelveLia.Voice.Core.Text;
 
 /// <summary>
 /// Detail is "ok" on success, "path" when the target does not resolve, "start" when no process came

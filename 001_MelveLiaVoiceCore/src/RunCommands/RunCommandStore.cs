@@ -1,7 +1,6 @@
 using System.Text.Json.Serialization;
-using MelveLia.Voice.Core.Diagnostics;
 
-namespace MelveLia.Voice.Core.RunCommands;
+namespace MelveLia.Voice.Core.Text;
 
 /// <summary>
 /// One spoken cue and the program it starts. Window defaults to "interactive" and HandsFree to off.

@@ -1,4 +1,3 @@
-using MelveLia.Voice.Core.Diagnostics;
 using System;
 using MelveLia.Voice.Core;
 

@@ -4,7 +4,6 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using MelveLia.Voice.Core.Asr;
 using MelveLia.Voice.Core.Config;
-using MelveLia.Voice.Core.Diagnostics;
 
 namespace MelveLia.Voice.Core.Text;
 
