@@ -42,17 +42,27 @@ static class Program
             return 0;
         }
 
-        return args[0] switch
+        try
         {
-            "adapters" => CmdAdapters(),
-            "dll-check" => CmdDllCheck(args),
-            "rewrite" => CmdRewrite(args),
-            "bench" => CmdBench(args),
-            "serve" => CmdServe(args),
-            "eval" => CmdEval(args),
-            "rescore" => CmdRescore(args),
-            _ => Fail("unknown command " + args[0])
-        };
+            return args[0] switch
+            {
+                "adapters" => CmdAdapters(),
+                "dll-check" => CmdDllCheck(args),
+                "rewrite" => CmdRewrite(args),
+                "bench" => CmdBench(args),
+                "serve" => CmdServe(args),
+                "eval" => CmdEval(args),
+                "rescore" => CmdRescore(args),
+                _ => Fail("unknown command " + args[0])
+            };
+        }
+        // A missing option, file, model folder or DXGI (off Windows) is the user's to fix: say
+        // what it is, not where it was thrown.
+        catch (Exception ex) when (ex is ArgumentException or IOException or InvalidDataException
+            or DllNotFoundException or OnnxRuntimeGenAIException)
+        {
+            return Fail(ex.Message);
+        }
     }
 
     static int CmdAdapters()
@@ -148,9 +158,11 @@ static class Program
             {
                 engine = new RewriteEngine(model, device, deviceId);
             }
-            catch (Exception ex) when (!string.Equals(device, "cpu", StringComparison.OrdinalIgnoreCase))
+            catch (Exception ex) when (!string.Equals(device, "cpu", StringComparison.OrdinalIgnoreCase)
+                && ex is not DirectoryNotFoundException)
             {
-                // if the GPU engine cannot be created, fall back to the CPU provider
+                // if the GPU engine cannot be created, fall back to the CPU provider; a missing
+                // model folder is missing on the CPU too
                 Console.Error.WriteLine(ex);
                 // A CPU failure here is not caught, so it escapes serve and no "ready" line is
                 // ever written.
