@@ -287,7 +287,8 @@ static class Program
             model,
             device = engine.Device,
             deviceId = engine.DeviceId,
-            adapter = GpuAdapters.PickHighPerformance(),
+            // DXGI is Windows only; a CPU bench elsewhere reports no adapter instead of failing.
+            adapter = OperatingSystem.IsWindows() ? GpuAdapters.PickHighPerformance() : null,
             count = rows.Count,
             accepted = rows.Count(r => r.Rejected is null),
             acceptRate = rows.Count == 0 ? 0 : Math.Round(100.0 * rows.Count(r => r.Rejected is null) / rows.Count, 1),
