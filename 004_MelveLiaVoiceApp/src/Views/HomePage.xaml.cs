@@ -231,10 +231,3 @@ public sealed partial class HomePage : Page
 
     static string ModelLabel(string modelId) => AsrModels.Resolve(modelId).Chip;
 }
-
-/// A row for the dashboard's Recent activity (one recording per line).
-public sealed class ActivityRow
-{
-    public string Snippet { get; init; } = "";
-    public string Meta { get; init; } = "";
-}
