@@ -14,6 +14,7 @@ using Windows.Foundation;
 using Windows.UI.ViewManagement;
 using global::MelveLia.Brand;
 using global::MelveLia.Voice.Core;
+using Path = global::Microsoft.UI.Xaml.Shapes.Path;
 
 namespace MelveLia.Voice.App.Controls;
 
