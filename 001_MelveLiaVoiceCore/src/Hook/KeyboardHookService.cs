@@ -1,7 +1,7 @@
 namespace MelveLia.Voice.Core.Hook;
 
 // The actions a shortcut can be bound to.
-public enum ShortcutTarget { PushToTalk, Toggle, CorrectLast, PolishLast, CaptureToMelveLia, ConfirmRun }
+public enum ShortcutTarget { Ptt, Toggle, Correct, Polish, Capture, ConfirmRun }
 
 // All voice-relevant actions that the low-level hook can detect.
 // The shell just maps these to UI behaviour.
