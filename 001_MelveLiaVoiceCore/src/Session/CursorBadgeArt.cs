@@ -48,7 +48,7 @@ public static class CursorBadgeArt
         pixels[..(size * size)].Clear();
 
         // Indicator off paints nothing beyond the cleared canvas.
-        if (look == CursorBadgeLook.Off || size <= 0)
+        if (look == CursorBadgeLook.Hidden || size <= 0)
         {
             return;
         }

@@ -74,7 +74,7 @@ public static class OverlayStatus
             return ConfirmHint(confirmKey);
         }
 
-        // Any state not listed, including CatchingUp, reads "Ready".
+        // Any state not listed reads "Ready".
         return state switch
         {
             VoiceSessionState.Recording => "Recording",
@@ -147,7 +147,6 @@ public static class OverlayStatus
             or VoiceSessionState.Enhancing
             or VoiceSessionState.Inserting
             or VoiceSessionState.Capturing
-            or VoiceSessionState.CatchingUp
             or VoiceSessionState.ConfirmRun;
 
     /// <summary>True while the engine is loading.</summary>

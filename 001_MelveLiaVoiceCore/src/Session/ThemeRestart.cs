@@ -7,17 +7,15 @@ namespace MelveLia.Voice.Core.Session;
 public static class ThemeRestart
 {
     /// <summary>
-    /// Only in-flight states (Listening, Recording, Thinking) and Error return true; any other
+    /// Only the in-flight Recording state and Error return true; any other
     /// state, including values added to VoiceSessionState later, falls to the default arm and
     /// blocks a restart.
     /// </summary>
     public static bool CanRestartNow(VoiceSessionState state) => state switch
     {
-        // Listening / Recording / Thinking — an in-flight
+        // Recording — an in-flight
         // conversation we can annul and replace.
-        VoiceSessionState.Listening => true,
         VoiceSessionState.Recording => true,
-        VoiceSessionState.Thinking => true,
 
         // Error state is the post-failure idle, so a user-driven restart
         // is reasonable.

@@ -1309,7 +1309,7 @@ public sealed class VoiceSession : IDisposable
                 try { TaskCaptureReady?.Invoke(this, new TaskCaptureRequest(route.Text, wakeVoiceOff)); }
                 catch (Exception ex) { VoiceLog.Write("capture ready", ex); }
                 return null;
-            case TakeRouteKind.RunCommand:
+            case TakeRouteKind.Run:
                 outcome.Pending = false;
                 // Gives up the slot without going to Ready, so the ConfirmRun state set by
                 // ArmPendingRun is not overwritten by this take's release.
@@ -1327,7 +1327,7 @@ public sealed class VoiceSession : IDisposable
                     ArmPendingPack(route.Pack!.Value);
                 }
                 return null;
-            case TakeRouteKind.PackSurface:
+            case TakeRouteKind.PackForward:
                 outcome.Pending = false;
                 KeepTakeOnPackSurface(raw, durationSeconds, transcriptionMs, password, route.PackApp!);
                 return null;
@@ -1386,7 +1386,7 @@ public sealed class VoiceSession : IDisposable
             if (_liveTyped.Length > 0 && _liveIdle.IsSet)
                 SyncLiveTo("", Aborted, 2);
             var emptyResult = TakePipeline.OnEmptyPayload(sendAfterEnabled, effectivePassword, append.UseCopy);
-            if (emptyResult == EmptyPayloadResult.PressEnter && !Aborted())
+            if (emptyResult == EmptyPayloadAction.EnterOnly && !Aborted())
             {
                 SendInputTyper.SendEnter();
                 VoiceLog.Write("send-it enter only");
@@ -1534,7 +1534,7 @@ public sealed class VoiceSession : IDisposable
 
         // The attempts are tried in the order given, and the loop stops at the first success or at
         // a focus move. A later method never types after focus has left.
-        var methods = TakePipeline.InsertAttempts(liveHasText: _liveTyped.Length > 0, effectivePassword, append.UseCopy, append.UsePaste);
+        var methods = TakePipeline.InsertAttempts(liveTyped: _liveTyped.Length > 0, effectivePassword, append.UseCopy, append.UsePaste);
         foreach (var method in methods)
         {
             var ok = method switch
@@ -2119,7 +2119,7 @@ public sealed class VoiceSession : IDisposable
                 Cleanup = details?.Post is not null ? TakeCleanup.From(details.Post) : null,
             };
             // A failed or skipped append writes no log line.
-            if (!HistoryStore.Append(entry, immediate: false)) return;
+            if (!HistoryStore.Append(entry, force: false)) return;
             VoiceLog.Write($"history +1 words={HistoryStore.CountWords(text)}" +
                 (insertStatus is null ? "" : $" status={insertStatus}") +
                 $" duration={durationSeconds:0.###}" +
