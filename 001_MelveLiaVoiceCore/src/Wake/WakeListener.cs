@@ -44,7 +44,7 @@ public sealed class WakeListener : IDisposable
 
     internal Func<IMicCapture> OpenMic { get; set; } = () => new MicCapture(keepSamples: false);
     /// <summary>Null when the wake model is not on this PC.</summary>
-    internal Func<VoiceConfig, IWakeSpotter?> CreateSpotter { get; set; } = _ => null;
+    internal Func<VoiceConfig, IWakeSpotter?> CreateSpotter { get; set; } = SherpaWakeSpotter.TryCreate;
     internal Func<ISpeechGate> CreateGate { get; set; } = () => new EnergySpeechGate();
     internal Func<bool> Locked { get; set; } = () => !HookHost.InputDesktopIsOurs();
     internal Func<bool> OnBattery { get; set; } = PowerOnBattery;
