@@ -38,7 +38,8 @@ public sealed partial class KeyboardMonitor
 
     private void StartThread()
     {
-        using var ready = new ManualResetEventSlim();
+        // Not disposed: after a timed-out wait the hook thread still sets it.
+        var ready = new ManualResetEventSlim();
         _thread = new Thread(() => Run(ready)) { IsBackground = true, Name = "voice keyboard hook" };
         _thread.Start();
         // The caller reads IsInstalled next, so it waits for the install to finish.

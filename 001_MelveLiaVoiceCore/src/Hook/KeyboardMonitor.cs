@@ -42,7 +42,10 @@ public sealed partial class KeyboardMonitor : IHookClient, IDisposable
     // A chord fired while a Win key that went through is still down, so its release would open Start.
     private bool _neutralizeWin;
     private long _now;
+    // Set from the UI thread, read on the hook thread.
     private volatile bool _capturing;
+    private volatile bool _swallowCancel;
+    private volatile bool _confirmRunActive;
 
     public event EventHandler<VoiceHotkeyEvent>? Hotkey;
     public event EventHandler<HotkeyChord>? Captured;
@@ -55,10 +58,18 @@ public sealed partial class KeyboardMonitor : IHookClient, IDisposable
     }
 
     /// <summary>Escape cancels and is kept from the app while the session is busy.</summary>
-    public volatile bool SwallowCancel;
+    public bool SwallowCancel
+    {
+        get => _swallowCancel;
+        set => _swallowCancel = value;
+    }
 
     /// <summary>The confirm-run chord fires only while a run waits for confirmation.</summary>
-    public volatile bool ConfirmRunActive;
+    public bool ConfirmRunActive
+    {
+        get => _confirmRunActive;
+        set => _confirmRunActive = value;
+    }
 
     public KeyboardMonitor(HotkeyChord ptt, HotkeyChord toggle, HotkeyChord correct, HotkeyChord polish, HotkeyChord capture, HotkeyChord confirmRun)
         : this(ptt, toggle, correct, polish, capture, confirmRun, null, null)
