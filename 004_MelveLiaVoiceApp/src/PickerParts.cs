@@ -74,15 +74,15 @@ internal static class PickerParts
         bool Readable() => CaptureTime.Read(box.Text) is not null || box.Text.Trim().Length == 0;
         void Show(FieldLook look)
         {
-            error.Visibility = look == FieldLook.Invalid ? Visibility.Visible : Visibility.Collapsed;
-            // The line shows for any look other than Fine, so a quieter hint can appear without
+            error.Visibility = look == FieldLook.Error ? Visibility.Visible : Visibility.Collapsed;
+            // The line shows for any look other than None, so a quieter hint can appear without
             // the red ring.
-            line.Visibility = look == FieldLook.Fine ? Visibility.Collapsed : Visibility.Visible;
+            line.Visibility = look == FieldLook.None ? Visibility.Collapsed : Visibility.Visible;
             // Red only when the time is wrong; a quieter hint otherwise.
-            line.Foreground = ThemeBrushes.Get(look == FieldLook.Invalid ? "DangerBrush" : "TextSecondaryBrush");
+            line.Foreground = ThemeBrushes.Get(look == FieldLook.Error ? "DangerBrush" : "TextSecondaryBrush");
             // Screen readers hear the same message the line shows, and nothing once the field is
             // fine.
-            AutomationProperties.SetHelpText(box, look == FieldLook.Fine ? "" : line.Text);
+            AutomationProperties.SetHelpText(box, look == FieldLook.None ? "" : line.Text);
         }
         box.TextChanged += (_, _) =>
         {

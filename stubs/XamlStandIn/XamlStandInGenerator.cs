@@ -82,17 +82,23 @@ public sealed class XamlStandInGenerator : IIncrementalGenerator
             {
                 target = "t" + ++ids;
                 connect.AppendLine($"        if (id == {ids} && target is {typeName} {target})");
+                connect.AppendLine("        {");
             }
             else
             {
-                if (name == null) element.SetAttributeValue(X + "Name", name = "__StandIn" + ++auto);
-                target = $"(({typeName})content.FindName(\"{name}\"))";
+                if (name != null) target = name;
+                else
+                {
+                    element.SetAttributeValue(X + "Name", name = "__StandIn" + ++auto);
+                    target = $"(({typeName})content.FindName(\"{name}\"))";
+                }
             }
             foreach (var e in events)
             {
                 (inTemplate ? connect : hooks).AppendLine($"        {(inTemplate ? "    " : "")}{target}.{e.Name.LocalName} += {e.Value};");
                 e.Remove();
             }
+            if (inTemplate) connect.AppendLine("        }");
         }
 
         string? content = null, resources = null;

@@ -9,7 +9,10 @@ namespace MelveLia.Voice.App.Controls;
 
 public sealed class HitFloorPanel : Panel
 {
-    readonly Rectangle _halo;
+    // Transparent, not null, so the halo takes the clicks around the children.
+    readonly Rectangle _halo = new() { Fill = new global::Microsoft.UI.Xaml.Media.SolidColorBrush(global::Microsoft.UI.Colors.Transparent) };
+
+    public HitFloorPanel() => Children.Add(_halo);
 
     public bool GrowWidth { get; set; }
     public bool GrowHeight { get; set; }

@@ -58,12 +58,12 @@ public static class SelectionWash
         switch (look)
         {
             // Pine ink at a 40 % share.
-            case SelectionWashColor.Look.KillDelta:
+            case SelectionWashColor.Look.Alpha:
                 // 102 of 255 is 40 % alpha, letting the text ground show through.
                 wash = new SolidColorBrush(Color.FromArgb(102, accent.R, accent.G, accent.B));
                 break;
             // Full pine.
-            case SelectionWashColor.Look.Full:
+            case SelectionWashColor.Look.Solid:
                 wash = new SolidColorBrush(Color.FromArgb(255, accent.R, accent.G, accent.B));
                 break;
             // Pine laid over whatever the field's ground resolves to, made

@@ -13,8 +13,7 @@ namespace MelveLia.Voice.App.Controls;
 // The product lockup as a control. It draws the shipped SVG artwork from the
 // Assets folder — the light or the dark member, picked from ActualTheme and
 // swapped when the theme changes — and sizes it from Size through
-// BrandArt.LockupLayout and the art's ink box, which pads the image with
-// top and bottom margins so the ink is not clipped.
+// BrandArt.LockupLayout and the art's ink box.
 public sealed partial class Wordmark : UserControl
 {
     /// <summary>
@@ -77,11 +76,10 @@ public sealed partial class Wordmark : UserControl
 
     private void ApplySize()
     {
-        // Size sets the image height; width follows the art through Uniform stretch, and margins
-        // pad above and below.
-        var (diameter, top, bottom) = BrandArt.LockupLayout(Size, InkBox.Value);
-        _image.Height = diameter;
-        _image.Margin = new Thickness(0, top, 0, bottom);
+        // Size is the em: the image is as wide as the art's ink at that em, and its height
+        // follows the art through Uniform stretch.
+        var (width, _, _) = BrandArt.LockupLayout(Size, InkBox.Value);
+        _image.Width = width;
     }
 
     // Reports the wordmark as an image under its own class name.

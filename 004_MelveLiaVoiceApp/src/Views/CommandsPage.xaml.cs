@@ -229,7 +229,7 @@ public sealed partial class CommandsPage : Page
         new[]
         {
             new[] { new AppMenuFlyout.Command("Edit", "Edit", true, () => Edit(cue)) },
-            new[] { new AppMenuFlyout.Command("Remove", "Delete", true, () => Delete(cue, from), destructive: true) },
+            new[] { new AppMenuFlyout.Command("Remove", "Delete", true, () => Delete(cue, from), IsDanger: true) },
         };
 
     private void Edit(string cue)

@@ -94,7 +94,7 @@ public sealed partial class DictionaryPage : Microsoft.UI.Xaml.Controls.Page
         DictionaryStore.Changed -= OnDictionaryChanged;
         DictionaryReviewStore.Changed -= OnDictionaryChanged;
         // The page is leaving, so focus is not moved back into it.
-        _undo.Dismiss(restoreFocus: false);
+        _undo.Dismiss(false);
     }
 
     private void OnDictionaryChanged(object? sender, System.EventArgs e)

@@ -157,7 +157,7 @@ public sealed partial class ModesPage : Page
                 VoiceConfig.Update(c => c.AppModes[key] = removed);
                 _focus.AfterReturning(spot,
                     o => o is ModeRow mr && ContextMode.NormalizeProcess(mr.Process) == key);
-            }, button: "Undo");
+            }, verb: "Undo");
     }
 
     private void Filter_Changed(object sender, TextChangedEventArgs e) => Refresh();

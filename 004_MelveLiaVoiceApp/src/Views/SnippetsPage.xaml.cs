@@ -69,7 +69,7 @@ public sealed partial class SnippetsPage : Page
     {
         SnippetStore.Changed -= OnSnippetsChanged;
         // Leaving the page closes any pending undo bar, so it never points at a page that is gone.
-        _undo.Dismiss(commit: false);
+        _undo.Dismiss(false);
     }
 
     private void OnSnippetsChanged(object? sender, EventArgs e)
@@ -177,7 +177,7 @@ public sealed partial class SnippetsPage : Page
     private IReadOnlyList<IReadOnlyList<AppMenuFlyout.Command>> Menu(string cue, FrameworkElement from) =>
     [
         [new("Edit", "Edit", true, () => Edit(cue))],
-        [new("Remove", "Delete", true, () => Delete(cue, from), Destructive: true)],
+        [new("Remove", "Delete", true, () => Delete(cue, from), IsDanger: true)],
     ];
 
     private void Edit(string cue)

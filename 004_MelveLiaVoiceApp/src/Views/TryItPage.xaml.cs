@@ -949,7 +949,7 @@ public sealed partial class TryItPage : Page
         // Both theme keys are expected to hold solid brushes, since the colours are read directly.
         var accent = ((SolidColorBrush)ThemeBrushes.Get("DkPinePrimaryBrush")).Color;
         var card = ((SolidColorBrush)ThemeBrushes.Get("DkAppCardBrush")).Color;
-        var (r, g, b) = HighlightWashColor.Over(
+        var (r, g, b) = SelectionWashColor.Over(
             (card.R, card.G, card.B), (accent.R, accent.G, accent.B));
         return new SolidColorBrush(Color.FromArgb(0xFF, r, g, b));
     }

@@ -1,11 +1,11 @@
-namespace MelveLia.Voice.Core;
+namespace MelveLia.Voice.App;
 
 /// <summary>
 /// How a notice names the thing it speaks of: the thing's own words in quotes, cut to one short
 /// line, so "“call mom about…” deleted" says which one went. Nameless things fall back to their
 /// kind ("Transcript deleted").
 /// </summary>
-public static class NoticeName
+internal static class NoticeName
 {
     /// <summary>Longest quoted name, in characters, before it is cut with an ellipsis.</summary>
     internal const int Longest = 40;
