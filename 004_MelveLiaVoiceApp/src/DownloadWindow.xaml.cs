@@ -164,7 +164,7 @@ public sealed partial class DownloadWindow : Window
         Progress.ShowError = true;
         StatusLabel.Foreground = ThemeBrushes.Get("DangerBrush");
         StatusLabel.Text = string.IsNullOrWhiteSpace(message)
-            ? ModelDownloadError.Message(ModelDownloadErrorKind.Failed)
+            ? ModelDownloadError.Message(ModelDownloadErrorKind.Other)
             : message;
     }
 

@@ -122,6 +122,9 @@ public sealed class SherpaParakeetTranscriber : ITranscriber, IDisposable
         }, cancellationToken).ConfigureAwait(false);
     }
 
+    /// <summary>ITranscriber's name for <see cref="Unload"/>.</summary>
+    public void UnloadEngine() => Unload();
+
     public void Unload()
     {
         if (_disposed)

@@ -186,6 +186,9 @@ public sealed class SherpaStreamingTranscriber : ITranscriber, IDisposable, ILiv
         }
     }
 
+    /// <summary>ITranscriber's name for <see cref="Unload"/>.</summary>
+    public void UnloadEngine() => Unload();
+
     public void Unload()
     {
         if (_disposed)
