@@ -55,14 +55,15 @@ public sealed class MelveLiaServer
     /// <summary>How many tasks the plan holds; a create past it answers 402. No cap unless set.</summary>
     public int? TaskCap { get; set; }
 
-    public TimeSpan TokenLifetime { get; set; } = TimeSpan.FromHours(1);
-
     public int RefreshGrants { get; internal set; }
     public int ItemCreates { get; internal set; }
 
     public HttpMessageHandler CreateHandler() => new MelveLiaServerHandler(this);
 
     public void Grant(string feature) { lock (Gate) FeatureSet.Add(feature); }
+
+    /// <summary>The grant ends: no refresh token it issued is taken any more.</summary>
+    public void RevokeRefreshTokens() { lock (Gate) RefreshTokens.Clear(); }
 
     public int AddList(string title) { lock (Gate) { var id = NextId(); ListRows.Add(new ListRow(id, title)); return id; } }
 

@@ -68,9 +68,9 @@ public sealed class MelveLiaServerHandler(MelveLiaServer server) : HttpMessageHa
         }
         var access = MelveLiaServer.Token("access");
         var next = MelveLiaServer.Token("refresh");
-        server.AccessTokens[access] = DateTimeOffset.UtcNow + server.TokenLifetime;
+        server.AccessTokens[access] = DateTimeOffset.UtcNow.AddHours(1);
         server.RefreshTokens.Add(next);
-        return Json(200, new { access_token = access, refresh_token = next, token_type = "Bearer", expires_in = (int)server.TokenLifetime.TotalSeconds });
+        return Json(200, new { access_token = access, refresh_token = next, token_type = "Bearer", expires_in = 3600 });
     }
 
     private HttpResponseMessage CreateItem(int? listId, string body)

@@ -49,7 +49,7 @@ internal static class JsonStore
         {
             if (sealedBytes != null)
             {
-                var plain = ProtectedData.Unprotect(sealedBytes, null, DataProtectionScope.CurrentUser);
+                var plain = UserProtection.Unprotect(sealedBytes);
                 json = Encoding.UTF8.GetString(plain);
                 // Wipes the decrypted buffer; the string copy in json is not wiped.
                 CryptographicOperations.ZeroMemory(plain);
@@ -76,7 +76,7 @@ internal static class JsonStore
     {
         if (!protect) { WriteJson(path, JsonSerializer.Serialize(value, options)); return; }
         var plain = JsonSerializer.SerializeToUtf8Bytes(value, options);
-        var sealedBytes = ProtectedData.Protect(plain, null, DataProtectionScope.CurrentUser);
+        var sealedBytes = UserProtection.Protect(plain);
         CryptographicOperations.ZeroMemory(plain);
         DurableFile.WriteAllBytes(path, sealedBytes);
     }

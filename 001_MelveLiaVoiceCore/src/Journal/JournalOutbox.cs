@@ -155,7 +155,7 @@ public static class JournalOutbox
         {
             var blob = File.ReadAllBytes(path);
             if (blob.Length == 0) return true;
-            var raw = ProtectedData.Unprotect(blob, null, DataProtectionScope.CurrentUser);
+            var raw = UserProtection.Unprotect(blob);
             list = JsonSerializer.Deserialize<List<JournalEntry>>(raw) ?? [];
             // The decrypted plaintext is wiped once the list is built, so it does not sit in
             // memory.
@@ -189,7 +189,7 @@ public static class JournalOutbox
             // An empty list deletes the file instead of writing an encrypted empty array.
             if (list.Count == 0) { File.Delete(FilePath); return true; }
             var raw = JsonSerializer.SerializeToUtf8Bytes(list);
-            var blob = ProtectedData.Protect(raw, null, DataProtectionScope.CurrentUser);
+            var blob = UserProtection.Protect(raw);
             // The plaintext JSON is wiped before the write, whether or not the write succeeds.
             CryptographicOperations.ZeroMemory(raw);
             DurableFile.WriteAllBytes(FilePath, blob);
