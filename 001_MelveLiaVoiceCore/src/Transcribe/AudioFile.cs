@@ -95,6 +95,39 @@ public static class AudioFile
             || KnownUnsupported.Contains(ext, StringComparer.OrdinalIgnoreCase);
     }
 
+    /// <summary>
+    /// The whole recording as mono 16 kHz floats, with the decoder picked by the file's first
+    /// bytes. Every failure comes out as a <see cref="TranscribeFileException"/> naming why.
+    /// </summary>
+    public static float[] Read16kMono(string path, CancellationToken ct)
+    {
+        if (!File.Exists(path))
+            throw new TranscribeFileException(TranscribeFailure.Missing, "The file is not there");
+        var kind = Sniff(path);
+        try
+        {
+            switch (kind)
+            {
+                case Kind.Opus: return ReadOpus(path, ct);
+                case Kind.Vorbis: return ReadVorbis(path, ct);
+                case Kind.AmrWideband:
+                case Kind.OtherOgg:
+                    throw new TranscribeFileException(TranscribeFailure.Unsupported, "Not a kind of audio this reads");
+                // Media Foundation reads no Ogg, so a file named as one that is not is past help.
+                case Kind.NotOgg when IsOggName(path):
+                    throw new TranscribeFileException(TranscribeFailure.Unreadable, "Named as Ogg but is not");
+                default:
+                    using (var reader = new MediaFoundationReader(path)) return Decode(reader, ct);
+            }
+        }
+        catch (Exception ex) when (ex is not (TranscribeFileException or OperationCanceledException))
+        {
+            throw ex is IOException or UnauthorizedAccessException
+                ? new TranscribeFileException(TranscribeFailure.Failed, "Reading failed", ex)
+                : new TranscribeFileException(TranscribeFailure.Unreadable, "Could not be decoded", ex);
+        }
+    }
+
     private static float[] Decode(WaveStream reader, CancellationToken ct)
     {
         ISampleProvider src = reader.ToSampleProvider();

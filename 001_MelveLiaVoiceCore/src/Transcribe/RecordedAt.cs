@@ -61,6 +61,30 @@ public static partial class RecordedAt
     }
 
     /// <summary>
+    /// The creation time in the movie header (<c>moov/mvhd</c>) of an MP4, M4A or MOV, or null
+    /// when there is none, it is unset, or the stream is not that container.
+    /// </summary>
+    internal static DateTimeOffset? FromMp4(Stream stream)
+    {
+        if (FindBox(stream, stream.Length, "moov") is not { } moov
+            || FindBox(stream, moov.End, "mvhd") is not { } mvhd)
+            return null;
+        // Version 1 holds 64-bit times, version 0 32-bit ones, after the version and flags.
+        var head = new byte[12];
+        var wide = stream.ReadByte() == 1;
+        var need = wide ? 11 : 7;
+        if (mvhd.Start + 1 + need > mvhd.End || stream.ReadAtLeast(head, need, throwOnEndOfStream: false) < need)
+            return null;
+        var seconds = wide
+            ? BinaryPrimitives.ReadUInt64BigEndian(head.AsSpan(3, 8))
+            : BinaryPrimitives.ReadUInt32BigEndian(head.AsSpan(3, 4));
+        // Past year 9999 is no date; before Earliest is a recorder that never set its clock.
+        if (seconds > (ulong)(DateTime.MaxValue - QuickTimeEpoch).TotalSeconds) return null;
+        var created = QuickTimeEpoch.AddSeconds(seconds);
+        return created < Earliest ? null : new DateTimeOffset(created);
+    }
+
+    /// <summary>
     /// Finds the first box of a given type among the boxes up to
     /// <paramref name="end"/>. It returns the payload's (offset, end) and leaves
     /// the stream at the payload. Only headers are read; payloads are

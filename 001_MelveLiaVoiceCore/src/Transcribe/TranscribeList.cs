@@ -98,7 +98,7 @@ public static class TranscribeList
     private static int QueuePlace(TranscribeJob job) => job.State switch
     {
         TranscribeState.Transcribing => 0,
-        TranscribeState.Queued => 1,
+        TranscribeState.Waiting => 1,
         _ => Settled,
     };
 }

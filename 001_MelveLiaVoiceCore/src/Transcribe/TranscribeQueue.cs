@@ -160,9 +160,9 @@ public sealed class TranscribeQueue : IDisposable
                 Path = path,
                 Name = System.IO.Path.GetFileName(path),
                 AddedAt = Now(),
-                RecordedAt = when.At,
+                RecordedAt = when.When,
                 RecordedAtSource = when.Source,
-                TimeUnknown = !when.TimeKnown,
+                TimeUnknown = !when.Precise,
                 SizeBytes = SizeOf(path),
                 State = TranscribeState.Waiting,
             });
@@ -426,7 +426,7 @@ public sealed class TranscribeQueue : IDisposable
         if (TranscribeStore.Update(id, j =>
         {
             j.RecordedAt = at.ToUniversalTime();
-            j.RecordedAtSource = RecordedAtSource.ChosenAfter;
+            j.RecordedAtSource = RecordedAtSource.User;
             j.TimeUnknown = !timeKnown;
         }) is null)
             return NoteDateResult.NoNote;
@@ -470,7 +470,7 @@ public sealed class TranscribeQueue : IDisposable
 
                 try
                 {
-                    await _notes.SetRecordedAtAsync(noteId, lineWas, want, ct).ConfigureAwait(false);
+                    await _notes.ReplaceAsync(noteId, lineWas ?? WrittenBefore(job, duration), want, ct).ConfigureAwait(false);
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
                 {
@@ -651,7 +651,7 @@ public sealed class TranscribeQueue : IDisposable
             .Where(j => j.RecordedAtSource == RecordedAtSource.FileName && !j.TimeUnknown))
         {
             var from = RecordedAt.FromName(System.IO.Path.GetFileNameWithoutExtension(job.Name));
-            if (from is { TimeKnown: false })
+            if (from is { Time: false })
                 TranscribeStore.Update(job.Id, j => j.TimeUnknown = true);
         }
     }
@@ -1013,9 +1013,8 @@ public sealed class TranscribeQueue : IDisposable
     {
         if (!_engine.IsDictating) return;
 
-        var paused = progress;
         // The progress is a copy, so setting Paused does not change the value restored at the end.
-        paused.Paused = true;
+        var paused = progress with { Paused = true };
         Report(id, paused);
 
         while (_engine.IsDictating)

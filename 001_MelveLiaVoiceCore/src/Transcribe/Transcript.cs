@@ -24,6 +24,10 @@ public sealed partial record TranscriptLine
     /// <summary>Set only on a pause line.</summary>
     [JsonPropertyName("gap")]
     public double? GapSeconds { get; init; }
+
+    /// <summary>A pause line: only a pause carries its length.</summary>
+    [JsonIgnore]
+    public bool IsGap => GapSeconds is not null;
 }
 
 /// <summary>
