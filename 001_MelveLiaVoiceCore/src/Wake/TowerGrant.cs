@@ -10,8 +10,9 @@ namespace MelveLia.Voice.Core.Wake;
 /// </summary>
 public static class TowerGrant
 {
-    /// <summary>The signed-in account's feature list, or null when there is no account.</summary>
-    internal static Func<IReadOnlyCollection<string>?> Features { get; set; } = () => null;
+    /// <summary>The signed-in account's feature list as the account last stored it, or null when signed out.</summary>
+    internal static Func<IReadOnlyCollection<string>?> Features { get; set; } =
+        () => OAuthSessionStore.Load(VoicePaths.MelveLiaSessionFile)?.Features;
 
     public static bool Held() => Features()?.Contains(MelveLiaFeatures.HeyTower) ?? false;
 
