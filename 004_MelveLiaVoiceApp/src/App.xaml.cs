@@ -277,7 +277,7 @@ public partial class App : Application
         }
         if (!hookLive) ShowHookBalloon();
         // The mic warmup opens a capture device, so it is skipped during dictation.
-        if (_session is not { State: VoiceSessionState.Dictating })
+        if (_session is not { State: VoiceSessionState.Recording })
         {
             _ = Task.Run(WarmupMic);
         }
@@ -467,7 +467,7 @@ public partial class App : Application
     private void OnTrayLeftClick()
     {
         VoiceLog.Write($"tray left-click state={_session?.State}");
-        if (_session is { State: VoiceSessionState.NotReady } &&
+        if (_session is { State: VoiceSessionState.NeedsModel } &&
             !AsrModelStore.IsReady(VoiceConfig.Load().ModelId))
         {
             // If the model is missing, the fetch window opens alongside the dashboard rather than
@@ -480,7 +480,7 @@ public partial class App : Application
     private void OnRelaunched()
     {
         VoiceLog.Write($"relaunch: show dashboard state={_session?.State}");
-        if (_session is { State: VoiceSessionState.NotReady } &&
+        if (_session is { State: VoiceSessionState.NeedsModel } &&
             !AsrModelStore.IsReady(VoiceConfig.Load().ModelId))
         {
             EnsureModelUiAsync(showWindow: true);
@@ -622,7 +622,7 @@ public partial class App : Application
         if (!cfg.LocalAiRewrite)
         {
             _rewriter.Stop();
-            if (_session is not null) _ = _session.PreloadRewriteAsync();
+            if (_session is not null) _ = _session.PreloadRewriteAsync(CancellationToken.None);
             return;
         }
         // Lean memory skips preloading; the model then loads when first used.
@@ -631,8 +631,8 @@ public partial class App : Application
         {
             try
             {
-                if (_session is { } session) await session.PreloadRewriteAsync().ConfigureAwait(false);
-                else await _rewriter.PreloadAsync().ConfigureAwait(false);
+                if (_session is { } session) await session.PreloadRewriteAsync(CancellationToken.None).ConfigureAwait(false);
+                else await _rewriter.PreloadAsync(CancellationToken.None).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -675,7 +675,7 @@ public partial class App : Application
     private void OnRewriteDownloadChanged(object? sender, EventArgs e)
     {
         // Only a completed download needs the host reloaded.
-        if (RewriteDownload.Status.Phase != AsrDownloadPhase.Ready) return;
+        if (RewriteDownload.Status.Phase != AsrDownloadPhase.Complete) return;
         // New model bytes: drop any host still holding the previous snapshot.
         _rewriter?.Stop();
         KickRewritePreload();
@@ -685,7 +685,7 @@ public partial class App : Application
     {
         if (_quit) return;
         var st = AsrDownload.Status;
-        if (st.Phase != AsrDownloadPhase.Ready || string.IsNullOrEmpty(st.ModelId)) return;
+        if (st.Phase != AsrDownloadPhase.Complete || string.IsNullOrEmpty(st.ModelId)) return;
         // Each Changed event queues a handler; the gate lets only one switch prompt run at a time,
         // and any other Ready event arriving meanwhile is dropped.
         if (Interlocked.CompareExchange(ref _switchPromptGate, 1, 0) != 0) return;
@@ -756,7 +756,7 @@ public partial class App : Application
     /// <summary>Idle dictation needs the voice model; open the fetch surface instead.</summary>
     internal bool OpenModelDownloadIfMissing()
     {
-        if (_quit || _session is not { State: VoiceSessionState.NotReady }) return false;
+        if (_quit || _session is not { State: VoiceSessionState.NeedsModel }) return false;
         if (AsrModelStore.IsReady(VoiceConfig.Load().ModelId)) return false;
         VoiceLog.Write($"open model download phase={_modelPhase?.ToString() ?? "-"}");
         EnsureModelUiAsync(showWindow: true);
@@ -887,7 +887,7 @@ public partial class App : Application
             if (!FirstRunFlow.ShouldOffer(cfg)) return null;
             _setupOffered = true;
             var claimed = MelveLiaAccount.Default.Snapshot();
-            bool signedIn = claimed.State != MelveLiaSignInState.SignedOut;
+            bool signedIn = claimed.State != MelveLiaSignInState.Disconnected;
             return new FirstRunFlow(chord, signedIn, AsrModelStore.IsReady(cfg.ModelId));
         }
         catch (Exception ex)
@@ -1087,7 +1087,7 @@ public partial class App : Application
         try
         {
             Thread.CurrentThread.Priority = ThreadPriority.BelowNormal;
-            Current?.Session?.PreloadEngineAsync().GetAwaiter().GetResult();
+            Current?.Session?.PreloadEngineAsync(CancellationToken.None).GetAwaiter().GetResult();
         }
         catch (Exception ex)
         {
@@ -1106,7 +1106,7 @@ public partial class App : Application
         {
             // No mic open while dictating.
             var state = Current?.Session?.State;
-            if (state is VoiceSessionState.Dictating)
+            if (state is VoiceSessionState.Recording)
                 return;
             using var capture = new MicCapture(true);
             capture.Start();
@@ -1149,7 +1149,7 @@ public partial class App : Application
             var paused = _session.HotkeysPaused;
             var busy = OverlayStatus.IsBusy(_session.State);
             // Tray carries the model waiting-state only until the session is ready.
-            var modelPhase = _session.State is VoiceSessionState.NotReady
+            var modelPhase = _session.State is VoiceSessionState.NeedsModel
                 ? ModelDownloadView.TrayTip(_modelPhase, ModelPercent)
                 : null;
             _tray.SetTip(paused
@@ -1263,7 +1263,7 @@ public partial class App : Application
                 }
 
                 break;
-            case UpdatePromptAction.Show:
+            case UpdatePromptAction.ShowCountdown:
                 _updateWaitLogged = false;
                 ShowUpdatePrompt();
                 break;

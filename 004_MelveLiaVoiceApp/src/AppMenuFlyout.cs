@@ -447,10 +447,10 @@ internal static class AppMenuFlyout
             return new AppMenuState(
                 OverlayShown: config.ShowOverlay,
                 HotkeysPaused: session?.HotkeysPaused ?? false,
-                CanControlListening: session is not null && !session.IsWorking,
+                SessionIdle: session is not null && !session.IsWorking,
                 UpdateReady: App.Current.Updates?.UpdateReady ?? false,
-                HasTranscriptions: HistoryStore.Latest() is not null,
-                HasLoadedModels: session?.HasModelsLoaded ?? false,
+                HasLastTranscript: HistoryStore.Latest() is not null,
+                ModelsLoaded: session?.HasModelsLoaded ?? false,
                 LeanMemory: config.LeanMemory
             );
         }
@@ -608,7 +608,7 @@ internal static class AppMenuFlyout
                 VoiceLog.Write(log + "settings");
                 App.Current.ShowDashboard("settings");
                 break;
-            case AppMenuItemId.Transcribe:
+            case AppMenuItemId.TranscribeFile:
                 VoiceLog.Write(log + "transcribe a file");
                 App.Current.ShowDashboard("transcribe");
                 App.Current.Dashboard?.ChooseTranscribeFiles();
@@ -625,7 +625,7 @@ internal static class AppMenuFlyout
                 );
                 App.Current.ApplyShowOverlay(show);
                 break;
-            case AppMenuItemId.Pause:
+            case AppMenuItemId.PauseHotkeys:
                 VoiceLog.Write(log + "pause hotkeys=" + isChecked);
                 App.Current.Session?.SetHotkeysPaused(isChecked);
                 break;
@@ -643,12 +643,12 @@ internal static class AppMenuFlyout
                 // click is logged and the app keeps running.
                 if (App.Current.Updates?.TryStartApply() == true)
                 {
-                    App.Current.Quit(restartIfUpdating: true);
+                    App.Current.Quit(applyStagedUpdate: true);
                 }
                 break;
             case AppMenuItemId.Exit:
                 VoiceLog.Write(log + "exit");
-                App.Current.Quit(restartIfUpdating: true);
+                App.Current.Quit(applyStagedUpdate: true);
                 break;
         }
     }

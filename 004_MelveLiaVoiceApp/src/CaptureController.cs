@@ -146,16 +146,16 @@ internal sealed class CaptureController
         CreatedTask created;
         try
         {
-            created = await _client.AddAsync(draft).ConfigureAwait(true);
+            created = await _client.CreateAsync(draft).ConfigureAwait(true);
         }
-        catch (HttpRequestException e) when (CaptureOutbox.IsTransient(e, out var failReason))
+        catch (HttpRequestException e) when (CaptureOutbox.IsRetryable(e))
         {
-            CaptureOutbox.Queue(draft);
-            MarkHistory(draft, "failed", failReason);
+            CaptureOutbox.Enqueue(draft);
+            MarkHistory(draft, "failed", CaptureOutbox.FailureReason(e));
             Notify("Will retry when you're online", draft.Title);
             return;
         }
-        catch (CaptureAuthException e)
+        catch (MelveLiaAuthException e)
         {
             // Don't queue, it would never succeed.
             MarkHistory(draft, "not_added", e.Message);
@@ -172,10 +172,11 @@ internal sealed class CaptureController
         // A success pushes the next timed flush a full minute out.
         _outbox?.Change(TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
         var fields = Fields(draft);
-        // A null list means the task went to Inbox, for both the log and the toast.
-        VoiceLog.Write($"capture created task #{created.Id} in {draft.List ?? "Inbox"} ({fields})");
-        MarkHistory(draft, "added", null, created.Id, draft.List);
-        Notify($"Added to {draft.List ?? "Inbox"}", $"{draft.Title}  {fields}");
+        // No list title means the task went to Inbox, for both the log and the toast.
+        var list = string.IsNullOrEmpty(draft.ListTitle) ? null : draft.ListTitle;
+        VoiceLog.Write($"capture created task #{created.Id} in {list ?? "Inbox"} ({fields})");
+        MarkHistory(draft, "added", null, created.Id, list);
+        Notify($"Added to {list ?? "Inbox"}", $"{draft.Title}  {fields}");
     }
 
     private void NotifyNotAdded(string reason)

@@ -115,7 +115,7 @@ public sealed partial class DownloadWindow : Window
         if (wasSetup) App.Current.FirstRunSetupClosed();
         // No DWM transitions while hiding.
         WindowTransitions.Set(WindowNative.GetWindowHandle(this), false);
-        XamlLifetime.HideOrRetreat(this, "download", withTaskbarFlags: true);
+        XamlLifetime.HideOrRetreat(this, "download", minimizeIfHiding: true);
     }
 
     /// <summary>Restores, shows and activates the window, with DWM transitions back on.</summary>
@@ -227,7 +227,7 @@ public sealed partial class DownloadWindow : Window
         VoiceLog.Write("first-run model ready step=" + flow.Step + " waited=" + wasWaiting);
         // Only Welcome and Model show model-dependent content in the step body. Other steps
         // refresh just the download row.
-        if (flow.Step == FirstRunStep.Welcome || flow.Step == FirstRunStep.Model) EnterStep();
+        if (flow.Step == FirstRunStep.Welcome || flow.Step == FirstRunStep.Practice) EnterStep();
         else RenderSetupDownload();
     }
 
@@ -406,11 +406,11 @@ public sealed partial class DownloadWindow : Window
         SecondaryButton.IsEnabled = true;
         switch (flow.Step)
         {
-            case FirstRunStep.Mic:
+            case FirstRunStep.Microphone:
                 ShowPanel(MicPanel);
                 OpenMicCheck();
                 break;
-            case FirstRunStep.Model:
+            case FirstRunStep.Practice:
                 if (flow.WaitingForModel)
                 {
                     ShowPanel(DownloadPanel); // the install still running, showing its real phase
@@ -497,8 +497,8 @@ public sealed partial class DownloadWindow : Window
     {
         switch (step)
         {
-            case FirstRunStep.Mic: CloseMicCheck(); break;
-            case FirstRunStep.Model:
+            case FirstRunStep.Microphone: CloseMicCheck(); break;
+            case FirstRunStep.Practice:
                 // Restores the constructor's block that EnterStep lifted for the practice box.
                 InsertGuard.BlockWindow(WindowNative.GetWindowHandle(this));
                 PracticeTarget.Hide(WindowNative.GetWindowHandle(this));
@@ -635,7 +635,7 @@ public sealed partial class DownloadWindow : Window
             return;
         }
         var snapshot = MelveLiaAccount.Default.Snapshot();
-        if (snapshot.State == MelveLiaSignInState.SignedIn)
+        if (snapshot.State == MelveLiaSignInState.Connected)
         {
             ConnectStatus.Foreground = ThemeBrushes.Get("PineBrush");
             ConnectStatus.Text = string.IsNullOrEmpty(snapshot.Email) ? "Connected." : "Connected as " + snapshot.Email + ".";

@@ -117,14 +117,14 @@ public sealed partial class HomePage : Page
         StatusDetail.Text = session?.DashboardStatusDetail
                             ?? "Hold the key in any app and speak, or click the microphone on the overlay.";
         ChordChip.Text = session?.Chord.Display
-                         ?? HotkeyChord.Parse(HotkeyChord.Default).Display;
+                         ?? HotkeyChord.Parse(VoiceConfig.DefaultPushToTalk).Display;
 
         var model = VoiceConfig.Load().ModelId;
         ModelChip.Text = ModelLabel(model);
 
-        // With no session the state counts as Starting, which also keeps the download prompt
+        // With no session the state counts as still loading, which also keeps the download prompt
         // hidden.
-        var state = session?.State ?? VoiceSessionState.Starting;
+        var state = session?.State ?? VoiceSessionState.LoadingEngine;
         // The key must never fail silently: keyboard-protection style apps
         // block the hook and hotkeys go dead. Say so, once, up top.
         HookCard.Visibility = session is { HookFailed: true } ? Visibility.Visible : Visibility.Collapsed;

@@ -150,7 +150,7 @@ public sealed partial class TranscribePage : Page
     }
 
     // A finished transcript in review mode that hasn't gone to MelveLia and has nothing else said about it yet.
-    private bool NotSent(TranscribeJob job) => _saveMode == "review" && job.State == TranscribeState.Review && job.NoteId is null && job.NoteState == NoteState.None && job.Title is not null;
+    private bool NotSent(TranscribeJob job) => _saveMode == "review" && job.State == TranscribeState.Done && job.NoteId is null && job.NoteState == NoteState.None && job.Title is not null;
 
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
@@ -196,7 +196,7 @@ public sealed partial class TranscribePage : Page
         _byId = jobs.ToDictionary(j => j.Id, StringComparer.Ordinal);
 
         // A file Voice has only just begun gets the list to itself, so a search or a choice of other recordings left up from before shouldn't hide it. Only a file new to the page; nothing else is touched.
-        if (_knownIds is not null && jobs.Any(j => j.State is TranscribeState.Waiting or TranscribeState.Working && !_knownIds.Contains(j.Id))) ClearSearchAndFilter();
+        if (_knownIds is not null && jobs.Any(j => j.State is TranscribeState.Waiting or TranscribeState.Transcribing && !_knownIds.Contains(j.Id))) ClearSearchAndFilter();
         // Taken after the check, so the next refresh compares against this one.
         _knownIds = _byId.Keys.ToHashSet(StringComparer.Ordinal);
 
@@ -582,7 +582,7 @@ public sealed partial class TranscribePage : Page
         {
             text.Children.Add(new TextBlock { Text = FailureLine(job), FontSize = 12, Foreground = Brush("DangerBrush"), TextWrapping = TextWrapping.Wrap });
         }
-        else if (job.State == TranscribeState.Working)
+        else if (job.State == TranscribeState.Transcribing)
         {
             bar = new ProgressBar { Margin = new Thickness(0, 8, 0, 0) };
             bar.Minimum = 0;
@@ -591,7 +591,7 @@ public sealed partial class TranscribePage : Page
             text.Children.Add(bar);
         }
 
-        if (job.State == TranscribeState.Review)
+        if (job.State == TranscribeState.Done)
         {
             // The body is a button, so a finished row opens its transcript by click or from the keyboard.
             var bodyButton = new Button { Style = (Style)Application.Current.Resources["HitButtonStyle"], Background = new SolidColorBrush(Colors.Transparent), BorderThickness = new Thickness(0), Padding = new Thickness(0), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch, Content = text };
@@ -638,7 +638,7 @@ public sealed partial class TranscribePage : Page
         switch (job.State)
         {
             case TranscribeState.Waiting: return StateText("Waiting");
-            case TranscribeState.Working:
+            case TranscribeState.Transcribing:
                 var working = StateText(default(TranscribeProgress).Words());
                 // The minimum width is the widest of all progress phrases, so the column to its
                 // left doesn't reflow as the words change.
@@ -651,7 +651,7 @@ public sealed partial class TranscribePage : Page
                 var id = job.Id;
                 retry.Click += (_, _) => Queue?.Retry(id);
                 return retry;
-            case TranscribeState.Review:
+            case TranscribeState.Done:
                 if (job.IsNew)
                 {
                     if (!NotSent(job)) return NewPill();
@@ -699,8 +699,8 @@ public sealed partial class TranscribePage : Page
         var job = TranscribeStore.Load().FirstOrDefault(j => j.Id == id);
         if (job is null) return Array.Empty<IReadOnlyList<AppMenuFlyout.Command>>();
         var menu = new List<AppMenuFlyout.Command>();
-        if (job.State == TranscribeState.Review) menu.Add(new AppMenuFlyout.Command("Open transcript", "Document", true, () => OpenTranscript(id), false));
-        if (job is not null && job.State == TranscribeState.Review && job.Title is not null) menu.Add(new AppMenuFlyout.Command("Rename", "Rename", true, () => { OpenTranscript(id); BeginTitleEdit(); }, false));
+        if (job.State == TranscribeState.Done) menu.Add(new AppMenuFlyout.Command("Open transcript", "Document", true, () => OpenTranscript(id), false));
+        if (job is not null && job.State == TranscribeState.Done && job.Title is not null) menu.Add(new AppMenuFlyout.Command("Rename", "Rename", true, () => { OpenTranscript(id); BeginTitleEdit(); }, false));
         if (job.CanRetry) menu.Add(new AppMenuFlyout.Command("Retry", "Refresh", true, () => Queue?.Retry(id), false));
         if (job.NoteId is { } note) menu.Add(new AppMenuFlyout.Command("Open in MelveLia", "OpenExternal", true, () => OpenNote(note), false));
         menu.Add(new AppMenuFlyout.Command("Show in File Explorer", "FolderOpen", File.Exists(job.Path), () => ShowInExplorer(job.Path), false));
@@ -760,12 +760,12 @@ public sealed partial class TranscribePage : Page
     // Why a file couldn't be turned into words, in a line that says what to do next.
     internal static string FailureLine(TranscribeJob job) => job.Failure switch
     {
-        TranscribeFailure.MissingFile => "The file has moved or been deleted. Add it again from where it is now.",
+        TranscribeFailure.Missing => "The file has moved or been deleted. Add it again from where it is now.",
         TranscribeFailure.Unsupported => AudioFile.KnownUnsupported.Contains(Path.GetExtension(job.Path), StringComparer.OrdinalIgnoreCase)
             ? "Voice can’t open " + Path.GetExtension(job.Path).ToLowerInvariant() + " files yet. Save it as M4A, MP3 or WAV and add it again."
             : "Windows can’t open this kind of file. Save it as M4A, MP3 or WAV and add it again.",
         TranscribeFailure.Unreadable => "Voice couldn’t read this file. It may be damaged.",
-        TranscribeFailure.ModelMissing => "The speech model isn’t ready. Download it in Settings, then retry.",
+        TranscribeFailure.NoSpeechModel => "The speech model isn’t ready. Download it in Settings, then retry.",
         _ => "Something went wrong. Retry may get past it.",
     };
 
@@ -930,10 +930,10 @@ public sealed partial class TranscribePage : Page
         if (transcript is not null && transcript.SpeakerCount >= 2) keepingState.Add(transcript.SpeakerCount.ToString(CultureInfo.InvariantCulture) + " speakers");
         keepingState.Add(job.NoteState switch
         {
-            NoteState.Sent => "In your MelveLia notes",
-            NoteState.SentNoRecording => "In your MelveLia notes, without the recording",
-            NoteState.TierLimit => "Not in MelveLia: your plan holds 50 notes",
-            NoteState.FeatureOff => "Not in MelveLia: your plan doesn’t include notes",
+            NoteState.Saved => "In your MelveLia notes",
+            NoteState.SavedWithoutRecording => "In your MelveLia notes, without the recording",
+            NoteState.NotesLimit => "Not in MelveLia: your plan holds 50 notes",
+            NoteState.NoNotes => "Not in MelveLia: your plan doesn’t include notes",
             _ => "",
         });
         return string.Join(" · ", keepingState.Where(p => p.Length > 0));
@@ -1175,9 +1175,9 @@ public sealed partial class TranscribePage : Page
         var notice = result switch
         {
             NoteDateResult.Offline => "Title changed in Voice. MelveLia couldn’t be reached, so Voice will update the note when it can.",
-            NoteDateResult.NoAccount => AccountWords.TitleNotUpdated(NoAccount()),
-            NoteDateResult.Missing => AccountWords.TitleNotUpdated(true),
-            NoteDateResult.Rejected => "Title changed in Voice. MelveLia didn’t take the change to the note.",
+            NoteDateResult.SignedOut => AccountWords.TitleNotUpdated(NoAccount()),
+            NoteDateResult.NoNote => AccountWords.TitleNotUpdated(true),
+            NoteDateResult.Refused => "Title changed in Voice. MelveLia didn’t take the change to the note.",
             _ => null,
         };
         if (notice is not null) _undo.ShowNotice(notice);
@@ -1282,10 +1282,10 @@ public sealed partial class TranscribePage : Page
         var notice = result switch
         {
             NoteDateResult.Offline => "Date changed in Voice. MelveLia couldn’t be reached, so Voice will update the note when it can.",
-            NoteDateResult.NoAccount => AccountWords.DateNotUpdated(NoAccount()),
-            NoteDateResult.Missing => AccountWords.DateNotUpdated(true),
-            NoteDateResult.Rejected => "Date changed in Voice. MelveLia didn’t take the change to the note.",
-            NoteDateResult.KeptNewer => "Date changed in Voice. The note’s first line was edited in MelveLia, so it stays as you wrote it.",
+            NoteDateResult.SignedOut => AccountWords.DateNotUpdated(NoAccount()),
+            NoteDateResult.NoNote => AccountWords.DateNotUpdated(true),
+            NoteDateResult.Refused => "Date changed in Voice. MelveLia didn’t take the change to the note.",
+            NoteDateResult.LeftAlone => "Date changed in Voice. The note’s first line was edited in MelveLia, so it stays as you wrote it.",
             _ => null,
         };
         if (notice is not null) _undo.ShowNotice(notice);
@@ -1319,8 +1319,8 @@ public sealed partial class TranscribePage : Page
         var notice = state switch
         {
             NoteState.Offline => "MelveLia couldn’t be reached. Voice will send it when it can.",
-            NoteState.NoAccount => AccountWords.SendWaits(NoAccount()),
-            NoteState.Rejected => "MelveLia didn’t take this note.",
+            NoteState.Reconnect => AccountWords.SendWaits(NoAccount()),
+            NoteState.Refused => "MelveLia didn’t take this note.",
             _ => null,
         };
         if (notice is not null) _undo.ShowNotice(notice);
@@ -1522,8 +1522,8 @@ public sealed partial class TranscribePage : Page
     {
         var notice = state switch
         {
-            NoteState.TierLimit => "Saved in Voice. MelveLia didn’t save it as a note, because your plan holds 50 notes.",
-            NoteState.FeatureOff => "Saved in Voice. Your MelveLia plan doesn’t include notes.",
+            NoteState.NotesLimit => "Saved in Voice. MelveLia didn’t save it as a note, because your plan holds 50 notes.",
+            NoteState.NoNotes => "Saved in Voice. Your MelveLia plan doesn’t include notes.",
             _ => null,
         };
         if (notice is not null) _undo.ShowNotice(notice);

@@ -46,7 +46,7 @@ internal sealed class CursorBadgeWindow : IDisposable
     private nint _bits;
     private int _size;
     private uint[] _pixels = Array.Empty<uint>();
-    private CursorBadgeSpot _spot = CursorBadgeSpot.RightGlyph;
+    private CursorBadgeSpot _spot = CursorBadgePlacement.DefaultSpot;
     private double _pointerScale = 1.0;
     private bool _enabled;
     private bool _disposed;
