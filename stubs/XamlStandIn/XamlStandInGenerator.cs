@@ -4,7 +4,9 @@
 // (XamlReader.Load of its text, kept here as a string), binds those fields and hooks the handlers
 // named in its attributes. Handlers inside templates can't be reached from the page, so they are
 // only checked against their events (a generated Connect method, never called). x:Bind becomes
-// {Binding}, which XamlReader reads.
+// {Binding}, which XamlReader reads. Element types come from the XAML namespaces: the default one
+// maps to Microsoft.UI.Xaml and its Controls, Controls.Primitives, Shapes, Documents and Media
+// namespaces (and Windows.UI, for Color); "using:" prefixes to theirs.
 using System;
 using System.Collections.Generic;
 using System.IO;
