@@ -33,4 +33,69 @@ public class MelveLiaCaptureTests
         Assert.Equal(("Call the dentist", errands, "2026-03-11T15:00", 3), (item.Title, item.ListId, item.DueDate, item.Priority));
         Assert.Equal([health], item.TagIds);
     }
+
+    [Fact]
+    public async Task AnUnreachableServerLeavesTheTaskInTheOutboxUntilAFlush()
+    {
+        using var rig = new MelveLiaRig();
+        await rig.ConnectAsync();
+        var client = new MelveLiaTaskClient(rig.Account);
+        var draft = await DraftAsync(rig, client, "MelveLia task buy stamps");
+        rig.Server.Unreachable = true;
+
+        var down = await Assert.ThrowsAsync<HttpRequestException>(() => client.CreateAsync(draft));
+        Assert.True(CaptureOutbox.IsRetryable(down));
+        Assert.True(CaptureOutbox.Enqueue(draft));
+        Assert.Equal(new OutboxFlushResult(0, 0, 1, false), await CaptureOutbox.FlushAsync(client));
+        rig.Server.Unreachable = false;
+
+        Assert.Equal(new OutboxFlushResult(1, 0, 0, false), await CaptureOutbox.FlushAsync(client));
+        Assert.Equal((draft.ClientId, "Buy stamps"), (rig.Server.Items[0].ClientId, rig.Server.Items[0].Title));
+    }
+
+    [Fact]
+    public async Task TheFreeTaskCapIsReportedAndNotRetried()
+    {
+        using var rig = new MelveLiaRig();
+        await rig.ConnectAsync();
+        rig.Server.TaskCap = 0;
+        var client = new MelveLiaTaskClient(rig.Account);
+        var draft = await DraftAsync(rig, client, "MelveLia task renew the passport");
+
+        var cap = await Assert.ThrowsAsync<MelveLiaApiException>(() => client.CreateAsync(draft));
+        Assert.Equal((402, false, CaptureOutbox.TaskCapReason),
+            (cap.Status, CaptureOutbox.IsRetryable(cap), CaptureOutbox.FailureReason(cap)));
+        // One parked before the cap was known is dropped by the flush, not kept to be asked again.
+        CaptureOutbox.Enqueue(draft);
+        Assert.Equal(new OutboxFlushResult(0, 1, 0, false), await CaptureOutbox.FlushAsync(client));
+        await CaptureOutbox.FlushAsync(client);
+        Assert.Equal(2, rig.Server.ItemCreates);
+    }
+
+    [Fact]
+    public async Task TheOutboxSendsAndDeletesOnlyTheSignedInAccountsTasks()
+    {
+        using var rig = new MelveLiaRig();
+        AccountStamp Stamp(string origin, long id) => new() { Origin = origin, UserId = id, Email = id + "@example.com" };
+        var a = Stamp(SiteOrigin.Production, 1);
+        var b = Stamp(SiteOrigin.Production, 2);
+        var bElsewhere = Stamp(SiteOrigin.Staging, 2);
+        CaptureOutbox.Enqueue(new CaptureDraft { Title = "a's" }, a);
+        CaptureOutbox.Enqueue(new CaptureDraft { Title = "b's" }, b);
+        CaptureOutbox.Enqueue(new CaptureDraft { Title = "unclaimed" }, null!);
+
+        Assert.Equal(2, CaptureOutbox.ClaimWaiting(b));
+        var sent = new List<string>();
+        Task<CreatedTask> Create(CaptureDraft d, CancellationToken _)
+        {
+            sent.Add(d.Title);
+            return Task.FromResult(new CreatedTask(1, 0, d.Title));
+        }
+        Assert.Equal(new OutboxFlushResult(0, 0, 3, false), await CaptureOutbox.FlushAsync(Create, default, () => bElsewhere));
+        Assert.Equal(new OutboxFlushResult(1, 0, 2, false), await CaptureOutbox.FlushAsync(Create, default, () => a));
+        Assert.Equal(["a's"], sent);
+        Assert.Equal(0, CaptureOutbox.DeleteWaiting(bElsewhere));
+        Assert.Equal(2, CaptureOutbox.DeleteWaiting(b));
+        Assert.Empty(CaptureOutbox.Load());
+    }
 }
