@@ -632,7 +632,7 @@ public partial class App : Application
             try
             {
                 if (_session is { } session) await session.PreloadRewriteAsync().ConfigureAwait(false);
-                else await _rewriter.PreloadAsync().ConfigureAwait(false);
+                else await _rewriter.PreloadAsync(CancellationToken.None).ConfigureAwait(false);
             }
             catch (Exception ex)
             {

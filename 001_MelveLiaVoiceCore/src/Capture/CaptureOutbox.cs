@@ -27,12 +27,12 @@ public static class CaptureOutbox
 
     private static readonly JsonStore<List<OutboxEntry>> Store = new(
         () => FilePath, JsonOptions, "capture outbox",
-        normalize: Normalize, encrypt: true);
+        normalize: Normalize, protect: true);
 
     // Plaintext file from an earlier release, moved into the encrypted store on read.
     private static readonly JsonStore<List<OutboxEntry>> Legacy = new(
         () => LegacyPath, JsonOptions, "capture outbox (plaintext)",
-        normalize: Normalize, encrypt: false);
+        normalize: Normalize, protect: false);
 
     // Drops records with no draft. A record from an older build may have no
     // ClientId; it gets an empty one here and a real one at the next flush.

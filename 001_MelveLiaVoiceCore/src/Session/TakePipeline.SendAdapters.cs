@@ -22,14 +22,14 @@ public sealed class StoreTakeMatchers : ITakeMatchers
         }
 
         return RunCommandStore.MatchWholeTake(
-            text, cfg, enterOverride: false, DictionaryStore.Load());
+            text, cfg, password: false, DictionaryStore.Load());
     }
 
     /// <summary>
-    /// enterOverride is fixed to false here for both matchers.
+    /// password is fixed to false here for both matchers.
     /// </summary>
     public AppPackMatch? MatchPack(string text) =>
-        AppPackStore.MatchWholeTake(text, enterOverride: false);
+        AppPackStore.MatchWholeTake(text, password: false);
 
     public bool IsPackSurface(string? process) => AppPackCatalog.OwnsProcess(process);
 }

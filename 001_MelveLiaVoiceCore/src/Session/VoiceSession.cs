@@ -2119,7 +2119,7 @@ public sealed class VoiceSession : IDisposable
                 Cleanup = details?.Post is not null ? TakeCleanup.From(details.Post) : null,
             };
             // A failed or skipped append writes no log line.
-            if (!HistoryStore.Append(entry, immediate: false)) return;
+            if (!HistoryStore.Append(entry, force: false)) return;
             VoiceLog.Write($"history +1 words={HistoryStore.CountWords(text)}" +
                 (insertStatus is null ? "" : $" status={insertStatus}") +
                 $" duration={durationSeconds:0.###}" +

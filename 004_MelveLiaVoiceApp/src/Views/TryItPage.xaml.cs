@@ -880,10 +880,10 @@ public sealed partial class TryItPage : Page
             ModelId = AsrModels.All.FirstOrDefault(m => AsrModelStore.IsReady(m) && m.Id != _current.ModelId)?.Id
                 ?? AsrModels.All.First(m => m.Id != _current.ModelId).Id,
         },
-        TryItKnob.Filler => setup with { RemoveFillers = !_current.RemoveFillers },
-        TryItKnob.Punctuation => setup with { AutoPunctuate = !_current.AutoPunctuate },
-        TryItKnob.Polish => setup with { LocalPolish = !_current.LocalPolish },
-        TryItKnob.Commands => setup with { SpokenCommands = !_current.SpokenCommands },
+        TryItKnob.RemoveFillers => setup with { RemoveFillers = !_current.RemoveFillers },
+        TryItKnob.AutoPunctuate => setup with { AutoPunctuate = !_current.AutoPunctuate },
+        TryItKnob.LocalPolish => setup with { LocalPolish = !_current.LocalPolish },
+        TryItKnob.SpokenCommands => setup with { SpokenCommands = !_current.SpokenCommands },
         TryItKnob.Rewrite => setup with
         {
             Rewrite = _current.Rewrite == TryItRewrite.Off ? TryItRewrite.Gpu : TryItRewrite.Off,
@@ -912,22 +912,22 @@ public sealed partial class TryItPage : Page
             TryItKnob.Model => AsrModels.All
                 .Select(m => (TryItSetup.ModelName(m) + (AsrModelStore.IsReady(m) ? "" : ", " + m.SizeLabel), s with { ModelId = m.Id }))
                 .ToList(),
-            TryItKnob.Filler =>
+            TryItKnob.RemoveFillers =>
             [
                 ("On", s with { RemoveFillers = true }),
                 ("Off", s with { RemoveFillers = false })
             ],
-            TryItKnob.Punctuation =>
+            TryItKnob.AutoPunctuate =>
             [
                 ("On", s with { AutoPunctuate = true }),
                 ("Off", s with { AutoPunctuate = false })
             ],
-            TryItKnob.Polish =>
+            TryItKnob.LocalPolish =>
             [
                 ("On", s with { LocalPolish = true }),
                 ("Off", s with { LocalPolish = false })
             ],
-            TryItKnob.Commands =>
+            TryItKnob.SpokenCommands =>
             [
                 ("On", s with { SpokenCommands = true }),
                 ("Off", s with { SpokenCommands = false })
