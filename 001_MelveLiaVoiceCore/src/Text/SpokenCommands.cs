@@ -1,4 +1,3 @@
-using System.Text;
 using System.Text.RegularExpressions;
 using MelveLia.Voice.Core.Config;
 
@@ -36,11 +35,14 @@ public static partial class SpokenCommands
     [GeneratedRegex(@"[,.]?\s*\b(?:send it|press enter)[.!]?\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex TrailingSend();
 
-    [GeneratedRegex(@"([.?!]\s*|\uE000\s*)(\p{Ll})", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"([.?!]\s*)(\p{Ll})", RegexOptions.CultureInvariant)]
     private static partial Regex LowerAfterStop();
 
     [GeneratedRegex(@"[ \t]*\uE000[ \t]*", RegexOptions.CultureInvariant)]
     private static partial Regex BreakWithSpaces();
+
+    [GeneratedRegex(@"(?<=^|\n)\p{Ll}", RegexOptions.CultureInvariant)]
+    private static partial Regex LineStart();
 
     [GeneratedRegex(@"[\s\p{P}]+", RegexOptions.CultureInvariant)]
     private static partial Regex Separators();
@@ -72,8 +74,12 @@ public static partial class SpokenCommands
             text = Command().Replace(text, m => { n++; return Marks[Separators().Replace(m.Groups[1].Value, " ")]; });
             if (n > 0)
             {
-                // A word after a spoken stop or break starts a sentence.
-                text = LowerAfterStop().Replace(text, m => m.Groups[1].Value + char.ToUpperInvariant(m.Groups[2].Value[0]));
+                // Punctuate skips text holding a break, so each line is stopped here, before the
+                // snippets expand, as Punctuate would stop a single line.
+                if (cfg.AutoPunctuate && text.IndexOf(BreakMark) >= 0)
+                    text = string.Join(BreakMark, text.Split(BreakMark).Select(StopLine));
+                // A word after a spoken stop starts a sentence.
+                text = LowerAfterStop().Replace(text.Trim(), m => m.Groups[1].Value + char.ToUpperInvariant(m.Groups[2].Value[0]));
                 hits += n;
             }
         }
@@ -93,24 +99,21 @@ public static partial class SpokenCommands
     }
 
     /// <summary>
-    /// Turns break marks into newlines. Punctuate skipped text holding a mark, so with
-    /// <paramref name="autoPunctuate"/> each line is capitalized and stopped here instead.
+    /// Turns break marks into newlines, last, so no whitespace pass can collapse them. With
+    /// <paramref name="autoPunctuate"/> each line starts with a capital.
     /// </summary>
     public static string MaterializeBreaks(string text, bool autoPunctuate)
     {
         if (string.IsNullOrEmpty(text) || text.IndexOf(BreakMark) < 0) return text;
-        if (!autoPunctuate) return BreakWithSpaces().Replace(text, "\n").Trim('\n');
-        var lines = BreakWithSpaces().Split(text);
-        var sb = new StringBuilder(text.Length);
-        for (var i = 0; i < lines.Length; i++)
-        {
-            if (i > 0) sb.Append('\n');
-            var line = lines[i].Trim();
-            if (line.Length == 0) continue;
-            if (char.IsLower(line[0])) line = char.ToUpperInvariant(line[0]) + line[1..];
-            if (char.IsLetterOrDigit(line[^1])) line += ".";
-            sb.Append(line);
-        }
-        return sb.ToString().Trim('\n');
+        text = BreakWithSpaces().Replace(text, "\n").Trim('\n');
+        return autoPunctuate ? LineStart().Replace(text, m => m.Value.ToUpperInvariant()) : text;
+    }
+
+    private static string StopLine(string line)
+    {
+        var t = line.Trim();
+        if (t.Length == 0) return t;
+        if (char.IsLower(t[0])) t = char.ToUpperInvariant(t[0]) + t[1..];
+        return char.IsLetterOrDigit(t[^1]) ? t + "." : t;
     }
 }
