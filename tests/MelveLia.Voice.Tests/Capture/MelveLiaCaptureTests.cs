@@ -1,5 +1,6 @@
 using MelveLia.Voice.Core.Capture;
 using MelveLia.Voice.Core.Config;
+using MelveLia.Voice.Core.History;
 using MelveLia.Voice.Core.OAuth;
 
 namespace MelveLia.Voice.Tests;
@@ -65,11 +66,14 @@ public class MelveLiaCaptureTests
         var cap = await Assert.ThrowsAsync<MelveLiaApiException>(() => client.CreateAsync(draft));
         Assert.Equal((402, false, CaptureOutbox.TaskCapReason),
             (cap.Status, CaptureOutbox.IsRetryable(cap), CaptureOutbox.FailureReason(cap)));
-        // One parked before the cap was known is dropped by the flush, not kept to be asked again.
+        // One parked before the cap was known is dropped by the flush, noted on its take, and not asked again.
+        HistoryStore.Append(new HistoryEntry { Text = draft.Title, RawText = draft.Raw, Timestamp = DateTimeOffset.Now }, force: true);
         CaptureOutbox.Enqueue(draft);
         Assert.Equal(new OutboxFlushResult(0, 1, 0, false), await CaptureOutbox.FlushAsync(client));
         await CaptureOutbox.FlushAsync(client);
         Assert.Equal(2, rig.Server.ItemCreates);
+        var take = Assert.Single(HistoryStore.Load());
+        Assert.Equal(("not_added", CaptureOutbox.TaskCapReason), (take.CaptureStatus, take.CaptureReason));
     }
 
     [Fact]
