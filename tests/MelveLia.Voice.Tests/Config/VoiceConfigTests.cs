@@ -20,7 +20,7 @@ public class VoiceConfigTests
             VoiceConfig.Update(c => c.SpokenCommands = true);
             File.WriteAllText(VoicePaths.SetupChoicesFile, "{\"local_ai_rewrite\":true,\"history_enabled\":false,\"unknown\":true}");
             var outcome = SetupChoices.ApplyPending()!;
-            Assert.Equal((["history_enabled=false", "local_ai_rewrite=true"], ["unknown"]), (outcome.Applied.Order().ToList(), outcome.Ignored));
+            Assert.Equal("history_enabled=false local_ai_rewrite=true | unknown", string.Join(" ", outcome.Applied.Order()) + " | " + string.Join(" ", outcome.Ignored));
             Assert.False(File.Exists(VoicePaths.SetupChoicesFile));
             Assert.Equal(2, changed);
         }
