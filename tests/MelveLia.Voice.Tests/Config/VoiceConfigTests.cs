@@ -12,19 +12,12 @@ public class VoiceConfigTests
     [Fact]
     public void SettingsAreSavedLoadedAndInstallerChoicesAppliedOnce()
     {
-        var changed = 0;
-        EventHandler count = (_, _) => changed++;
-        VoiceConfig.Changed += count;
-        try
-        {
-            VoiceConfig.Update(c => c.SpokenCommands = true);
-            File.WriteAllText(VoicePaths.SetupChoicesFile, "{\"local_ai_rewrite\":true,\"history_enabled\":false,\"unknown\":true}");
-            var outcome = SetupChoices.ApplyPending()!;
-            Assert.Equal("history_enabled=false local_ai_rewrite=true | unknown", string.Join(" ", outcome.Applied.Order()) + " | " + string.Join(" ", outcome.Ignored));
-            Assert.False(File.Exists(VoicePaths.SetupChoicesFile));
-            Assert.Equal(2, changed);
-        }
-        finally { VoiceConfig.Changed -= count; }
+        VoiceConfig.Update(c => c.SpokenCommands = true);
+        File.WriteAllText(VoicePaths.SetupChoicesFile, "{\"local_ai_rewrite\":true,\"history_enabled\":false,\"unknown\":true}");
+        var outcome = SetupChoices.ApplyPending()!;
+        Assert.Equal("history_enabled=false local_ai_rewrite=true | unknown", string.Join(" ", outcome.Applied.Order()) + " | " + string.Join(" ", outcome.Ignored));
+        Assert.False(File.Exists(VoicePaths.SetupChoicesFile));
+        Assert.Null(SetupChoices.ApplyPending());
 
         VoicePaths.SetRootForTests(_root);
         var cfg = VoiceConfig.Load();
