@@ -28,7 +28,8 @@ public static partial class SpokenCommands
     private static readonly string[] SendPhrases = ["send it", "press enter"];
 
     // Longest phrases first, so "new paragraph" is not read as a word and "new line" later.
-    [GeneratedRegex(@"[,.]?\s*\b(new paragraph|new line|newline|period|full stop|comma|question mark|exclamation (?:mark|point)|colon|semicolon)\b[,.]?",
+    // "period" before a file extension is left for SpokenPath ("notes period md").
+    [GeneratedRegex(@"[,.]?\s*\b(new paragraph|new line|newline|period(?!\s+(?:html?|json|cs|md|txt|ps1|exe|xml|ya?ml|png|jpe?g|js|tsx?|css|sln|csproj|py|rs|toml|log|pdf|wav|mp3)\b)|full stop|comma|question mark|exclamation (?:mark|point)|colon|semicolon)\b[,.]?",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex Command();
 
@@ -105,7 +106,7 @@ public static partial class SpokenCommands
     public static string MaterializeBreaks(string text, bool autoPunctuate)
     {
         if (string.IsNullOrEmpty(text) || text.IndexOf(BreakMark) < 0) return text;
-        text = BreakWithSpaces().Replace(text, "\n").Trim('\n');
+        text = BreakWithSpaces().Replace(text, "\n");
         return autoPunctuate ? LineStart().Replace(text, m => m.Value.ToUpperInvariant()) : text;
     }
 

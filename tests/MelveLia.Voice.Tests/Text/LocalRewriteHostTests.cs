@@ -38,7 +38,8 @@ public class LocalRewriteHostTests
                 var request = JsonNode.Parse(line)!;
                 var (op, text) = ((string)request["op"]!, (string)request["text"]!);
                 if (text.StartsWith("crash")) { exited.Value = true; return; }
-                object reply = op == "title" ? new { op, text = "Release plan" }
+                object reply = text.StartsWith("big") && device == "gpu" ? new { op = "error", error = "DML device out of memory" }
+                    : op == "title" ? new { op, text = "Release plan" }
                     : text.StartsWith("reject") ? new { op, text, rejected = "too long", device, ms = 9 }
                     : new { op, text = char.ToUpperInvariant(text[0]) + text[1..] + ".", device, ms = 1200 };
                 await stdout.WriteLineAsync(JsonSerializer.Serialize(reply));
@@ -69,6 +70,20 @@ public class LocalRewriteHostTests
         Assert.Equal(2, helper.Launches);
 
         Assert.Equal(["ok"], EnhanceLog.Read().Select(e => e.Outcome));
+    }
+
+    [Fact]
+    public async Task AGpuFailureRerunsOnCpuAndAnIdleHelperIsUnloaded()
+    {
+        var helper = new FakeHelper();
+        using var host = new LocalRewriteHost(helper.Launch);
+        await host.EnsureLoadedAsync(CancellationToken.None);
+        var result = await host.RewriteAsync("big text here", CancellationToken.None);
+        Assert.Equal(("Big text here.", "cpu", 2), (result.Text, host.Device, helper.Launches));
+
+        Assert.False(host.CheckIdle(TimeSpan.FromMinutes(10)));
+        Assert.True(host.CheckIdle(TimeSpan.Zero));
+        Assert.False(host.IsReady);
     }
 
     private sealed class FakeRewriter(LocalRewriteResult? result, int delayMs = 0) : ILocalRewriter

@@ -26,6 +26,8 @@ public class TranscriptPostTests
     [Theory]
     [InlineData("hello new paragraph how are you question mark", true, "Hello.\n\nHow are you?")]
     [InlineData("first new line second", false, "first\nsecond")]
+    [InlineData("sign here new line", true, "Sign here.\n")]
+    [InlineData("open notes period md", true, "Open notes.md.")]
     [InlineData("stop here period then go on", true, "Stop here. Then go on.")]
     [InlineData("I think, um, we should go", true, "I think we should go.")]
     [InlineData("Well, um, we should go", true, "Well, we should go.")]
