@@ -33,7 +33,10 @@ public sealed class OnlineRecognizerResult
 
 public sealed class OnlineStream : IDisposable
 {
-    public void AcceptWaveform(int sampleRate, float[] samples) { }
+    /// <summary>What it was given, for the speaker extractor's stand-in to read.</summary>
+    internal List<float> Samples { get; } = [];
+
+    public void AcceptWaveform(int sampleRate, float[] samples) => Samples.AddRange(samples);
 
     public void InputFinished() { }
 
