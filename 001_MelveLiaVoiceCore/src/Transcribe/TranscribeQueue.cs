@@ -428,6 +428,8 @@ public sealed class TranscribeQueue : IDisposable
             j.RecordedAt = at.ToUniversalTime();
             j.RecordedAtSource = RecordedAtSource.User;
             j.TimeUnknown = !timeKnown;
+            // As RenameAsync does: only a row with a note has a date to send.
+            j.NoteDatePending = j.NoteId is not null;
         }) is null)
             return NoteDateResult.NoNote;
 

@@ -54,6 +54,8 @@ public static class TranscribeStore
 
             // A copy goes into the list, so the caller's instance stays detached from it.
             list.Jobs.Add(job.Copy());
+            // The first job is the first write into the store's own folder.
+            Directory.CreateDirectory(Dir);
             Jobs.Write(list);
             return (job, true);
         }

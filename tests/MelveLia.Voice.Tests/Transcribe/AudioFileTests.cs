@@ -47,8 +47,9 @@ public class AudioFileTests
     {
         var whole = File.ReadAllBytes(Data("speech.opus"));
         var path = Path.Combine(_dir, "cut.opus");
-        File.WriteAllBytes(path, whole[..(whole.Length * 2 / 3)]);
+        // The last page, after the first second, loses its end.
+        File.WriteAllBytes(path, whole[..^100]);
         var samples = AudioFile.Read16kMono(path, CancellationToken.None);
-        Assert.InRange(samples.Length / 16000.0, 0.2, 1.2);
+        Assert.InRange(samples.Length / 16000.0, 0.95, 1.05);
     }
 }
