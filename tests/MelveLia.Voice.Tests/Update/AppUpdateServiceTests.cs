@@ -42,10 +42,10 @@ public class AppUpdateServiceTests
         }
     }
 
-    private string Manifest(DateTimeOffset builtAt, long? size = null, bool tamper = false)
+    private string Manifest(DateTimeOffset builtAt, long? size = null, bool tamper = false, byte[]? other = null)
     {
         var m = new AppUpdateManifest("MelveLia Voice", Commit, Commit[..7], builtAt.ToString("o"), AppUpdateClient.SetupLeaf,
-            Convert.ToHexStringLower(SHA256.HashData(_setup)), size ?? _setup.Length, "", "", AppUpdateSignature.Algorithm, "");
+            Convert.ToHexStringLower(SHA256.HashData(other ?? _setup)), size ?? _setup.Length, "", "", AppUpdateSignature.Algorithm, "");
         var sig = _key.SignData(Encoding.UTF8.GetBytes(AppUpdateSignature.SignedText(m)), HashAlgorithmName.SHA256);
         if (tamper) sig[5] ^= 1;
         return JsonSerializer.Serialize(new Dictionary<string, object>
@@ -111,13 +111,15 @@ public class AppUpdateServiceTests
     [InlineData("older")]
     [InlineData("future")]
     [InlineData("size")]
-    public async Task RefusedManifestFetchesNoSetup(string fault)
+    [InlineData("hash")]
+    public async Task RefusedReleaseIsNeitherStagedNorApplied(string fault)
     {
         var feed = new Feed(fault switch
         {
             "signature" => Manifest(DateTimeOffset.UtcNow, tamper: true),
             "older" => Manifest(Local.AddDays(-1)),
             "future" => Manifest(DateTimeOffset.UtcNow.AddDays(3)),
+            "hash" => Manifest(DateTimeOffset.UtcNow, other: [1, 2, 3]),
             _ => Manifest(DateTimeOffset.UtcNow, size: AppUpdateClient.MaxSetupBytes + 1),
         }, _setup);
         var (service, started, _) = Service(feed);
@@ -125,7 +127,10 @@ public class AppUpdateServiceTests
         {
             await service.CheckNowAsync();
             Assert.False(service.UpdateReady);
-            Assert.Empty(feed.Ranges);
+            // Only a manifest that passes is worth a download; bytes that fail their hash are dropped.
+            Assert.Equal(fault == "hash", feed.Ranges.Count > 0);
+            Assert.False(File.Exists(Path.Combine(_root, "updates", AppUpdateClient.SetupLeaf)));
+            Assert.Empty(Directory.GetFiles(_root, "*.part", SearchOption.AllDirectories));
             Assert.False(service.TryStartApply());
             Assert.Empty(started);
         }
