@@ -40,9 +40,11 @@ public static class AsrModelStore
     public static bool IsReady(string? modelId) => IsReady(AsrModels.Resolve(modelId));
 
     /// <summary>Every file in the model's folder, part files included, so a paused download counts.</summary>
-    public static long BytesOnDisk(AsrModel model)
+    public static long BytesOnDisk(AsrModel model) => FolderBytes(Dir(model));
+
+    internal static long FolderBytes(string d)
     {
-        var d = Dir(model);
+        // A missing directory counts as zero bytes rather than an error.
         if (!Directory.Exists(d)) return 0;
         long total = 0;
         foreach (var f in Directory.EnumerateFiles(d))

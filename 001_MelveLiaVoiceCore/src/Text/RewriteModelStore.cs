@@ -54,16 +54,7 @@ public static class RewriteModelStore
         ? model.Files.All(n => IsPresent(model, n))
         : RewriteModels.Installed is not null;
 
-    public static long BytesOnDisk(RewriteModel model)
-    {
-        var d = Dir(model);
-        // A missing directory counts as zero bytes rather than an error.
-        if (!Directory.Exists(d)) return 0;
-        long total = 0;
-        foreach (var f in Directory.EnumerateFiles(d))
-            total += new FileInfo(f).Length;
-        return total;
-    }
+    public static long BytesOnDisk(RewriteModel model) => AsrModelStore.FolderBytes(Dir(model));
 
     /// <summary>Removes only this model's directory. Callers must stop it first.</summary>
     public static void Uninstall(RewriteModel model)
