@@ -1968,9 +1968,9 @@ public sealed class VoiceSession : IDisposable
             _skipRewriteTake = 0;
             _activeTake = 0;
             _taskCapture = false;
-            // A ConfirmRun or Error state is left as it is here. Only the working states return to
-            // Ready.
-            if (OverlayStatus.KeepsVisible(State)) SetState(VoiceSessionState.Ready);
+            // Recording and the working states (a confirm prompt among them) return to Ready. An
+            // Error or NeedsModel state is left as it is here.
+            if (State == VoiceSessionState.Recording || OverlayStatus.KeepsVisible(State)) SetState(VoiceSessionState.Ready);
             target = _insertTarget;
             VoiceLog.Write("cancelled");
         }

@@ -66,9 +66,10 @@ public sealed class WakeListenerTests : IDisposable
     }
 
     [Theory]
-    [InlineData("hey tower what time is it", "What time is it?")]
-    [InlineData("hey tower, never mind", null)] // called off: nothing goes to Tower
-    public async Task ASpottedQuestionIsRecordedAndHandedToTower(string heard, string? asked)
+    [InlineData("hey tower remind me to call Sam", 10, "Remind me to call Sam.")]
+    [InlineData("hey tower, never mind", 10, null)] // called off: nothing goes to Tower
+    [InlineData("hey tower", 0, null)]              // nothing said after the phrase: dropped untranscribed
+    public async Task ASpottedQuestionIsRecordedAndHandedToTower(string heard, int questionChunks, string? asked)
     {
         var engine = new HeardTranscriber(heard);
         using var session = new VoiceSession(engine, () => throw new InvalidOperationException("wake takes use the relay"), default);
@@ -90,8 +91,8 @@ public sealed class WakeListenerTests : IDisposable
         };
         Assert.Equal(WakeStatus.Listening, wake.Check());
 
-        // The phrase, a second of question, then the silence that ends it.
-        var chunks = Enumerable.Repeat(0.3f, 11).Concat(Enumerable.Repeat(0f, 12)).ToList();
+        // The phrase, the question, then silence: 1.2 s of it ends a question, 4 s with none drops the take.
+        var chunks = Enumerable.Repeat(0.3f, 1 + questionChunks).Concat(Enumerable.Repeat(0f, 40)).ToList();
         foreach (var level in chunks)
         {
             wake.Hear(Enumerable.Repeat(level, Chunk).ToArray());
@@ -99,7 +100,7 @@ public sealed class WakeListenerTests : IDisposable
         }
         await wake.LastEnd;
 
-        Assert.Equal(chunks.Count * Chunk, engine.Samples.Length);
+        Assert.Equal(questionChunks == 0 ? 0 : (1 + questionChunks + 12) * Chunk, engine.Samples.Length);
         Assert.Equal(asked, sent);
         Assert.Equal(VoiceSessionState.Ready, session.State);
     }
