@@ -1,12 +1,13 @@
 // Stands in for the WinUI XAML compiler on builds off Windows, where its XamlCompiler.exe cannot run
 // (README). For each .xaml with x:Class whose class is in the build it emits what that compiler
-// would: a typed field for each x:Name and an InitializeComponent() that loads the file's XAML
-// (XamlReader.Load of its text, kept here as a string), binds those fields and hooks the handlers
-// named in its attributes. Handlers inside templates can't be reached from the page, so they are
-// only checked against their events (a generated Connect method, never called). x:Bind becomes
-// {Binding}, which XamlReader reads. Element types come from the XAML namespaces: the default one
-// maps to Microsoft.UI.Xaml and its Controls, Controls.Primitives, Shapes, Documents and Media
-// namespaces (and Windows.UI, for Color); "using:" prefixes to theirs.
+// would: a typed field for each x:Name (but one the class declares itself) and an
+// InitializeComponent() that loads the file's XAML (XamlReader.Load of its text, kept here as a
+// string), binds those fields and hooks the handlers named in its attributes. Handlers inside
+// templates can't be reached from the page, so they are only checked against their events (a
+// generated Connect method, never called). x:Bind becomes {Binding}, which XamlReader reads.
+// Element types come from the XAML namespaces: the default one maps to Microsoft.UI.Xaml and its
+// Controls, Controls.Primitives, Shapes, Documents and Media namespaces (and Windows.UI, for
+// Color); "using:" prefixes to theirs.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -71,7 +72,8 @@ public sealed class XamlStandInGenerator : IIncrementalGenerator
             var name = (string?)element.Attribute(X + "Name") ?? (string?)element.Attribute("Name");
             var modifier = ((string?)element.Attribute(X + "FieldModifier"))?.ToLowerInvariant() ?? "private";
             element.Attribute(X + "FieldModifier")?.Remove();
-            if (name != null && !inTemplate && element != root)
+            // A name the class declares itself is its own to bind (as SettingsPage.5 does).
+            if (name != null && !inTemplate && element != root && owner.GetMembers(name).IsEmpty)
                 fields.Add((modifier, typeName, name));
 
             var events = element.Attributes()

@@ -434,11 +434,11 @@ public sealed partial class SettingsPage : Page
 
         var id = model.Id;
         useButton.Click += (_, _) => SelectModel(id);
-        // Download and Resume both call the same start with useAfter set, so a finished download
-        // becomes the selected engine.
-        downloadButton.Click += (_, _) => App.Current.StartEngineDownload(model, useAfter: true);
+        // Download and Resume both call the same start with askToSwitch set, so a finished download
+        // offers to become the selected engine.
+        downloadButton.Click += (_, _) => App.Current.StartEngineDownload(model, askToSwitch: true);
         cancelButton.Click += (_, _) => App.Current.CancelEngineDownload();
-        resumeButton.Click += (_, _) => App.Current.StartEngineDownload(model, useAfter: true);
+        resumeButton.Click += (_, _) => App.Current.StartEngineDownload(model, askToSwitch: true);
         // The confirm task is started and not awaited, so the click handler returns at once.
         uninstallButton.Click += (_, _) => _ = ConfirmUninstallAsync(model);
         BindRowClick(grid, id);
@@ -451,12 +451,12 @@ public sealed partial class SettingsPage : Page
         var downloaded = AsrModelStore.IsReady(model);
         var status = AsrDownload.Status;
         var downloading = AsrDownload.IsDownloading(model.Id);
-        // Stalled means the last status names this model and stopped in Verifying or Failed while
+        // Stalled means the last status names this model and stopped in Paused or Failed while
         // nothing runs now; only then is the old progress shown.
         var stalled = !downloaded && !downloading
             && status.ModelId is not null
             && status.ModelId.Equals(model.Id, StringComparison.OrdinalIgnoreCase)
-            && status.Phase is AsrDownloadPhase.Verifying or AsrDownloadPhase.Failed;
+            && status.Phase is AsrDownloadPhase.Paused or AsrDownloadPhase.Failed;
         // A partial file on disk counts even when no status names this model, so a download cut
         // short in an earlier run still offers Resume and Remove.
         var partial = !downloaded && AsrModelStore.HasPartial(model);

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using MelveLia.Voice.App.Services;
 using MelveLia.Voice.Core;
 using MelveLia.Voice.Core.Asr;
 using MelveLia.Voice.Core.Config;

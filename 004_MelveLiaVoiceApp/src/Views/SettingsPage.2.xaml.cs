@@ -31,10 +31,12 @@ public sealed partial class SettingsPage
     public SettingsPage()
     {
         InitializeComponent();
+        // The fields are SettingsPage.5's own: it binds them and hooks their handlers.
+        ConnectNamedElements();
         _notice = new UndoBar(SettingsInfoBar, SettingsScroll, "Clear log");
         _nav = new[] { NavGeneral, NavShortcuts, NavVoice, NavCleanup, NavWidget, NavMelveLia, NavAbout };
-        ShortcutsHost.Content = PageEmbedding.Embed(new ShortcutsPage());
-        ModesHost.Content = PageEmbedding.Embed(new ModesPage());
+        ShortcutsHost.Content = PageEmbedding.Embed(new ShortcutsPage(), new Thickness(0));
+        ModesHost.Content = PageEmbedding.Embed(new ModesPage(), new Thickness(0));
         Loaded += OnLoaded;
         Unloaded += OnUnloaded;
         // Narrow-window form, here and the instant the card width changes too.
@@ -63,9 +65,6 @@ public sealed partial class SettingsPage
     // On a narrow window the sections list fills the card. A section opens
     // into the whole card and its back control returns to the list. The
     // switch point and the section column grow with the app text scale.
-    private bool _asPage;
-    private bool _sectionOpen;
-
     private void ApplyForm()
     {
         var width = ActualWidth;
@@ -350,7 +349,7 @@ public sealed partial class SettingsPage
         var faster = RewriteCardCopy.FasterBuild(installed, peeked ? candidate : null);
         var status = RewriteDownload.Status;
         var isInstalled = installed is not null;
-        var downloading = status.Phase == AsrDownloadPhase.Active;
+        var downloading = status.Phase == AsrDownloadPhase.Downloading;
 
         // Priority order: live download size, then the faster-build offer, then the installed
         // size, then the peeked candidate, then a fixed estimate.
@@ -386,7 +385,7 @@ public sealed partial class SettingsPage
                 (string.IsNullOrEmpty(status.FileName) ? "" : " (" + status.FileName + ")");
         }
         else RewriteStatusText.Text = RewriteCardCopy.Status(isInstalled, enhancing,
-            status.ModelId is { } modelId && modelId != installed?.Id ? status.Phase : AsrDownloadPhase.NotInstalled,
+            status.ModelId is { } modelId && modelId != installed?.Id ? status.Phase : AsrDownloadPhase.Idle,
             status.Error);
 
         RewriteDeviceText.Text = host?.DeviceLine
@@ -401,8 +400,6 @@ public sealed partial class SettingsPage
         RewriteSlowText.Visibility = isInstalled && !enhancing && onCpu
             ? Visibility.Visible : Visibility.Collapsed;
     }
-
-    private bool _probeKicked;
 
     /// <summary>Off-UI-path probe; rebinds when the mapping lands.</summary>
     private void WarmProbeThenRebind()
@@ -427,25 +424,6 @@ public sealed partial class SettingsPage
     private void RewriteCancel_Click(object sender, RoutedEventArgs e) =>
         App.Current.CancelRewriteDownload();
 
-    private async void RewriteUninstall_Click(object sender, RoutedEventArgs e)
-    {
-        try
-        {
-            if (!await DestructiveDialog.AskAsync(
-                    XamlRoot,
-                    "Remove the enhance model?",
-                    "Deletes the 4 GB rewrite model from this PC. You can download it again when you want the rewrite back.",
-                    "Remove"))
-                return;
-        }
-        catch (Exception ex)
-        {
-            VoiceLog.Write("rewrite uninstall confirmation", ex);
-            return;
-        }
-        App.Current.RemoveRewriteModel();
-    }
-
     /// <summary>
     /// Keeps the engine rows' progress and Use/Download buttons in step with
     /// the shared download, whichever page and window the user came from.
@@ -462,7 +440,7 @@ public sealed partial class SettingsPage
             var s = AsrDownload.Status;
             // An active download of an engine with a row only moves that row's progress. This
             // avoids rebuilding every row on each progress tick.
-            if (s.Phase == AsrDownloadPhase.Active && s.ModelId is { } active
+            if (s.Phase == AsrDownloadPhase.Downloading && s.ModelId is { } active
                 && _rows.TryGetValue(active, out var downloadRow))
             {
                 ApplyDownloadProgress(downloadRow, s);

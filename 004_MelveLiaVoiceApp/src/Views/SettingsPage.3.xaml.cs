@@ -145,9 +145,9 @@ namespace MelveLia.Voice.App.Views
                     ConnectMelveLiaButton.Visibility = Visibility.Collapsed;
                     DisconnectMelveLiaButton.Visibility = Visibility.Visible;
                     break;
-                // In the Failed state both Connect and Disconnect are shown, so the user can retry
+                // In the ReconnectNeeded state both Connect and Disconnect are shown, so the user can retry
                 // or drop the broken link.
-                case MelveLiaSignInState.Failed:
+                case MelveLiaSignInState.ReconnectNeeded:
                     MelveLiaStatusText.Text = AccountWords.Status(info.State);
                     MelveLiaListsText.Visibility = Visibility.Collapsed;
                     ConnectMelveLiaButton.Content = AccountWords.Verb(info.State);
@@ -429,7 +429,7 @@ namespace MelveLia.Voice.App.Views
             // The app quits only when the apply actually started. If it did not start, or there is
             // no update service, the click does nothing.
             if (App.Current.Updates?.TryStartApply() == true)
-                App.Current.Quit(restartAfterApply: true);
+                App.Current.Quit(applyStagedUpdate: true);
         }
 
         private void Autostart_Toggled(object sender, RoutedEventArgs e)

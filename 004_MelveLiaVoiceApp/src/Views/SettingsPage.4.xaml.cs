@@ -1,11 +1,8 @@
 using MelveLia.Voice.App;
 using MelveLia.Voice.App.Controls;
 using MelveLia.Voice.Core.Audio;
-using MelveLia.Voice.Core.Audio.PortAudio;
 using MelveLia.Voice.Core.Asr;
 using MelveLia.Voice.Core.Config;
-using MelveLia.Voice.Core.Hotkey;
-using MelveLia.Voice.Core.Shortcut;
 using Microsoft.UI;
 using Microsoft.UI.Input;
 using Microsoft.UI.Text;
@@ -120,88 +117,6 @@ public sealed partial class SettingsPage
         _ = ConfirmDownloadAsync(model);
     }
 
-    private async Task ConfirmDownloadAsync(AsrModel model)
-    {
-        var app = App.Current as MelveLia.Voice.App.App;
-        var env = AsrCandidateEnv.Build(null);
-        var missing = AsrModelStore.MissingComponents(model, env);
-        // Nothing left to fetch means the engine is usable now, so it is selected without a
-        // prompt.
-        if (missing.Count == 0)
-        {
-            SelectModel(model.Id);
-            return;
-        }
-
-        var compatible = AsrModels.HasCompatiblePack(env);
-        var accel = AsrModels.AccelPackDisplayName(RuntimeAccelPack.HostDefaultPackId());
-        var body = new StackPanel { Spacing = 8 };
-        body.Children.Add(new TextBlock
-        {
-            Text = $"Downloads about {model.TotalSizeLabel} for {model.DisplayName}.",
-            TextWrapping = TextWrapping.Wrap,
-        });
-        if (!compatible)
-        {
-            body.Children.Add(new TextBlock
-            {
-                Text = "No engine pack for this computer — GPU acceleration will not work until a supported pack is available.",
-                Foreground = ThemeBrushes.Get("DangerBrush"),
-                TextWrapping = TextWrapping.Wrap,
-            });
-        }
-
-        var continue_ = await ThemedDialog.ConfirmAsync(
-            XamlRoot,
-            app,
-            $"Download {model.DisplayName}",
-            null,
-            "Continue",
-            body);
-        if (!continue_)
-            return;
-
-        // Not awaited. Progress arrives through the callbacks, and a failure dialog appears only
-        // when the error carries text.
-        _ = AsrDownload.DownloadAsync(
-            model,
-            env,
-            async status =>
-            {
-                if (status.State == AsrState.ModelReady)
-                    SelectModel(model.Id);
-                if (status.State == AsrState.Error && !string.IsNullOrEmpty(status.ErrorText))
-                {
-                    var fail = new StackPanel { Spacing = 12 };
-                    fail.Children.Add(new TextBlock
-                    {
-                        Text = status.ErrorText,
-                        TextWrapping = TextWrapping.Wrap,
-                    });
-                    await ThemedDialog.InfoAsync(XamlRoot, app, $"Couldn't download {model.DisplayName}", null, "Dismiss", fail);
-                }
-            },
-            async pendingModelId =>
-            {
-                var dialog = new ContentDialog
-                {
-                    XamlRoot = XamlRoot,
-                    RequestedTheme = ThemeBrushes.RequestedTheme(app),
-                    Title = "Download in background?",
-                    DefaultButton = ContentDialogButton.Primary,
-                    CloseButtonText = "Stop download",
-                    PrimaryButtonText = "Keep downloading",
-                    Content = new TextBlock
-                    {
-                        Text = "Another engine is already downloading in the background. You can keep that download going, or stop it and switch to this one.",
-                        TextWrapping = TextWrapping.Wrap,
-                    },
-                };
-                var c = await dialog.ShowAsync();
-                return c == ContentDialogResult.Primary;
-            });
-    }
-
     private static bool IsInsideButton(DependencyObject? src, DependencyObject root)
     {
         // The walk stops at the row root, so Buttons above the row in the tree never count.
@@ -211,36 +126,6 @@ public sealed partial class SettingsPage
                 return true;
         }
         return false;
-    }
-
-    private async Task ConfirmUninstallAsync(AsrModel model)
-    {
-        var app = App.Current as MelveLia.Voice.App.App;
-        var confirm = await ThemedDialog.ConfirmAsync(
-            XamlRoot,
-            app,
-            $"Uninstall {model.DisplayName}?",
-            $"This computer will no longer be able to use this engine until you download it again.",
-            "Keep it",
-            "Uninstall",
-            danger: true);
-        if (!confirm)
-            return;
-
-        // Clears any recorded failure first, so a stale error does not reappear on the row after
-        // it is rerendered.
-        AsrDownload.ClearFailure(model.Id);
-        AsrModelStore.Uninstall(model);
-        // Only when the removed engine was the active one. The first other ready engine is
-        // preferred; AsrModels.Default is used when none is ready, even if it is not downloaded.
-        if (VoiceConfig.Load().ModelId.Equals(model.Id, StringComparison.OrdinalIgnoreCase))
-        {
-            var fallback = AsrModels.GetAll().FirstOrDefault(m => m.Id != model.Id && AsrModelStore.IsReady(m))
-                ?? AsrModels.Default;
-            App.Current.UseEngine(fallback);
-        }
-
-        RenderEngines();
     }
 
     private static Button MakeButton(string text, bool secondary)

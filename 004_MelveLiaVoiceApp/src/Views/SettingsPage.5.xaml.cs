@@ -364,7 +364,7 @@ public sealed partial class SettingsPage : Page
         MelveLiaUrlPanel = Named<StackPanel>(nameof(MelveLiaUrlPanel));
         RowDeleteEverything = Named<Grid>(nameof(RowDeleteEverything));
         DeleteEverythingButton = Named<Button>(nameof(DeleteEverythingButton));
-        DeleteEverythingButton.Click += DeleteEverything_Click;
+        DeleteEverythingButton.Click += ForgetEverything_Click;
         ConnectMelveLiaButton = Named<Button>(nameof(ConnectMelveLiaButton));
         ConnectMelveLiaButton.Click += ConnectMelveLia_Click;
         DisconnectMelveLiaButton = Named<Button>(nameof(DisconnectMelveLiaButton));
@@ -411,7 +411,7 @@ public sealed partial class SettingsPage : Page
         RewriteCancelButton = Named<Button>(nameof(RewriteCancelButton));
         RewriteCancelButton.Click += RewriteCancel_Click;
         RewriteUninstallButton = Named<Button>(nameof(RewriteUninstallButton));
-        RewriteUninstallButton.Click += RewriteUninstall_Click;
+        RewriteUninstallButton.Click += RewriteRemove_Click;
         LocalAiRewriteSwitch = Named<ToggleSwitch>(nameof(LocalAiRewriteSwitch));
         LocalAiRewriteSwitch.Toggled += Flag_Toggled;
         RowRemoveFillers = Named<Grid>(nameof(RowRemoveFillers));

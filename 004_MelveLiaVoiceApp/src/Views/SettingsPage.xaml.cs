@@ -1,9 +1,4 @@
 using MelveLia.Voice.App.Controls;
-using MelveLia.Voice.App.Localization;
-using MelveLia.Voice.Controller;
-using MelveLia.Voice.Integration;
-using MelveLia.Voice.Recognition;
-using MelveLia.Voice.Settings;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
@@ -25,7 +20,7 @@ public sealed partial class SettingsPage : Page {
     /// <summary>
     /// Shown in-page for notices, so a message can surface without opening a separate dialog.
     /// </summary>
-    private readonly global::MelveLia.Voice.App.Controls.UndoBar _notice;
+    private readonly UndoBar _notice;
     private bool _ready;
     private bool _melveliaBusy;
     private bool _probeKicked;
