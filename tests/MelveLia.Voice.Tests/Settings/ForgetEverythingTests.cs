@@ -38,10 +38,10 @@ public class ForgetEverythingTests
     }
 
     [Theory]
-    [InlineData(new string[0])]
-    [InlineData(new[] { "--forget-everything" })]
-    [InlineData(new[] { "--forget-everything", "42", "x" })]
-    [InlineData(new[] { "--forget-everything", "app" })]
-    public void AnyOtherCommandLineDeletesNothing(string[] args) =>
-        Assert.Equal(1, ForgetEverything.RunHelper(args, () => Task.CompletedTask, null));
+    [InlineData("")]
+    [InlineData("--forget-everything")]
+    [InlineData("--forget-everything 42 x")]
+    [InlineData("--forget-everything app")]
+    public void AnyOtherCommandLineDeletesNothing(string line) =>
+        Assert.Equal(1, ForgetEverything.RunHelper(line.Split(' ', StringSplitOptions.RemoveEmptyEntries), () => Task.CompletedTask, null));
 }
