@@ -176,7 +176,49 @@ internal sealed class CaptureController
         var list = string.IsNullOrEmpty(draft.ListTitle) ? null : draft.ListTitle;
         VoiceLog.Write($"capture created task #{created.Id} in {list ?? "Inbox"} ({fields})");
         MarkHistory(draft, "added", null, created.Id, list);
-        Notify($"Added to {list ?? "Inbox"}", $"{draft.Title}  {fields}");
+        // A take filed without the card gets its Undo here; one the user reviewed is just reported.
+        if (undo) NotifyAdded(draft, created, list, fields);
+        else Notify($"Added to {list ?? "Inbox"}", $"{draft.Title}  {fields}");
+    }
+
+    private void NotifyAdded(CaptureDraft draft, CreatedTask created, string? list, string fields)
+    {
+        try
+        {
+            // The toast's Undo arrives off the UI thread, like its other actions.
+            CaptureToast.ShowAdded(list ?? "Inbox", $"{draft.Title}  {fields}", TaskUrl(created.Id),
+                () => UiQueue.Post(_ui, () => _ = UndoAsync(draft, created)));
+        }
+        catch (Exception e)
+        {
+            VoiceLog.Write($"capture toast {e.GetType().Name}");
+        }
+    }
+
+    /// <summary>Undo archives the created task, and History says it was taken back.</summary>
+    private async Task UndoAsync(CaptureDraft draft, CreatedTask created)
+    {
+        try
+        {
+            await _client.ArchiveAsync(created.Id).ConfigureAwait(true);
+        }
+        catch (Exception e)
+        {
+            VoiceLog.Write($"capture undo #{created.Id} {e.GetType().Name}");
+            Notify("Not undone", $"{draft.Title} is still in MelveLia.");
+            return;
+        }
+        VoiceLog.Write($"capture undo archived task #{created.Id}");
+        MarkHistory(draft, "not_added", "Undone");
+    }
+
+    /// <summary>The task in MelveLia's web app, in the reminder link's shape, which the toast turns
+    /// into the installed app's own link when it is there.</summary>
+    private static string TaskUrl(int itemId)
+    {
+        var session = OAuthSessionStore.Load(VoicePaths.MelveLiaSessionFile);
+        var origin = string.IsNullOrEmpty(session?.Origin) ? SiteOrigin.Production : session.Origin;
+        return $"{origin}/?notif=open&item={itemId}&user={session?.AccountUserId ?? 0}";
     }
 
     private void NotifyNotAdded(string reason)
