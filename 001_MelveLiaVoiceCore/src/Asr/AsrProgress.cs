@@ -65,6 +65,10 @@ public static class AsrProgress
         _ => $"{p.FileName} · {FormatBytes(p.BytesReceived)}" + (p.TotalBytes is { } t ? " of " + FormatBytes(t) : ""),
     };
 
+    /// <summary>The same line for the shared download's status, over the whole model.</summary>
+    public static string FormatLine(AsrDownloadStatus s) => string.IsNullOrEmpty(s.FileName) ? ""
+        : $"{s.FileName} · {FormatBytes(s.BytesReceived)}" + (s.TotalBytes is { } t ? " of " + FormatBytes(t) : "");
+
     /// <summary>Decimal units, as the catalog's size labels are, e.g. 670478772 reads "670 MB".</summary>
     public static string FormatBytes(long bytes) => bytes switch
     {

@@ -413,7 +413,7 @@ public sealed partial class SettingsPage
         {
             // The card rebinds only if the probe produced a mapping. If it didn't, the size line
             // keeps its fallback text.
-            if (RewriteAdapterProbe.TryPeek(out _))
+            if (RewriteAdapterProbe.TryPeek(out var _))
                 UiQueue.Post(DispatcherQueue, BindRewrite);
         }, TaskScheduler.Default);
     }
