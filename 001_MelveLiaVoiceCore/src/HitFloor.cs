@@ -13,7 +13,6 @@ public static class HitFloor
     [Flags]
     public enum Axes
     {
-        None = 0,
         Width = 1,
         Height = 2,
     }

@@ -10,11 +10,9 @@ namespace MelveLia.Voice.Core.Wake;
 /// </summary>
 public static class TowerGrant
 {
-    /// <summary>The signed-in account's feature list as the account last stored it, or null when signed out.</summary>
-    internal static Func<IReadOnlyCollection<string>?> Features { get; set; } =
-        () => OAuthSessionStore.Load(VoicePaths.MelveLiaSessionFile)?.Features;
-
-    public static bool Held() => Features()?.Contains(MelveLiaFeatures.HeyTower) ?? false;
+    /// <summary>Read from the feature list the signed-in account last stored; false when signed out.</summary>
+    public static bool Held() =>
+        OAuthSessionStore.Load(VoicePaths.MelveLiaSessionFile)?.Features?.Contains(MelveLiaFeatures.HeyTower) ?? false;
 
     /// <summary>
     /// The settings card shows only with the grant, and then when Tower is installed or the

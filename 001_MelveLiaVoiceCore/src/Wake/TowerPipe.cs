@@ -22,10 +22,10 @@ public static class TowerPipe
     internal static string PipeName { get; set; } = "HarborConsole.Tower";
 
     internal static TimeSpan ConnectTimeout { get; set; } = TimeSpan.FromSeconds(2);
-    internal static TimeSpan ReplyTimeout { get; set; } = TimeSpan.FromSeconds(10);
+    internal static TimeSpan ReplyTimeout { get; } = TimeSpan.FromSeconds(10);
 
     // Where the Tower app installs itself per user.
-    internal static string InstallDir { get; set; } = Path.Combine(
+    internal static string InstallDir { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Harbor Console");
 
     public static async Task<TowerReply> SendAsync(string question, DateTimeOffset wakeAt, CancellationToken ct)

@@ -51,7 +51,6 @@ public sealed class WakeListener : IDisposable
     internal Func<bool> TowerHeld { get; set; } = TowerGrant.Held;
     // Tower reading its answer aloud holds this; its voice must not wake us.
     internal Func<bool> OtherSpeaking { get; set; } = () => MikeSpeech.Held();
-    internal Func<DateTimeOffset> Now { get; set; } = () => DateTimeOffset.Now;
 
     /// <summary>The last take's end, so a test can wait for the session to finish it.</summary>
     internal Task LastEnd { get; private set; } = Task.CompletedTask;
@@ -175,8 +174,8 @@ public sealed class WakeListener : IDisposable
         var relay = new RelayCapture();
         var take = word switch
         {
-            WakeWord.Tower => _session.BeginTowerTake(relay, Now()),
-            WakeWord.Journal => _session.BeginJournalTake(relay, Now()),
+            WakeWord.Tower => _session.BeginTowerTake(relay, DateTimeOffset.Now),
+            WakeWord.Journal => _session.BeginJournalTake(relay, DateTimeOffset.Now),
             _ => _session.BeginVoiceWakeTake(relay),
         };
         _spotter!.Reset();
