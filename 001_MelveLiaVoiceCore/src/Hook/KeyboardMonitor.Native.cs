@@ -203,7 +203,7 @@ public sealed partial class KeyboardMonitor
             return snap.IsEmpty ? null : snap;
         }
 
-        public bool IsKeyDown(ushort vk) => (Native.GetAsyncKeyState(vk) & 0x8000) != 0;
+        public bool IsKeyDown(ushort vk) => SendInputTyper.IsDown(vk);
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -329,9 +329,6 @@ public sealed partial class KeyboardMonitor
 
         [DllImport("user32.dll")]
         public static extern uint GetRawInputData(nint hRawInput, uint uiCommand, nint pData, ref uint pcbSize, uint cbSizeHeader);
-
-        [DllImport("user32.dll")]
-        public static extern short GetAsyncKeyState(int vKey);
 
         [DllImport("wtsapi32.dll")]
         public static extern bool WTSRegisterSessionNotification(nint hWnd, uint dwFlags);

@@ -1,3 +1,4 @@
+using MelveLia.Voice.Core.Capture;
 using MelveLia.Voice.Core.Config;
 
 namespace MelveLia.Voice.Core.Hook;
@@ -13,7 +14,7 @@ public static class ShortcutRules
     public static HotkeyChord Default(ShortcutTarget target) => target switch
     {
         ShortcutTarget.Ptt => HotkeyChord.Parse(VoiceConfig.DefaultPushToTalk),
-        ShortcutTarget.Capture => HotkeyChord.Parse("Ctrl+Alt+Win"),
+        ShortcutTarget.Capture => HotkeyChord.Parse(CapturePipeline.DefaultCaptureHotkey),
         ShortcutTarget.ConfirmRun => HotkeyChord.Parse(VoiceConfig.DefaultConfirmRun),
         _ => default,
     };

@@ -1,3 +1,5 @@
+using MelveLia.Voice.Core.TryIt;
+
 namespace MelveLia.Voice.Core.Wake;
 
 /// <summary>The one line under Settings' wake words that says whether they are heard right now,
@@ -26,6 +28,6 @@ public static class WakeCopy
         if (voice) names.Add("“Hey Voice”");
         if (tower) names.Add("“Hey Tower”");
         if (journal) names.Add("journal entries");
-        return names.Count == 1 ? names[0] : string.Join(", ", names.Take(names.Count - 1)) + " and " + names[^1];
+        return TryItSetup.JoinAnd(names);
     }
 }
