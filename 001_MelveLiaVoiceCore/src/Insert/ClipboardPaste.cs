@@ -63,8 +63,10 @@ internal static class ClipboardPaste
         foreach (var s in saved)
         {
             var handle = s.Keep == ClipKeep.EnhMetafile ? s.Handle : ToGlobal(s.Bytes!);
-            if (handle != nint.Zero && Native.SetClipboardData(s.Format, handle) == nint.Zero)
-                VoiceLog.Write($"clipboard restore failed format={s.Format} win32={Marshal.GetLastWin32Error()}");
+            if (handle == nint.Zero || Native.SetClipboardData(s.Format, handle) != nint.Zero) continue;
+            VoiceLog.Write($"clipboard restore failed format={s.Format} win32={Marshal.GetLastWin32Error()}");
+            // A refused copy stays ours to free.
+            if (s.Keep != ClipKeep.EnhMetafile) Native.GlobalFree(handle);
         }
     }
 
