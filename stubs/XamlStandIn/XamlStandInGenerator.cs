@@ -3,11 +3,10 @@
 // would: a typed field for each x:Name (but one the class declares itself) and an
 // InitializeComponent() that loads the file's XAML (XamlReader.Load of its text, kept here as a
 // string), binds those fields and hooks the handlers named in its attributes. Handlers inside
-// templates can't be reached from the page, so they are only checked against their events (a
-// generated Connect method, never called). x:Bind becomes {Binding}, which XamlReader reads.
-// Element types come from the XAML namespaces: the default one maps to Microsoft.UI.Xaml and its
-// Controls, Controls.Primitives, Shapes, Documents and Media namespaces (and Windows.UI, for
-// Color); "using:" prefixes to theirs.
+// templates can't be reached from the page, so they are left out of the loaded XAML. x:Bind becomes
+// {Binding}, which XamlReader reads. Element types come from the XAML namespaces: the default one
+// maps to Microsoft.UI.Xaml and its Controls, Controls.Primitives, Shapes, Documents and Media
+// namespaces; "using:" prefixes to theirs.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,7 +28,7 @@ public sealed class XamlStandInGenerator : IIncrementalGenerator
     static readonly string[] DefaultNamespaces =
     {
         "Microsoft.UI.Xaml", "Microsoft.UI.Xaml.Controls", "Microsoft.UI.Xaml.Controls.Primitives",
-        "Microsoft.UI.Xaml.Shapes", "Microsoft.UI.Xaml.Documents", "Microsoft.UI.Xaml.Media", "Windows.UI",
+        "Microsoft.UI.Xaml.Shapes", "Microsoft.UI.Xaml.Documents", "Microsoft.UI.Xaml.Media",
     };
 
     static readonly DiagnosticDescriptor Unknown = new("XSI001", "Unknown XAML type",
@@ -53,10 +52,9 @@ public sealed class XamlStandInGenerator : IIncrementalGenerator
         if (className == null || compilation.GetTypeByMetadataName(className) is not { } owner) return;
         root.Attribute(X + "Class")!.Remove();
 
-        var fields = new List<(string Modifier, string Type, string Name)>();
+        var fields = new List<(string Type, string Name)>();
         var hooks = new StringBuilder();
-        var connect = new StringBuilder();
-        int auto = 0, ids = 0;
+        var auto = 0;
         foreach (var element in root.DescendantsAndSelf().ToList())
         {
             if (element.Name.LocalName.Contains('.')) continue; // a property element
@@ -69,54 +67,33 @@ public sealed class XamlStandInGenerator : IIncrementalGenerator
             }
             var typeName = type.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
             var inTemplate = element.Ancestors().Any(a => a.Name.LocalName.EndsWith("Template"));
-            var name = (string?)element.Attribute(X + "Name") ?? (string?)element.Attribute("Name");
-            var modifier = ((string?)element.Attribute(X + "FieldModifier"))?.ToLowerInvariant() ?? "private";
-            element.Attribute(X + "FieldModifier")?.Remove();
+            var name = (string?)element.Attribute(X + "Name");
             // A name the class declares itself is its own to bind (as SettingsPage.5 does).
-            if (name != null && !inTemplate && element != root && owner.GetMembers(name).IsEmpty)
-                fields.Add((modifier, typeName, name));
+            if (name != null && owner.GetMembers(name).IsEmpty)
+                fields.Add((typeName, name));
 
             var events = element.Attributes()
-                .Where(a => a.Name.Namespace == XNamespace.None && !a.Value.StartsWith("{") && IsEvent(type, a.Name.LocalName))
+                .Where(a => a.Name.Namespace == XNamespace.None && IsEvent(type, a.Name.LocalName))
                 .ToList();
             if (events.Count == 0) continue;
-            string target;
-            if (element == root) target = "this";
-            else if (inTemplate)
+            var target = name;
+            if (target == null && !inTemplate)
             {
-                target = "t" + ++ids;
-                connect.AppendLine($"        if (id == {ids} && target is {typeName} {target})");
-                connect.AppendLine("        {");
-            }
-            else
-            {
-                if (name != null) target = name;
-                else
-                {
-                    element.SetAttributeValue(X + "Name", name = "__StandIn" + ++auto);
-                    target = $"(({typeName})content.FindName(\"{name}\"))";
-                }
+                element.SetAttributeValue(X + "Name", name = "__StandIn" + ++auto);
+                target = $"(({typeName})content.FindName(\"{name}\"))";
             }
             foreach (var e in events)
             {
-                (inTemplate ? connect : hooks).AppendLine($"        {(inTemplate ? "    " : "")}{target}.{e.Name.LocalName} += {e.Value};");
+                if (!inTemplate) hooks.AppendLine($"        {target}.{e.Name.LocalName} += {e.Value};");
                 e.Remove();
             }
-            if (inTemplate) connect.AppendLine("        }");
         }
 
         string? content = null, resources = null;
         foreach (var child in root.Elements())
         {
-            var target = child;
-            if (child.Name.LocalName == root.Name.LocalName + ".Resources")
-            {
-                target = child.Elements().Count() == 1 && child.Elements().First().Name.LocalName == "ResourceDictionary"
-                    ? child.Elements().First()
-                    : new XElement(XName.Get("ResourceDictionary", Presentation), child.Elements());
-                resources = Fragment(root, target);
-            }
-            else if (!child.Name.LocalName.Contains('.')) content = Fragment(root, target);
+            if (child.Name.LocalName == root.Name.LocalName + ".Resources") resources = Fragment(root, child.Elements().Single());
+            else if (!child.Name.LocalName.Contains('.')) content = Fragment(root, child);
         }
 
         var ns = className.Substring(0, Math.Max(0, className.LastIndexOf('.')));
@@ -126,12 +103,9 @@ public sealed class XamlStandInGenerator : IIncrementalGenerator
         if (ns.Length > 0) src.AppendLine($"namespace {ns};");
         src.AppendLine($"partial class {owner.Name}");
         src.AppendLine("{");
-        foreach (var f in fields) src.AppendLine($"    {f.Modifier} {f.Type} {f.Name};");
-        src.AppendLine("    private bool _contentLoaded;");
+        foreach (var f in fields) src.AppendLine($"    private {f.Type} {f.Name};");
         src.AppendLine("    public void InitializeComponent()");
         src.AppendLine("    {");
-        src.AppendLine("        if (_contentLoaded) return;");
-        src.AppendLine("        _contentLoaded = true;");
         if (resources != null)
             src.AppendLine($"        this.Resources = (global::Microsoft.UI.Xaml.ResourceDictionary)global::Microsoft.UI.Xaml.Markup.XamlReader.Load({Literal(resources)});");
         if (content != null)
@@ -142,13 +116,6 @@ public sealed class XamlStandInGenerator : IIncrementalGenerator
         }
         src.Append(hooks);
         src.AppendLine("    }");
-        if (connect.Length > 0)
-        {
-            src.AppendLine("    private void Connect(int id, object target)");
-            src.AppendLine("    {");
-            src.Append(connect);
-            src.AppendLine("    }");
-        }
         src.AppendLine("}");
         spc.AddSource(className + ".g.cs", SourceText.From(src.ToString(), Encoding.UTF8));
     }
@@ -158,7 +125,6 @@ public sealed class XamlStandInGenerator : IIncrementalGenerator
     {
         var ns = name.NamespaceName;
         if (ns.StartsWith("using:")) return compilation.GetTypeByMetadataName(ns.Substring(6) + "." + name.LocalName);
-        if (ns == X.NamespaceName) return compilation.GetTypeByMetadataName("System." + name.LocalName);
         if (ns != Presentation) return null;
         return DefaultNamespaces.Select(n => compilation.GetTypeByMetadataName(n + "." + name.LocalName))
             .FirstOrDefault(t => t != null);
