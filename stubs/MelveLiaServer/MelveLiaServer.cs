@@ -22,7 +22,6 @@ public sealed class MelveLiaServer
         public int Priority { get; init; }
         public string ClientId { get; init; } = "";
         public List<int> TagIds { get; } = [];
-        public bool Archived { get; set; }
     }
 
     public sealed class Note
@@ -46,8 +45,8 @@ public sealed class MelveLiaServer
     internal readonly Dictionary<string, (string Challenge, string Redirect)> Codes = new(StringComparer.Ordinal);
     private int _nextId = 100;
 
-    public long UserId { get; set; } = 7;
-    public string Email { get; set; } = "sam@example.com";
+    public long UserId { get; } = 7;
+    public string Email { get; } = "sam@example.com";
 
     /// <summary>Every request fails as a network failure would.</summary>
     public bool Unreachable { get; set; }

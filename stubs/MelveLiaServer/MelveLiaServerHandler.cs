@@ -1,5 +1,5 @@
 // Stands in for the MelveLia server's HTTP endpoints, answered in process from MelveLiaServer's
-// memory: POST /oauth/token, GET /api/me, /api/lists, /api/tags, task items (create, tag, archive)
+// memory: POST /oauth/token, GET /api/me, /api/lists, /api/tags, task items (create, tag)
 // and vault notes (search, create, edit, rename, delete, attachments, deleted ids). Every /api call
 // needs a bearer token the stand-in issued and that has not expired.
 using System.Net;
@@ -31,12 +31,11 @@ public sealed class MelveLiaServerHandler(MelveLiaServer server) : HttpMessageHa
                     user = new { id = server.UserId, email = server.Email },
                     membership = new { features = server.FeatureSet.ToArray() },
                 }),
-                ("GET", ["lists"]) => Json(200, new { lists = server.ListRows.Select(l => new { id = l.Id, title = l.Title, archived = false }) }),
-                ("GET", ["tags"]) => Json(200, new { tags = server.TagRows.Select(t => new { id = t.Id, name = t.Name, scope = "tasks", archived = false }) }),
+                ("GET", ["lists"]) => Json(200, new { lists = server.ListRows.Select(l => new { id = l.Id, title = l.Title }) }),
+                ("GET", ["tags"]) => Json(200, new { tags = server.TagRows.Select(t => new { id = t.Id, name = t.Name }) }),
                 ("POST", ["items"]) => CreateItem(null, body),
                 ("POST", ["lists", var list, "items"]) => CreateItem(int.Parse(list), body),
                 ("PUT", ["items", var id, "tags", var tag]) => WithItem(id, i => i.TagIds.Add(int.Parse(tag))),
-                ("POST", ["items", var id, "archive"]) => WithItem(id, i => i.Archived = true),
                 ("GET", ["vault", "notes", "search"]) => Json(200, new
                 {
                     vault_notes = server.NoteRows.Where(n => !n.Deleted && n.Title.Contains(query["q"] ?? "", StringComparison.OrdinalIgnoreCase))
@@ -70,7 +69,7 @@ public sealed class MelveLiaServerHandler(MelveLiaServer server) : HttpMessageHa
         var next = MelveLiaServer.Token("refresh");
         server.AccessTokens[access] = DateTimeOffset.UtcNow.AddHours(1);
         server.RefreshTokens.Add(next);
-        return Json(200, new { access_token = access, refresh_token = next, token_type = "Bearer", expires_in = 3600 });
+        return Json(200, new { access_token = access, refresh_token = next, expires_in = 3600 });
     }
 
     private HttpResponseMessage CreateItem(int? listId, string body)
