@@ -51,8 +51,7 @@ public sealed class TrayMenuWindow : Window
         var placement = above
             ? (leftward ? FlyoutPlacementMode.TopEdgeAlignedRight : FlyoutPlacementMode.TopEdgeAlignedLeft)
             : (leftward ? FlyoutPlacementMode.BottomEdgeAlignedRight : FlyoutPlacementMode.BottomEdgeAlignedLeft);
-        var dpi = GetDpiForWindow(hwnd);
-        var gap = (int)Math.Round(AppMenuFlyout.Gap * (dpi > 0 ? dpi / 96.0 : 1.0));
+        var gap = (int)Math.Round(AppMenuFlyout.Gap * VoiceDialogChrome.Scale(this));
         AppWindow.MoveAndResize(new RectInt32(pointer.X, above ? pointer.Y - gap : pointer.Y + gap, 1, 1));
         AppWindow.Show(true);
         Activate();
@@ -130,9 +129,6 @@ public sealed class TrayMenuWindow : Window
 
     [DllImport("user32.dll")]
     private static extern bool GetCursorPos(out Point point);
-
-    [DllImport("user32.dll")]
-    private static extern uint GetDpiForWindow(nint hwnd);
 
     [DllImport("user32.dll")]
     private static extern bool SetForegroundWindow(nint hWnd);
