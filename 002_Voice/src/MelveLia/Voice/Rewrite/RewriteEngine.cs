@@ -80,13 +80,9 @@ internal sealed class RewriteEngine : IDisposable
         return r with { Output = rejected is null ? r.RawOutput.Trim() : text, Rejected = rejected };
     }
 
-    /// <summary>A short title for the text: its first line, without quotes or a closing period.</summary>
-    public RewriteResult Title(string text)
-    {
-        var r = Generate(TitlePrompt, text, TitleMaxNewTokens);
-        var title = r.RawOutput.Trim().Split('\n')[0].Trim().Trim('"', '\'', '“', '”').TrimEnd('.').Trim();
-        return r with { Output = title, Rejected = title.Length == 0 ? "empty" : null };
-    }
+    /// <summary>A short title for the text, as the model wrote it; Core's TranscriptTitle.FromAi
+    /// keeps its first line without quotes or a closing period, or falls back when it is empty.</summary>
+    public RewriteResult Title(string text) => Generate(TitlePrompt, text, TitleMaxNewTokens);
 
     RewriteResult Generate(string system, string user, int budget)
     {
