@@ -22,6 +22,7 @@ public sealed class MelveLiaServer
         public int Priority { get; init; }
         public string ClientId { get; init; } = "";
         public List<int> TagIds { get; } = [];
+        public bool Archived { get; set; }
     }
 
     public sealed class Note

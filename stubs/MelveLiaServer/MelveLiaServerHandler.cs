@@ -1,5 +1,5 @@
 // Stands in for the MelveLia server's HTTP endpoints, answered in process from MelveLiaServer's
-// memory: POST /oauth/token, GET /api/me, /api/lists, /api/tags, task items (create, tag)
+// memory: POST /oauth/token, GET /api/me, /api/lists, /api/tags, task items (create, tag, archive)
 // and vault notes (search, create, edit, rename, delete, attachments, deleted ids). Every /api call
 // needs a bearer token the stand-in issued and that has not expired.
 using System.Net;
@@ -36,6 +36,7 @@ public sealed class MelveLiaServerHandler(MelveLiaServer server) : HttpMessageHa
                 ("POST", ["items"]) => CreateItem(null, body),
                 ("POST", ["lists", var list, "items"]) => CreateItem(int.Parse(list), body),
                 ("PUT", ["items", var id, "tags", var tag]) => WithItem(id, i => i.TagIds.Add(int.Parse(tag))),
+                ("POST", ["items", var id, "archive"]) => WithItem(id, i => i.Archived = true),
                 ("GET", ["vault", "notes", "search"]) => Json(200, new
                 {
                     vault_notes = server.NoteRows.Where(n => !n.Deleted && n.Title.Contains(query["q"] ?? "", StringComparison.OrdinalIgnoreCase))

@@ -18,7 +18,7 @@ public class MelveLiaCaptureTests
     }
 
     [Fact]
-    public async Task ASpokenTaskLandsInItsListWithDuePriorityAndTags()
+    public async Task ASpokenTaskLandsInItsListWithDuePriorityAndTagsAndUndoArchivesIt()
     {
         using var rig = new MelveLiaRig();
         var errands = rig.Server.AddList("Errands");
@@ -33,6 +33,9 @@ public class MelveLiaCaptureTests
         Assert.Equal(created.Id, item.Id);
         Assert.Equal(("Call the dentist", errands, "2026-03-11T15:00", 3), (item.Title, item.ListId, item.DueDate, item.Priority));
         Assert.Equal([health], item.TagIds);
+
+        await client.ArchiveAsync(created.Id);
+        Assert.True(item.Archived);
     }
 
     [Fact]
