@@ -1,6 +1,6 @@
 // Stands in for the WinUI XAML compiler on builds off Windows, where its XamlCompiler.exe cannot run
 // (README). For each .xaml with x:Class whose class is in the build it emits what that compiler
-// would: a typed field for each x:Name (but one the class declares itself) and an
+// would: a typed field for each x:Name and an
 // InitializeComponent() that loads the file's XAML (XamlReader.Load of its text, kept here as a
 // string), binds those fields and hooks the handlers named in its attributes. Handlers inside
 // templates can't be reached from the page, so they are left out of the loaded XAML. x:Bind becomes
@@ -68,9 +68,7 @@ public sealed class XamlStandInGenerator : IIncrementalGenerator
             var typeName = type.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
             var inTemplate = element.Ancestors().Any(a => a.Name.LocalName.EndsWith("Template"));
             var name = (string?)element.Attribute(X + "Name");
-            // A name the class declares itself is its own to bind (as SettingsPage.5 does).
-            if (name != null && owner.GetMembers(name).IsEmpty)
-                fields.Add((typeName, name));
+            if (name != null) fields.Add((typeName, name));
 
             var events = element.Attributes()
                 .Where(a => a.Name.Namespace == XNamespace.None && IsEvent(type, a.Name.LocalName))
