@@ -151,7 +151,7 @@ internal sealed class CaptureController
         catch (HttpRequestException e) when (CaptureOutbox.IsRetryable(e))
         {
             CaptureOutbox.Enqueue(draft);
-            MarkHistory(draft, "failed", CaptureOutbox.FailureReason(e));
+            MarkHistory(draft, "queued", CaptureOutbox.FailureReason(e));
             Notify("Will retry when you're online", draft.Title);
             return;
         }
@@ -165,7 +165,7 @@ internal sealed class CaptureController
         }
         catch (Exception e)
         {
-            MarkHistory(draft, "failed", e.Message);
+            MarkHistory(draft, "not_added", e.Message);
             NotifyNotAdded(e.Message);
             return;
         }
@@ -175,7 +175,7 @@ internal sealed class CaptureController
         // No list title means the task went to Inbox, for both the log and the toast.
         var list = string.IsNullOrEmpty(draft.ListTitle) ? null : draft.ListTitle;
         VoiceLog.Write($"capture created task #{created.Id} in {list ?? "Inbox"} ({fields})");
-        MarkHistory(draft, "added", null, created.Id, list);
+        MarkHistory(draft, "ok", null, created.Id, list);
         // A take filed without the card gets its Undo here; one the user reviewed is just reported.
         if (undo) NotifyAdded(draft, created, list, fields);
         else Notify($"Added to {list ?? "Inbox"}", $"{draft.Title}  {fields}");

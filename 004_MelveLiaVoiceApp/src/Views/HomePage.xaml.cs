@@ -133,9 +133,9 @@ public sealed partial class HomePage : Page
             ?? (state == VoiceSessionState.Error ? "WarningBrush" : "PineBrush"));
 
         // A missing model is a first-run blocker, not a footnote: the session
-        // is Ready and the model is not. Say so where it cannot be missed,
+        // reports NeedsModel. Say so where it cannot be missed,
         // with a button that fixes it.
-        var needsDownload = state == VoiceSessionState.Ready && !AsrModelStore.IsReady(model);
+        var needsDownload = state == VoiceSessionState.NeedsModel && !AsrModelStore.IsReady(model);
         DownloadButton.Visibility = needsDownload ? Visibility.Visible : Visibility.Collapsed;
         if (needsDownload)
         {

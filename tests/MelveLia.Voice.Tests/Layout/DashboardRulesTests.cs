@@ -40,6 +40,7 @@ public class DashboardRulesTests
     {
         var hit = Assert.Single(DashboardSearch.Match("autostart", _ => true));
         Assert.Equal(("settings", "general", "RowLaunchAtLogin"), (hit.PageTag, hit.SettingsSection, hit.RowId));
+        Assert.Equal("snippets", Assert.Single(DashboardSearch.Match("snippets", _ => true)).PageTag);
     }
 
     [Fact]
