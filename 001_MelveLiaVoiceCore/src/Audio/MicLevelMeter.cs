@@ -114,7 +114,7 @@ public sealed class MicLevelMeter : IDisposable
     void OpenCore()
     {
         lock (_gate) { if (!_wanted || _disposed || _mic is not null) return; }
-        IMicCapture mic;
+        IMicCapture? mic = null;
         try
         {
             mic = _factory();
@@ -124,6 +124,7 @@ public sealed class MicLevelMeter : IDisposable
         catch (Exception e)
         {
             VoiceLog.Write("mic meter open", e);
+            if (mic is not null) Release(mic);
             Error = "Could not open the microphone. Check that it is plugged in and allowed in Windows privacy settings.";
             return;
         }
