@@ -60,11 +60,11 @@ public static class BrandArt
             var match = Regex.Match(
                 svg,
                 @"viewBox=""([-\d.]+) ([-\d.]+) ([-\d.]+) ([-\d.]+)""");
-            // Group 2 is the viewBox min-x and group 4 its width; a zero or negative width is
+            // Group 1 is the viewBox min-x and group 3 its width; a zero or negative width is
             // treated as unusable.
             if (match.Success &&
-                double.TryParse(match.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var x) &&
-                double.TryParse(match.Groups[4].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var width) &&
+                double.TryParse(match.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var x) &&
+                double.TryParse(match.Groups[3].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var width) &&
                 width > 0)
                 return (x, width);
         }
@@ -80,10 +80,8 @@ public static class BrandArt
         (double X, double Width) inkBox)
     {
         var unit = em / UnitsPerEm;
-        // The right edge of the ink in font units; e.g. with the fallback box, -1487 + 1962 = 475.
-        var sourceWidth = inkBox.X + inkBox.Width;
-        // With em 20 the unit is 0.01, so the fallback box gives width 19.62, font (-1487 + 1400)
-        // * 0.01 = -0.87 and translateX -4.75.
-        return (inkBox.Width * unit, (inkBox.X + CapHeight) * unit, -sourceWidth * unit);
+        // With em 20 the unit is 0.01, so the fallback box gives width 19.62, font 20
+        // and translateX 1487 * 0.01 = 14.87.
+        return (inkBox.Width * unit, em, -inkBox.X * unit);
     }
 }
