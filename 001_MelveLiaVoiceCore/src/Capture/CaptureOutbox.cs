@@ -265,9 +265,11 @@ public static class CaptureOutbox
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            // Encrypted copy is already committed; the next read merges the
-            // plaintext again and keeps the encrypted records on collision.
+            // Encrypted copy is already committed; the plaintext file is emptied in place
+            // so the next read has nothing left to merge again.
             VoiceLog.Write("capture outbox plaintext delete failed", ex);
+            try { File.WriteAllText(LegacyPath, "[]"); }
+            catch (Exception again) when (again is IOException or UnauthorizedAccessException) { }
         }
         return migrated;
     }
