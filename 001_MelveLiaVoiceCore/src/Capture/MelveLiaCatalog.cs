@@ -121,7 +121,7 @@ public static class MelveLiaCatalog
         }
     }
 
-    private static bool TryInt(JsonElement el, string name, out int id)
+    internal static bool TryInt(JsonElement el, string name, out int id)
     {
         id = 0;
         if (!el.TryGetProperty(name, out var p)) return false;

@@ -168,9 +168,9 @@ public sealed class MelveLiaTaskClient
         if (root.TryGetProperty("item", out var inner) && inner.ValueKind == JsonValueKind.Object)
             item = inner;
 
-        // A non-numeric id would make TryGetInt32 throw rather than fall back to 0.
-        var id = item.TryGetProperty("id", out var idEl) && idEl.TryGetInt32(out var i) ? i : 0;
-        var listId = item.TryGetProperty("list_id", out var listEl) && listEl.TryGetInt32(out var l) ? l : 0;
+        // A numeric string is read as its number; null or any other non-numeric id falls back to 0.
+        var id = MelveLiaCatalog.TryInt(item, "id", out var i) ? i : 0;
+        var listId = MelveLiaCatalog.TryInt(item, "list_id", out var l) ? l : 0;
         var title = item.TryGetProperty("title", out var t) && t.ValueKind == JsonValueKind.String
             ? t.GetString() ?? "" : "";
         return new CreatedTask(id, listId, title);
