@@ -371,7 +371,7 @@ public static partial class SpokenTaskNormalizer
     /// Group 1 is lazy, so a multi-word name stops at the final "list". The bare form (group 3)
     /// takes only one word.
     /// </summary>
-    [GeneratedRegex(@"\b(?:(?:on|in|to)\s+(?:(?:my|the)\s+)?(.+?)\s+list|list\s+([A-Za-z][\w-]*)|(?:in|on)\s+([A-Za-z][\w-]*))\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"\b(?:(?:on|in|to)\s+(?:(?:my|the)\s+)?((?:(?!\b(?:on|in|to)\s).)+?)\s+list|list\s+([A-Za-z][\w-]*)|(?:in|on)\s+([A-Za-z][\w-]*))\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex ListPhrase();
 
     private static readonly Dictionary<string, int> Numbers = BuildNumbers();
