@@ -491,7 +491,7 @@ namespace MelveLia.Voice.Core.Capture
     
             // In "@ 5", the '@' sits before \b, so the prefix is only captured when whitespace or
             // text lets \b hold before the digits.
-            var reTime = new Regex(@"(?:(@|\bat)[ \t]*)?\b(\d{1,2})(?::(\d{2}))?(?:[ \t]*(a\.?m\.?|p\.?m\.?)(?![\p{L}\p{N}]))?", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            var reTime = new Regex(@"(?:(@|\bat)[ \t]*)?\b(\d{1,2})(?:(?::|(?<=(?:@|\bat)[ \t]*\d{1,2}))(\d{2}))?(?:[ \t]*(a\.?m\.?|p\.?m\.?)(?![\p{L}\p{N}]))?", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             foreach (Match m in reTime.Matches(s))
             {
                 string? pre = m.Groups[1].Success ? m.Groups[1].Value : null;
