@@ -371,7 +371,10 @@ public static class HistoryStore
                 }
                 entry.RawText = newText;
                 entry.WordCount = CountWords(newText);
-                WriteLocked(file);
+                if (!WriteLocked(file))
+                {
+                    return false;
+                }
                 changed = true;
             }
             else if (entry.Text != newText)
@@ -383,7 +386,10 @@ public static class HistoryStore
                     entry.EnhancedAt = DateTimeOffset.UtcNow;
                     entry.EnhanceEngine = enhanceEngine;
                 }
-                WriteLocked(file);
+                if (!WriteLocked(file))
+                {
+                    return false;
+                }
                 changed = true;
             }
         }
