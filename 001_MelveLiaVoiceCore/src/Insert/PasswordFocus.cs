@@ -183,16 +183,11 @@ public static class PasswordFocus
     {
         if (hwnd == 0)
             return false;
-        try
+        return RunUia("uia-focused", () =>
         {
             var element = System.Windows.Automation.AutomationElement.FromHandle(hwnd);
             return element?.Current.IsPassword == true;
-        }
-        catch (Exception ex)
-        {
-            VoiceLog.Write("uia-focused password-check", ex);
-            return false;
-        }
+        }, UiaCallTimeoutMs);
     }
 
     private static bool UiaFocusedIsPassword()
