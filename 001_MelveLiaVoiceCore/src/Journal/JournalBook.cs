@@ -238,7 +238,7 @@ public sealed class JournalBook
                 var remaining = await _api.RemoveAsync(placed.NoteId, placed.Block, ct).ConfigureAwait(false);
                 // The note is deleted only when it was made for this entry and the removal left
                 // nothing but whitespace.
-                if (placed.CreatedNote && string.IsNullOrWhiteSpace(remaining))
+                if (placed.CreatedNote && remaining is not null && string.IsNullOrWhiteSpace(remaining))
                 {
                     try
                     {
