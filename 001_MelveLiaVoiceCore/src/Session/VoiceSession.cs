@@ -1088,6 +1088,7 @@ public sealed class VoiceSession : IDisposable
         CancellationToken ct;
         long take;
         FocusSnapshot target;
+        FocusSnapshot takeFocus;
 
         lock (_gate)
         {
@@ -1108,6 +1109,7 @@ public sealed class VoiceSession : IDisposable
             if (onlyTake != 0 && onlyTake != _activeTake) return;
             take = _activeTake;
             target = _insertTarget;
+            takeFocus = _takeFocus;
             // Only a kept take, meaning not tower, journal or try-it, is marked as dictation, so
             // only such a take can move to the background on a busy press.
             if (!IsUnkeptTake(take)) _dictationTake = take;
@@ -1131,7 +1133,7 @@ public sealed class VoiceSession : IDisposable
         }
 
         // Samples are treated as 16 kHz mono. For example, 48000 samples give 3.0 seconds.
-        var outcome = new TakeRecord { DurationSeconds = samples.Length / 16000.0, Target = target };
+        var outcome = new TakeRecord { DurationSeconds = samples.Length / 16000.0, Target = target, TakeFocus = takeFocus };
         TakeError? error = null;
         try
         {
@@ -1201,7 +1203,7 @@ public sealed class VoiceSession : IDisposable
             var unkept = IsUnkeptTake(take);
             // Checks the focus that was captured at hold start, because the foreground may have
             // changed by the time transcription ends.
-            password = !unkept && PasswordFocus.IsPassword(_takeFocus);
+            password = !unkept && PasswordFocus.IsPassword(outcome.TakeFocus);
             // No recording dump is saved for password, tower, journal or try-it takes.
             var dumpPath = password || unkept ? null : RecordingDump.TrySave(samples);
             var clock = Stopwatch.StartNew();
@@ -2883,6 +2885,7 @@ public sealed class VoiceSession : IDisposable
     sealed class TakeRecord
     {
         public FocusSnapshot Target;
+        public FocusSnapshot TakeFocus;
         public bool Focused;
         public FocusSnapshot? HopBack;
         public bool Password;
