@@ -23,8 +23,8 @@ public static partial class LocalPolish
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex LeadingThroatClear();
 
-    // A trailing "yeah", with an optional leading comma or period and an optional closing mark.
-    [GeneratedRegex(@"[,.]?\s*\byeah\s*[.!]?\s*$",
+    // A trailing "yeah", with an optional leading comma and an optional closing mark.
+    [GeneratedRegex(@",?\s*\byeah\s*[.!]?\s*$",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex TrailingDiscourse();
 
@@ -151,9 +151,10 @@ public static partial class LocalPolish
 
             if (sentenceStart && char.IsUpper(m.Value[0])) pendingCapital = true;
 
-            // One space joins the text on each side, because the spaces before the marker were
-            // trimmed and the marker's own trailing comma was consumed by the match.
-            if (sb.Length > 0 && !char.IsWhiteSpace(sb[^1])) sb.Append(' ');  // "word, you know, word"
+            // Unless a closing mark follows, one space joins the text on each side, because the
+            // spaces before the marker were trimmed and the marker's own trailing comma was
+            // consumed by the match.
+            if (!punctuated && sb.Length > 0 && !char.IsWhiteSpace(sb[^1])) sb.Append(' ');  // "word, you know, word"
 
             srcAt = after;
             removed++;
