@@ -539,9 +539,8 @@ public static class SpokenNumber
             // are not re-tried one by one.
             if (n >= 2 && TryBuildConcatValue(items, i, n, out int value))
             {
-                // A joined id is forced, so it renders as digits even when small, e.g. "zero
-                // seven" gives "07"? No: values join as text and reparse, so leading zeros drop:
-                // "zero seven" → 7.
+                // A joined id is forced, so it renders as digits even when small; a run that
+                // starts with zero is not joined, so "zero seven" stays as spoken.
                 var item = Item.Number(CollectTokens(items, i, n), value, force: true, already: false,
                     items[i].Lead, items[j].Trail);
                 items.RemoveRange(i, n);
@@ -886,8 +885,10 @@ public static class SpokenNumber
         var seq = "";
         for (int k = 0; k < n; k++)
             seq += items[start + k].Value.ToString(CultureInfo.InvariantCulture);
-        // Values are joined as text then parsed, so leading zeros vanish and an overlong id fails
-        // int parsing and is left unmerged.
+        // Values are joined as text then parsed; a leading zero would vanish in the int, so such an
+        // id is left unmerged, and an overlong id fails int parsing and is left unmerged.
+        if (seq.Length > 1 && seq[0] == '0')
+            return false;
         return int.TryParse(seq, NumberStyles.None, CultureInfo.InvariantCulture, out value);
     }
 
