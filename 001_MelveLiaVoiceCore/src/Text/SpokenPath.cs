@@ -83,7 +83,7 @@ public static partial class SpokenPath
     [GeneratedRegex(@"\b(zero|one|two|three|four|five|six|seven|eight|nine)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex NumberWord();
 
-    [GeneratedRegex(@"\.(html?|json|cs|md|txt|ps1|exe|xml|ya?ml|png|jpe?g|js|tsx?|css|sln|csproj|py|go|rs|toml|log|pdf|wav|mp3)\b",
+    [GeneratedRegex(@"\.(html?|json|cs|md|txt|ps1|exe|xml|ya?ml|png|jpe?g|js|tsx?|css|sln|csproj|py|go|rs|toml|log|pdf|wav|mp3)\b(?!\(|\.\w)",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex KnownExtension();
 
