@@ -84,6 +84,7 @@ public sealed partial class PacksPage : Page
       });
     }
     PackList.ItemsSource = rows;
-    _ready = true;
+    // Item switches are realized during a later layout pass, so re-enable only after it has run.
+    DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => _ready = IsLoaded);
   }
 }
