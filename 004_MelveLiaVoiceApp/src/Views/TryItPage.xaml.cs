@@ -414,6 +414,7 @@ public sealed partial class TryItPage : Page
         var oldCurrentTake = _currentRow.TakeId;
         ApplySettings(c => row.Setup.Settle(c));
         _current = TryItSetup.FromConfig(VoiceConfig.Load());
+        var adopted = _current;
         _currentRow.Setup = _current;
         // The result fits the setup it was run with, and an undone change puts that setup back.
         _currentRow.Result = row.Result;
@@ -443,7 +444,7 @@ public sealed partial class TryItPage : Page
             _currentRow.TakeId = oldCurrentTake;
             // Removes the mode row created when the setup was adopted. It applies only when the
             // modes differed.
-            _variants.RemoveAll(v => v.Setup == _current with { ModeId = row.Setup.ModeId } && !row.Setup.Same(TryItKnob.Mode, _current));
+            _variants.RemoveAll(v => v.Setup == adopted with { ModeId = row.Setup.ModeId } && !row.Setup.Same(TryItKnob.Mode, adopted));
             // If the list is full again, the adopted row is not put back.
             if (_variants.Count < MaxVariants) _variants.Insert(Math.Clamp(since, 0, _variants.Count), row);
             VoiceLog.Write("try-it settings undone");
