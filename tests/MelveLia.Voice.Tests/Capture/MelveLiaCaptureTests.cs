@@ -39,6 +39,19 @@ public class MelveLiaCaptureTests
     }
 
     [Fact]
+    public async Task AnEarlierToAndATimeWithoutAColonStayInTheTitleAndTheDueTime()
+    {
+        using var rig = new MelveLiaRig();
+        var errands = rig.Server.AddList("Errands");
+        await rig.ConnectAsync();
+        var client = new MelveLiaTaskClient(rig.Account);
+
+        var draft = await DraftAsync(rig, client, "MelveLia task take the parcel to the post office tomorrow at 1430 on my errands list");
+
+        Assert.Equal(("Take the parcel to the post office", errands, "2026-03-11T14:30"), (draft.Title, draft.ListId, draft.DueDate));
+    }
+
+    [Fact]
     public async Task AnUnreachableServerLeavesTheTaskInTheOutboxUntilAFlush()
     {
         using var rig = new MelveLiaRig();

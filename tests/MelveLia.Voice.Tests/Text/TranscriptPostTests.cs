@@ -32,6 +32,7 @@ public class TranscriptPostTests
     [InlineData("I think, um, we should go", true, "I think we should go.")]
     [InlineData("Well, um, we should go", true, "Well, we should go.")]
     [InlineData("three, um, four", false, "34")]
+    [InlineData("the code is zero seven four two", true, "The code is zero seven four two.")]
     [InlineData("Done. Um. Next one", true, "Done. Next one.")]
     [InlineData("reach me at bob at mail dot example dot org tonight", false, "reach me at bob@mail.example.org tonight")]
     [InlineData("meet me at noon dot", false, "meet me at noon dot")]
