@@ -91,7 +91,7 @@ public sealed class JournalClient : IJournalApi
 
     /// <summary>The note in MelveLia's browser window — <c>/?popout=&lt;id&gt;</c>, which the web app turns into its
     /// note editor. The link also carries the note id and the signed-in account, so opening it here is the same
-    /// action (#731).</summary>
+    /// action.</summary>
     public string OpenUrl(long noteId)
     {
         var session = OAuthSessionStore.Load(VoicePaths.MelveLiaSessionFile);

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace MelveLia.Voice.Core.Journal;
 
 /// <summary>
-/// Which note a sentence belongs in, and what its block is called there (#739).
+/// Which note a sentence belongs in, and what its block is called there.
 ///
 /// A journal is a journal of a day, so the day turns over with it. With the clock date a sentence spoken at
 /// 00:30 used to begin a fresh note before anyone had been to bed.
@@ -12,19 +12,19 @@ public static class JournalDay
 {
     /// <summary>
     /// The folder of the daily note. A foreign tag here would split the journal: sentences spoken under another
-    /// name start a second daily note instead of adding to this one (#858).
+    /// name start a second daily note instead of adding to this one.
     /// </summary>
     public const string Folder = "Journal";
 
     /// <summary>
     /// Where one day's journal stops being one day's. Four, not midnight: a sentence heard at 00:30
-    /// is still that evening's (#845).
+    /// is still that evening's.
     /// </summary>
     public const int DayStartsAtHour = 4;
 
     /// <summary>
-    /// The journal's title for the day a sentence was spoken on, taken from that sentence's own moment
-    /// (#776): two entries spoken on either side of the day's turn at four write two notes.
+    /// The journal's title for the day a sentence was spoken on, taken from that sentence's own moment:
+    /// two entries spoken on either side of the day's turn at four write two notes.
     /// </summary>
     public static string Title(DateTimeOffset spokenAt)
     {
@@ -40,10 +40,10 @@ public static class JournalDay
     }
 
     /// <summary>
-    /// The block's heading, which is the time the words were said (#776).
+    /// The block's heading, which is the time the words were said.
     ///
     /// The time is the part of the heading the words cannot supply themselves, which is exactly why they carry
-    /// it (#739). Without it every later sentence of the day was headed by whenever the note was next opened,
+    /// it. Without it every later sentence of the day was headed by whenever the note was next opened,
     /// not by when it was said.
     /// </summary>
     public static string Heading(DateTimeOffset spokenAt, CultureInfo? culture = null)
@@ -61,10 +61,10 @@ public static class JournalDay
     /// A block after something already said.
     ///
     /// The blank line before the heading matters: without it the back-to-back form reads as two
-    /// adjacent sentences (#740, #772). This lead is a real cleared line, so it isn't.
+    /// adjacent sentences. This lead is a real cleared line, so it isn't.
     ///
     /// What it costs an existing journal: nothing rewrites what was said; it is newly said sentences
-    /// only that gain the separation (#776).
+    /// only that gain the separation.
     /// </summary>
     public static string NextBlock(string heading, string text) => "\n" + FirstBlock(heading, text);
 }

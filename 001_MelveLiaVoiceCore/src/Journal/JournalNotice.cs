@@ -10,7 +10,7 @@ public readonly record struct JournalNoticeText(string Title, string Body, bool 
 }
 
 /// <summary>
-/// What Voice says on the dimmed Journal caption (#739), and the other half of what it says in the
+/// What Voice says on the dimmed Journal caption, and the other half of what it says in the
 /// chime (<see cref="VoiceNotice"/>). No UI framework, so the wording is testable.
 ///
 /// The two share a title so a frame of the animation and the next one never read differently — the

@@ -7,7 +7,7 @@ using MelveLia.Voice.Core.OAuth;
 namespace MelveLia.Voice.Core.Journal;
 
 /// <summary>
-/// One spoken sentence waiting to reach the journal (#739).
+/// One spoken sentence waiting to reach the journal.
 /// </summary>
 public sealed class JournalEntry
 {
@@ -21,7 +21,7 @@ public sealed class JournalEntry
     /// <summary>
     /// Whose journal it waits for, stamped by whoever is signed in when the sentence is held. Null on
     /// an entry written by a build too old to know that. Falling back to "the current account" for
-    /// that one case is right; for a stamped entry, falling back to it is what lost #845.
+    /// that one case is right; for a stamped entry, falling back to it loses the entry.
     /// </summary>
     public AccountStamp? Account { get; set; }
 
@@ -44,11 +44,11 @@ public sealed class JournalEntry
 }
 
 /// <summary>
-/// What Voice has heard and not yet put in MelveLia (#739).
+/// What Voice has heard and not yet put in MelveLia.
 ///
 /// Its own file, protected for the current Windows user.
 ///
-/// MelveLia holds account members' notes, not transcripts (#620), so a sentence with nowhere to go yet is Voice's
+/// MelveLia holds account members' notes, not transcripts, so a sentence with nowhere to go yet is Voice's
 /// to keep until it has.
 /// </summary>
 public static class JournalOutbox
@@ -59,7 +59,7 @@ public static class JournalOutbox
 
     /// <summary>
     /// A new sentence, held and stamped with whoever is signed in, unless that same sentence is
-    /// already held here (#845).
+    /// already held here.
     ///
     /// False when the file could not be written (disk full, locked): the entry has
     /// nowhere to go, and the sender says so rather than dropping it after claiming it will.

@@ -15,13 +15,13 @@ public readonly record struct JournalTextResult(string Text, bool NeverMind)
 }
 
 /// <summary>
-/// What Voice writes into the note, cleaned up, so a script shows the words (#739).
+/// What Voice writes into the note, cleaned up, so a script shows the words.
 ///
 /// Cleaning tidies and removes; it does not reword.
 /// </summary>
 public static partial class JournalText
 {
-    /// <summary>The wake word at the start of the audio, with an optional greeting before it (#845). It opens
+    /// <summary>The wake word at the start of the audio, with an optional greeting before it. It opens
     /// the entry and is never written.</summary>
     [GeneratedRegex(@"^\W*(?:(?:hey|hay|hi|a|okay|ok)[\s,.!-]+)?(?:journal|journals)\b[\s,.!?:;-]*", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex LeadingWake();
@@ -32,7 +32,7 @@ public static partial class JournalText
 
     /// <summary>
     /// Drops control characters, folds lines, strips the wake word and a leading filler, and capitalises the
-    /// first letter. The rest of the transcript is what was actually said and stays as it is (#860).
+    /// first letter. The rest of the transcript is what was actually said and stays as it is.
     /// </summary>
     public static JournalTextResult Clean(string transcript)
     {
@@ -46,7 +46,7 @@ public static partial class JournalText
         // leftover.
         t = LeadingTail().Replace(t, "", 1).Trim();
         // "Never mind." means no entry, not an entry with those words in it. Kept as its own answer so it is
-        // never written, and MelveLia is told (#845).
+        // never written, and MelveLia is told.
         if (TowerQuestion.IsNeverMind(t)) return new JournalTextResult("", NeverMind: true);
         // Whisper's own empty answer, which it likes on silence and on a laugh. Not "empty words plus a period".
         if (!t.Any(char.IsLetterOrDigit)) return new JournalTextResult("", NeverMind: false);
