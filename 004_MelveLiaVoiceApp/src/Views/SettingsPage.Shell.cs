@@ -31,7 +31,7 @@ public sealed partial class SettingsPage
     public SettingsPage()
     {
         InitializeComponent();
-        // The fields are SettingsPage.5's own: it binds them and hooks their handlers.
+        // SettingsPage.NamedElements binds the named fields and hooks their handlers.
         ConnectNamedElements();
         _notice = new UndoBar(SettingsInfoBar, SettingsScroll, "Clear log");
         _nav = new[] { NavGeneral, NavShortcuts, NavVoice, NavCleanup, NavWidget, NavMelveLia, NavAbout };
