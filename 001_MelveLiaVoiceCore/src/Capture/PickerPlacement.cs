@@ -16,7 +16,7 @@ public static class PickerPlacement
     /// <summary>The vertical band a tall overlay fits into when the pill stands
     /// in the middle of the work area: the bigger of the stretches above and
     /// below, never overlapping the pill. A side-parked pill costs nothing.</summary>
-    public static (double Top, double Height) AroundOverlay(
+    public static (double Top, double Bottom) AroundOverlay(
         double workTop, double workBottom,
         double left, double right,
         double pillLeft, double pillTop, double pillRight, double pillBottom)
