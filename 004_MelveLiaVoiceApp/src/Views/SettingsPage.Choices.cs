@@ -40,14 +40,14 @@ public sealed partial class SettingsPage : Page
             // nothing.
             if (c.IdleUnloadMinutes == minutes) return false;
             // "Never" is the keep-lean value, so it sets the lean-memory bit.
-            if (minutes == -1) c.SetLeanMemory(true);
+            if (minutes == VoiceConfig.UnloadAfterEachTake) c.SetLeanMemory(true);
             else c.IdleUnloadMinutes = minutes;
             return true;
         });
         VoiceLog.Write($"settings idle unload min={minutes}");
         // The note and the preload switch follow the chosen value at once, without reloading the
         // page.
-        ShowLean(minutes == -1);
+        ShowLean(minutes == VoiceConfig.UnloadAfterEachTake);
     }
 
     private void ShowLean(bool lean)
@@ -107,7 +107,7 @@ public sealed partial class SettingsPage : Page
         var options = VoiceConfig.IdleUnloadChoices.ToList();
         // A negative value other than Never falls back to 0; a saved but unknown
         // value stays checked.
-        if (minutes < 0 && minutes != -1)
+        if (minutes < 0 && minutes != VoiceConfig.UnloadAfterEachTake)
             minutes = 0;
         // Inserts before the first Never-or-zero entry or the first larger step, keeping the list
         // ascending. If every option were positive and smaller, FindIndex would return -1 and
@@ -117,7 +117,7 @@ public sealed partial class SettingsPage : Page
         IdleUnloadBox.SetOptions(
             options.Select(m => new ChoiceOption(MemoryCopy.IdleLabel(m), m)),
             options.IndexOf(minutes));
-        ShowLean(minutes == -1);
+        ShowLean(minutes == VoiceConfig.UnloadAfterEachTake);
     }
 
     /// <summary>Lists the standard waits, keeping a saved one-off duration
