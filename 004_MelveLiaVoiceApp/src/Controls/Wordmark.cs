@@ -31,7 +31,7 @@ public sealed partial class Wordmark : UserControl
 
     // The art's own ink box, read from the SVG the app draws. Fallback = the
     // shipped art's measured box, for hosts without the assets folder.
-    private static readonly Lazy<(double A, double B)> InkBox = new(() =>
+    private static readonly Lazy<(double X, double Width)> InkBox = new(() =>
     {
         // The dark-theme file is assumed to share the light one's ink box; only it is read.
         try { return BrandArt.ReadInkBox(File.ReadAllText(LockupPath(light: false))); }
