@@ -3,8 +3,8 @@ using System.Text.Json;
 
 namespace MelveLia.Voice.Core.Capture;
 
-// 013-AddTask-ChipsFixAndCardEdit: the pure field edits driven by the Add Task card. A Reject capture
-// may be missing ANY field (013-AddTask-ChipsFixAndCardEdit-AND) and fixing it means opening the task's
+// The pure field edits driven by the Add Task card. A Reject capture
+// may be missing ANY field and fixing it means opening the task's
 // own row — completion is `slots that were missing`, asked as of the Reject; a later edit only ever
 // ADDS. So list, date, deadline, repeat, priority, reminders and tags all need a way to be set, and
 // none of that logic should depend on Blazor so it's unit-testable.
@@ -28,7 +28,7 @@ public static class CaptureEdits
     // The `ReminderNote` the sub-day branch of SetDue leaves on the draft.
     public const string SubDayNote = "Sub-day reminders need a time";
 
-    // 013-AddTask-ChipsFixAndCardEdit: why the card can't open yet; null when it can.
+    // Why the card can't open yet; null when it can.
     public static string? CatalogProblem(Voice.Core.OAuth.MelveLiaSignInState state, int listCount)
     {
         if (state != Voice.Core.OAuth.MelveLiaSignInState.Connected)
@@ -39,7 +39,7 @@ public static class CaptureEdits
         return listCount > 0 ? null : "Voice couldn't load your MelveLia lists and tags.";
     }
 
-    // 013-AddTask-ChipsFixAndCardEdit: a null list is a real choice, not an error. Any earlier list
+    // A null list is a real choice, not an error. Any earlier list
     // warning is cleared along with the choice.
     public static void SetList(CaptureDraft d, MelveLiaListRow? list)
     {
@@ -48,7 +48,7 @@ public static class CaptureEdits
         d.ListWarning = null;
     }
 
-    // 013-AddTask-ChipsFixAndCardEdit: reminders are rebuilt only when the date changes between timed
+    // Reminders are rebuilt only when the date changes between timed
     // and all-day (or is set for the first time). Clearing a REPEATING task's date is the one time its
     // deadline is taken along.
     public static void SetDue(CaptureDraft d, string? date, string? time, bool remindAtDue = false)
@@ -85,7 +85,7 @@ public static class CaptureEdits
         d.ReminderNote = IsTimed(d.DueDate) || !d.ReminderMinutes.Any(m => m % 1440 != 0) ? null : SubDayNote;
     }
 
-    // 013-AddTask-ChipsFixAndCardEdit: null (or an interval below 1) clears the rule. A repeat-from-
+    // Null (or an interval below 1) clears the rule. A repeat-from-
     // completion rule carries no days even if one was said.
     public static void SetRepeat(CaptureDraft d, TaskRepeat? repeat)
     {
@@ -101,7 +101,7 @@ public static class CaptureEdits
         DateFromDeadline(d);
     }
 
-    // 013-AddTask-ChipsFixAndCardEdit: a repeat needs a date, so when the card sets a deadline on
+    // A repeat needs a date, so when the card sets a deadline on
     // one with no date the deadline IS the date — that is what makes a repeat fixable from its card.
     private static void DateFromDeadline(CaptureDraft d)
     {
@@ -113,11 +113,11 @@ public static class CaptureEdits
         }
     }
 
-    // 013-AddTask-ChipsFixAndCardEdit: a priority the card can't show normalises to none, not fails.
+    // A priority the card can't show normalises to none, not fails.
     public static void SetPriority(CaptureDraft d, int? priority)
         => d.Priority = priority is >= 1 and <= 3 ? priority : null;
 
-    // 013-AddTask-ChipsFixAndCardEdit: the reminders the draft would save — those stored on the draft
+    // The reminders the draft would save — those stored on the draft
     // when there are any, otherwise those built from the minutes said, and only the ones matching the
     // date's kind (offsets for a timed date, days for an all-day one). Empty with no date.
     public static IReadOnlyList<TaskReminder> Reminders(CaptureDraft d)
@@ -131,10 +131,10 @@ public static class CaptureEdits
             : TaskPhraseParser.CanonicalReminders(TaskPhraseParser.RemindersForDue(d.ReminderMinutes, d.DueDate));
     }
 
-    // 013-AddTask-ChipsFixAndCardEdit: removal is just a reminder that isn't there any more.
+    // Removal is just a reminder that isn't there any more.
     public static void SetReminders(CaptureDraft d, IEnumerable<TaskReminder> reminders)
     {
-        // 013-AddTask-ChipsFixAndCardEdit: only those with a date — a sub-day reminder stored against
+        // Only those with a date — a sub-day reminder stored against
         // an all-day date is rewritten to 09:00 by the save, which would silently turn "30 minutes
         // before" into "9am that day".
         var timed = IsTimed(d.DueDate);
@@ -148,7 +148,7 @@ public static class CaptureEdits
         d.ReminderNote = null;
     }
 
-    // 013-AddTask-ChipsFixAndCardEdit: the presets the picker offers — the shape's own presets not
+    // The presets the picker offers — the shape's own presets not
     // already set; empty when the five are all there. Timed presets are minutes BEFORE-offsets, so a
     // timed task reads as what it does ("10 minutes before", "1 day before").
     public static IReadOnlyList<TaskReminder> PresetsToAdd(CaptureDraft d)
@@ -170,7 +170,7 @@ public static class CaptureEdits
         return offered.AsReadOnly();
     }
 
-    // 013-AddTask-ChipsFixAndCardEdit: tags keep their first place; a repeated id is kept once.
+    // Tags keep their first place; a repeated id is kept once.
     public static void SetTags(CaptureDraft d, IEnumerable<MelveLiaTagRow> tags)
     {
         // GroupBy keeps the groups in first-seen order, so the first row with an id wins its name
@@ -181,7 +181,7 @@ public static class CaptureEdits
         d.TagWarning = null;
     }
 
-    // 013-AddTask-ChipsFixAndCardEdit: clears one card's field; an unknown field name is refused.
+    // Clears one card's field; an unknown field name is refused.
     public static void Clear(CaptureDraft d, string field)
     {
         switch (field)
@@ -199,7 +199,7 @@ public static class CaptureEdits
         }
     }
 
-    // 013-AddTask-ChipsFixAndCardEdit: whether a card's field holds a value; unknown fields are unset.
+    // Whether a card's field holds a value; unknown fields are unset.
     public static bool IsSet(CaptureDraft d, string field) => field switch
     {
         "list" => !string.IsNullOrEmpty(d.ListTitle),
@@ -212,7 +212,7 @@ public static class CaptureEdits
         _ => false,
     };
 
-    // 013-AddTask-ChipsFixAndCardEdit: the orange Add row's cards that are still unset.
+    // The orange Add row's cards that are still unset.
     public static IReadOnlyList<string> Unset(CaptureDraft d)
     {
         var unset = new List<string>();
@@ -220,7 +220,7 @@ public static class CaptureEdits
         return unset.AsReadOnly();
     }
 
-    // 013-AddTask-ChipsFixAndCardEdit: the card's fields in the order the row reads them.
+    // The card's fields in the order the row reads them.
     public static readonly IReadOnlyList<string> Fields = new[] { "list", "due", "deadline", "repeat", "priority", "reminders", "tags" };
 
     public static readonly IReadOnlyDictionary<string, string> FieldNames = new Dictionary<string, string>
@@ -228,7 +228,7 @@ public static class CaptureEdits
         ["list"] = "List", ["due"] = "Date", ["deadline"] = "Deadline", ["repeat"] = "Repeat",
         ["priority"] = "Priority", ["reminders"] = "Reminders", ["tags"] = "Tags",
     };
-    // 013-AddTask-ChipsFixAndCardEdit: the same Fluent names the CHIPS use (Calendar, Tag, Repeat,
+    // The same Fluent names the CHIPS use (Calendar, Tag, Repeat,
     // Priority, Bell, List, Deadline) — the orange Add row's icons say which card each chip opens, so
     // the two must never drift apart.
     public static readonly IReadOnlyDictionary<string, string> FieldIcons = new Dictionary<string, string>
@@ -237,7 +237,7 @@ public static class CaptureEdits
         ["priority"] = "Priority", ["reminders"] = "Bell", ["tags"] = "Tag",
     };
 
-    // 013-AddTask-ChipsFixAndCardEdit: splits a DueTimeText into the two pickers' values.
+    // Splits a DueTimeText into the two pickers' values.
     public static (string? Date, string? Clock) SplitDue(string? due)
     {
         if (string.IsNullOrEmpty(due))

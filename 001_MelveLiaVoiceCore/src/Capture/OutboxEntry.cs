@@ -1,9 +1,9 @@
 namespace MelveLia.Voice.Core.Capture;
 
-// 013-AddTask-ChipsFixAndCardEdit: one save the network refused, queued for flushing behind the
+// One save the network refused, queued for flushing behind the
 // window. The draft carries the ORIGINAL phrase too (its phraseLine) and `TranscriptWasKept` is
 // encoded in it: an entry whose transcript was amended records the edit and its hash, one not
-// amended records none — so the flush's idempotency key (0020 §3) is exactly the one
+// amended records none — so the flush's idempotency key is exactly the one
 // CaptureReviewRunner's own Save would have sent.
 public sealed class OutboxEntry
 {
@@ -14,7 +14,7 @@ public sealed class OutboxEntry
     /// </summary>
     public DateTimeOffset QueuedAt { get; set; }
 
-    // 013-AddTask-ChipsFixAndCardEdit-AND: the account this entry is FOR. An entry from one account
+    // The account this entry is FOR. An entry from one account
     // must never be sent under another — same account ID, different URL or email, or no account at
     // all — even when the two servers are network-identical (a host swap, A→B→A). The owner and a
     // superseding save live in the idempotency key and the server's natural key; this is the

@@ -1,5 +1,5 @@
 namespace MelveLia.Voice.Core.Capture;
 
-// 013-AddTask-ChipsFixAndCardEdit: what one flush did — `Skipped` when the network or sign-in says
+// What one flush did — `Skipped` when the network or sign-in says
 // nothing should be sent yet (a gate for the caller, not a per-entry outcome).
 public readonly record struct OutboxFlushResult(int Sent, int Dropped, int Kept, bool Skipped);

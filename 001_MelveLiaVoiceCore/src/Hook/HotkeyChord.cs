@@ -47,7 +47,7 @@ public readonly record struct HotkeyChord(ushort VirtualKey, HotkeyMods Mods = H
     {
         get
         {
-            // The checks run in order and the first match wins, so the bare-key rule at 118
+            // The checks run in order and the first match wins, so the bare-key rule below
             // already rejects a bare Shift before the Shift check below.
             if (!IsSet)
             {
@@ -191,7 +191,7 @@ public readonly record struct HotkeyChord(ushort VirtualKey, HotkeyMods Mods = H
     /// </summary>
     public string InText => ShortcutText.NoBreak(Display);
 
-    // How the chord is written in settings.json, which round-trips through
+    // How the chord is written in config.json, which round-trips through
     // Parse. Uses no spaces, so a shortcut can't come out looking like a phrase.
     public string ToSpec()
     {
@@ -447,7 +447,7 @@ public readonly record struct HotkeyChord(ushort VirtualKey, HotkeyMods Mods = H
     }
 
     /// <summary>
-    /// Parses a <c>settings.json</c> spec, falling back to <see cref="DefaultPushToTalk"/>
+    /// Parses a <c>config.json</c> spec, falling back to <see cref="DefaultPushToTalk"/>
     /// when the field is blank or doesn't resolve to a chord.
     /// </summary>
     public static HotkeyChord Parse(string? spec)
@@ -458,7 +458,7 @@ public readonly record struct HotkeyChord(ushort VirtualKey, HotkeyMods Mods = H
     }
 
     /// <summary>
-    /// Parses <c>settings.json</c>, where an unset shortcut is a blank field, so a blank
+    /// Parses <c>config.json</c>, where an unset shortcut is a blank field, so a blank
     /// shortcut comes back unset instead of becoming <see cref="DefaultPushToTalk"/>.
     /// </summary>
     public static HotkeyChord ParseOptional(string? spec)
@@ -709,7 +709,7 @@ public readonly record struct HotkeyChord(ushort VirtualKey, HotkeyMods Mods = H
         _ => "VK 0x" + key.ToString("X2"),
     };
 
-    // settings.json's spelling of a key — the same words ParseKeyToken reads
+    // config.json's spelling of a key — the same words ParseKeyToken reads
     // back — with a hex fallback for a key that has no word of its own.
     private static string KeySpec(ushort key) => key switch
     {

@@ -114,7 +114,7 @@ internal sealed class EvalResult
     [JsonPropertyName("pass")]
     public bool Pass { get; set; }
 
-    /// <summary>Only on platform_drift cases: the platform value-equality op produced the same verdict as the evaluator gate (rounds-57/-58 audit). The drift cases never enter the baseline (CalibratingSeeds), so this column is their standing parity evidence; false means the platform op has drifted and the drift cases' own verdicts name it.</summary>
+    /// <summary>Only on platform_drift cases: the platform value-equality op produced the same verdict as the evaluator gate. The drift cases never enter the baseline (CalibratingSeeds), so this column is their standing parity evidence; false means the platform op has drifted and the drift cases' own verdicts name it.</summary>
     [JsonPropertyName("expect_match")]
     public bool? ExpectMatch { get; set; }
 

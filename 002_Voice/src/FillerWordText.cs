@@ -1,6 +1,6 @@
 using System.Text.RegularExpressions;
 
-internal static partial class Rule7Text
+internal static partial class FillerWordText
 {
     [GeneratedRegex(
         "(?<![\\w-])(?:um+|uh+|er+m?|hmm+)(?![\\w-])" +

@@ -1,6 +1,6 @@
 using System.Text.RegularExpressions;
 
-internal static partial class Rule6Text
+internal static partial class SelfCorrectionText
 {
     [GeneratedRegex(
         "\\w,\\s+(?i:sorry|actually|no wait|wait,? no)\\b,?\\s+\\w" +
