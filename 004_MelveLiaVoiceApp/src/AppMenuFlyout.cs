@@ -107,7 +107,7 @@ internal static class AppMenuFlyout
         FlyoutPlacementMode placement
     )
     {
-        var menu = Stack(offset: 4);
+        var menu = Stack(offset: MenuOffset);
         var flyout = Carrier(menu, placement);
         Action? chosen = null;
         flyout.Closed += (_, _) =>
@@ -205,7 +205,7 @@ internal static class AppMenuFlyout
         Action<int> choose
     )
     {
-        var panel = Stack(offset: 4);
+        var panel = Stack(offset: MenuOffset);
         var flyout = Carrier(panel, FlyoutPlacementMode.BottomEdgeAlignedRight);
         var column = new StackPanel();
         Button? focus = null;
@@ -234,7 +234,7 @@ internal static class AppMenuFlyout
                 var check = new DkIcon
                 {
                     Icon = "Check",
-                    Size = 16,
+                    Size = IconSize,
                     Foreground = Ink("TextSecondaryBrush"),
                     Margin = new Thickness(24, 0, 0, 0),
                     VerticalAlignment = VerticalAlignment.Center,

@@ -45,7 +45,7 @@ public static class RecordingDump
             var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture);
             var path = Path.Combine(VoicePaths.RecordingsRoot, stamp + ".wav");
             // The rate is fixed at 16000 because callers pass 16 kHz mono samples.
-            Pcm.WriteWavPcm16Mono(path, samples16kHzMono, 16000);
+            Pcm.WriteWavPcm16Mono(path, samples16kHzMono, Pcm.TargetRate);
             var peak = 0f;
             // The peak is logged so a silent take shows up as a value near 0.
             foreach (var s in samples16kHzMono)

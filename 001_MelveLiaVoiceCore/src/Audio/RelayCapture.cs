@@ -19,7 +19,7 @@ public sealed class RelayCapture : IMicCapture, IDisposable
     public RelayCapture(int maxSeconds = 120)
     {
         // Example: the default 120 seconds cap the take at 1,920,000 samples.
-        _maxSamples = maxSeconds * 16000;
+        _maxSamples = maxSeconds * Pcm.TargetRate;
     }
 
     public bool IsRecording { get; private set; }

@@ -36,7 +36,7 @@ public sealed class StreamResampler
     private bool _flushed;
 
     /// <exception cref="ArgumentOutOfRangeException">When a rate is not positive.</exception>
-    public StreamResampler(int sourceRate, int targetRate = 16000)
+    public StreamResampler(int sourceRate, int targetRate = Pcm.TargetRate)
     {
         if (sourceRate <= 0)
         {

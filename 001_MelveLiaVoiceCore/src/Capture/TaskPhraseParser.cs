@@ -346,10 +346,10 @@ namespace MelveLia.Voice.Core.Capture
             var seen = new HashSet<int>();
             var outL = new List<int>();
             foreach (int n in mins)
-                if (n >= 0 && n <= 525600 && seen.Add(n))
+                if (n >= 0 && n <= MaxOffsetMinutes && seen.Add(n))
                 {
                     outL.Add(n);
-                    if (outL.Count == 5) break;
+                    if (outL.Count == ReminderMax) break;
                 }
             return outL.ToArray();
         }

@@ -305,7 +305,7 @@ public sealed class VoiceConfig
 
     public static IReadOnlyList<int> RewriteWaitChoicesMs { get; } = [5000, 10000, 15000, 30000];
     [JsonPropertyName("local_ai_rewrite_wait_ms")]
-    public int LocalAiRewriteTimeoutMs { get; set; } = 15000;
+    public int LocalAiRewriteTimeoutMs { get; set; } = DefaultRewriteWaitMs;
 
     [JsonPropertyName("preload_engine")]
     public bool PreloadEngine { get; set; } = false;

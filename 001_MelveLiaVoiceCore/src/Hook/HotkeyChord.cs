@@ -633,7 +633,7 @@ public readonly record struct HotkeyChord(ushort VirtualKey, HotkeyMods Mods = H
             && n <= 24)
         {
             // F1 is 0x70, so "F13" gives 0x70 + 12 = 0x7C and "F24" gives 0x87.
-            return new HotkeyChord((ushort)(0x70 + n - 1));
+            return new HotkeyChord((ushort)(VkF1 + n - 1));
         }
 
         // Unrecognised text yields an unset chord, which Parse then turns into the default.

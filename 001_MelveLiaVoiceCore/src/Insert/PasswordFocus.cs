@@ -324,7 +324,7 @@ public static class PasswordFocus
             {
                 try
                 {
-                    if (StateIsProtected(focus, 0))
+                    if (StateIsProtected(focus, ChildIdSelf))
                         return true;
                 }
                 catch (Exception)

@@ -837,7 +837,7 @@ public sealed class VoiceSession : IDisposable
             if (muteOthers) PlaybackMuter.MuteOthers();
             // The start chime is delayed by 220 ms when other playback is muted. A delay of 0
             // plays it at once.
-            ListenChime.PlayStart(muteOthers ? 220 : 0);
+            ListenChime.PlayStart(muteOthers ? PlaybackMuter.StartChimeAfterMuteMs : 0);
             VoiceLog.Write(_liveUtterance ? "recording stream" : "recording");
             SetState(VoiceSessionState.Recording);
             KeepRewriteWarm();

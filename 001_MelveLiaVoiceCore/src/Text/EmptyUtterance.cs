@@ -39,7 +39,7 @@ public static class EmptyUtterance
         "okay", "ok", "bye", "you are welcome", "youre welcome",
     };
 
-    public static bool ShouldSkip(string? text, float[]? samples, int sampleRate = 16000)
+    public static bool ShouldSkip(string? text, float[]? samples, int sampleRate = Pcm.TargetRate)
     {
         // No audio is always skipped, whatever the text says.
         if (samples is null || samples.Length == 0)
@@ -92,7 +92,7 @@ public static class EmptyUtterance
     /// room floor (the 10th-percentile window), whichever is higher. The audio counts as clear
     /// speech when at least <see cref="ClearSpeechFrames"/> such windows follow the first 0.45 s.
     /// </summary>
-    internal static bool HasClearSpeech(float[] samples, int sampleRate = 16000)
+    internal static bool HasClearSpeech(float[] samples, int sampleRate = Pcm.TargetRate)
     {
         // 20 ms windows with no overlap, RMS each: window q spans [q * win, (q + 1) * win).
         var win = Math.Max(1, sampleRate / 50);
@@ -127,7 +127,7 @@ public static class EmptyUtterance
         var clearance = Math.Max(ClearSpeechRms, floor * ClearSpeechFloorRatio);
 
         // Windows in the first 0.45 s are not counted.
-        var skip = Math.Min(frames, (int)Math.Round(0.45 * sampleRate / win));
+        var skip = Math.Min(frames, (int)Math.Round(Pcm.SilenceSkipLeadingSeconds * sampleRate / win));
         // At 16 kHz, 0.45 × 16000 / 320 = 22.5, which Math.Round's default to-even rounding makes
         // 22 windows. Min keeps a short take from skipping past its end.
         var count = 0;

@@ -119,7 +119,7 @@ public static partial class TranscriptPost
         if (cfg.AutoPunctuate && !SkipSentence(text))
         {
             // Text carrying the private-use delimiter is left unpunctuated.
-            if (text.IndexOf('\uE000') < 0)
+            if (text.IndexOf(SpokenCommands.BreakMark) < 0)
             {
                 text = Punctuate(text);
             }

@@ -27,7 +27,7 @@ internal sealed class DecodeBudget
         // A zero, negative or missing duration leaves the 12-hour ceiling; a 10-minute claim
         // allows 21 minutes, i.e. 20,160,000 samples at 16 kHz.
         if (stated is { } d && d > TimeSpan.Zero && d * 2 + Slack < max) max = d * 2 + Slack;
-        _max = (long)(max.TotalSeconds * 16000);
+        _max = (long)(max.TotalSeconds * Pcm.TargetRate);
     }
 
     /// <summary>Whole-audio ceiling at this rate, for decoders that take a
@@ -38,7 +38,7 @@ internal sealed class DecodeBudget
     {
         // Frames are counted in 16 kHz terms so the ceiling holds whatever the source rate; 48,000
         // frames at 48 kHz add 16,000.
-        _have += frames * 16000 / Math.Max(1, rate);
+        _have += frames * Pcm.TargetRate / Math.Max(1, rate);
         if (_have > _max)
         {
             VoiceLog.Write("transcribe decode stopped: past " + TimeSpan.FromSeconds(_max / 16000.0) + " of audio");
@@ -139,7 +139,7 @@ public static class AudioFile
         // The channel count is taken from the reader, since src may already be mono.
         DecodeBudget.CheckFormat(rate, reader.WaveFormat.Channels);
         var budget = new DecodeBudget(reader.TotalTime);
-        var resampler = rate == 16000 ? null : new StreamResampler(rate, 16000);
+        var resampler = rate == Pcm.TargetRate ? null : new StreamResampler(rate, Pcm.TargetRate);
         var chunks = new PcmChunks();
         // One second of mono per read, so the budget check runs about once per second of audio.
         var buf = new float[rate];
@@ -225,7 +225,7 @@ public static class AudioFile
         using var f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         var dec = OpusCodecFactory.CreateDecoder(48000, 1);
         var ogg = new OpusOggReadStream(dec, f);
-        var resampler = new StreamResampler(48000, 16000);
+        var resampler = new StreamResampler(48000, Pcm.TargetRate);
         // 120 ms at 48 kHz, 5,760 samples, the longest one packet decodes to.
         var frame = new float[48000 / 1000 * 120];
         var budget = new DecodeBudget(StatedOpus(ogg));
@@ -263,7 +263,7 @@ public static class AudioFile
 
         DecodeBudget.CheckFormat(vorbis.SampleRate, channels);
         var budget = new DecodeBudget(StatedVorbis(vorbis));
-        var resampler = new StreamResampler(vorbis.SampleRate, 16000);
+        var resampler = new StreamResampler(vorbis.SampleRate, Pcm.TargetRate);
         var interleaved = new float[vorbis.SampleRate * channels];
         var mono = new float[vorbis.SampleRate];
         var chunks = new PcmChunks();
@@ -361,7 +361,7 @@ internal sealed class OpusWaveStream : WaveStream
     private IOpusDecoder? _decoder;
     private OpusOggReadStream? _ogg;
     private byte[]? _held;
-    private readonly float[] _frame = new float[48000 / 1000 * 120];
+    private readonly float[] _frame = new float[Rate / 1000 * 120];
     private int _have, _used;
     private long _drop;
     private long _position;

@@ -729,7 +729,7 @@ public sealed class AppUpdateService : IDisposable
 
             // Requests at most 4 MiB per chunk, so one stalled send loses at most one chunk of
             // progress. From have = 0 the first range starts at byte 0.
-            var end = AppUpdateClient.ChunkEnd(have, 4L * 1024 * 1024, total);
+            var end = AppUpdateClient.ChunkEnd(have, AppUpdateClient.SetupChunkBytes, total);
             if (end == null)
                 break;
 
@@ -758,7 +758,7 @@ public sealed class AppUpdateService : IDisposable
                         var code = (int)res.StatusCode;
                         // Transient HTTP statuses get up to 12 retries with growing delay. The
                         // count resets only when a chunk adds bytes.
-                        if (AppUpdateClient.IsTransientSetupStatus(code) && transient < 12)
+                        if (AppUpdateClient.IsTransientSetupStatus(code) && transient < AppUpdateClient.MaxTransientSetupRetries)
                         {
                             transient++;
                             UpdateLog.Write("setup chunk HTTP " + code + " at " + have + "; retry " + transient);

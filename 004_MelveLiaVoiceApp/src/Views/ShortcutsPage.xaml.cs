@@ -239,7 +239,7 @@ public sealed partial class ShortcutsPage : Page
         // Windows virtual-key codes 8 and 46 are Backspace and Delete. Pressing either during
         // capture clears an optional shortcut instead of binding it. For a required shortcut it
         // just ends the capture and leaves the binding as it was.
-        if (chord.VirtualKey is 8 or 46)
+        if (chord.VirtualKey is HotkeyChord.VkBack or HotkeyChord.VkDelete)
         {
             if (!IsOptional(target))
             {

@@ -102,8 +102,8 @@ internal static class XamlLifetime
             appWindow.IsShownInSwitchers = false;
             // Parked far off-screen at 1 × 1 and out of Alt+Tab, yet kept shown, because hiding is
             // not allowed while another window is visible.
-            appWindow.Move(new PointInt32(-32000, -32000));
-            appWindow.Resize(new SizeInt32(1, 1));
+            appWindow.Move(new PointInt32(XamlLifetimePolicy.RetreatX, XamlLifetimePolicy.RetreatY));
+            appWindow.Resize(new SizeInt32(XamlLifetimePolicy.RetreatWidth, XamlLifetimePolicy.RetreatHeight));
             if (!appWindow.IsVisible)
             {
                 appWindow.Show(false);
