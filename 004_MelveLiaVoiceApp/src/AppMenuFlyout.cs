@@ -274,12 +274,12 @@ internal static class AppMenuFlyout
                 focus = row;
             }
         }
-        var cardPanel = ((Panel)panel).Children;
+        var cards = panel.Children;
         var scroll = new ScrollViewer
         {
             Content = column,
         };
-        cardPanel.Add(Card(scroll));
+        cards.Add(Card(scroll));
         flyout.Opened += (_, _) => FocusFirst(focus, intoView: true);
         FadeInAndOut(flyout, panel);
         return flyout;

@@ -750,7 +750,7 @@ public sealed partial class ConfirmCaptureWindow : Window
             var placed = PickerPlacement.Place(anchorTop, anchorTop + anchor.ActualHeight,
                 workTop, workBottom, opening, full, cap);
             if (placed.BodyCut > 0)
-                ((FrameworkElement)body).MaxHeight = Math.Max(80, overhead - placed.BodyCut);
+                body.MaxHeight = Math.Max(80, overhead - placed.BodyCut);
             // The position is relative to the anchor, so the absolute top from placement is turned
             // back into an offset from the anchor's top.
             options.Position = new(0, placed.Top - anchorTop);

@@ -76,7 +76,7 @@ internal sealed class ListFocus
         }
         // If the saved path no longer leads to an enabled, visible control, the whole row takes
         // focus.
-        var target = Walk(row, path) ?? (Control)row;
+        var target = Walk(row, path) ?? row;
         VoiceLog.Write($"list focus row {index} of {_list.Items!.Count} {target.GetType().Name}");
         Focus(target);
     }

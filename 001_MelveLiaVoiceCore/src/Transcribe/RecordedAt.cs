@@ -116,9 +116,9 @@ public static partial class RecordedAt
             if (name == type)
             {
                 stream.Position = payload;
-                return (payload, start + (long)size);
+                return (payload, start + size);
             }
-            stream.Position = start + (long)size;
+            stream.Position = start + size;
         }
         return null;
     }

@@ -143,8 +143,7 @@ internal static class PickOne
     {
         var radio = new RadioButton { Style = (Style)Application.Current.Resources[ItemStyleKey(kind)], Tag = option.Tag };
         radio.Content = option.Line is null ? option.Title : TitleAndLine(kind, option);
-        var automation = (DependencyObject)radio;
-        AutomationProperties.SetName(automation, option.Title);
+        AutomationProperties.SetName(radio, option.Title);
         // A checklist is one list: a rule between rows, rounded corners on the ends.
         if (kind == ChoiceKind.CheckList)
         {

@@ -345,7 +345,7 @@ public sealed partial class HistoryPage : Page
     private void EnhanceDownload_Click(object sender, RoutedEventArgs e)
     {
         VoiceLog.Write("history enhance download");
-        ((App)App.Current).StartRewriteDownload();
+        App.Current.StartRewriteDownload();
         ShowEnhanceHint("Downloading the on-device model. Progress is in Settings → Cleanup & AI, under On-device AI rewrite.");
     }
 
@@ -557,7 +557,7 @@ public sealed partial class HistoryPage : Page
         var cfg = VoiceConfig.Load();
         var mode = ContextMode.Default;
         var effective = mode.Overlay(cfg);
-        var rewriter = ((App)App.Current).Rewriter;
+        var rewriter = App.Current.Rewriter;
         if (!RewriteModelStore.IsReady() || rewriter is null)
         {
             VoiceLog.Write("history enhance skipped, no-model");

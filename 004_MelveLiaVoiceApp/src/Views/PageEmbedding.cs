@@ -8,13 +8,13 @@ internal static class PageEmbedding
   internal static T Embed<T>(T page, Thickness padding) where T : Page
   {
     // Hides the page's own heading when hosted inside another view, which supplies its own.
-    if (((FrameworkElement)page).FindName("TitleRow") is UIElement titleRow)
+    if (page.FindName("TitleRow") is UIElement titleRow)
       titleRow.Visibility = Visibility.Collapsed;
 
     // Host padding goes on PageRoot instead, so a root ScrollViewer's padding is zeroed to avoid
     // doubling it.
     if (page.Content is ScrollViewer scroll) scroll.Padding = new Thickness(0);
-    var root = ((FrameworkElement)page).FindName("PageRoot");
+    var root = page.FindName("PageRoot");
     if (root is Grid grid) grid.Padding = padding;
     else if (root is StackPanel sp) sp.Padding = padding;
     return page;

@@ -274,9 +274,8 @@ public sealed partial class TranscribePage : Page
     {
         try
         {
-            var box = (UIElement)SearchBox;
-            var peer = FrameworkElementAutomationPeer.FromElement(box)
-                       ?? FrameworkElementAutomationPeer.CreatePeerForElement(box);
+            var peer = FrameworkElementAutomationPeer.FromElement(SearchBox)
+                       ?? FrameworkElementAutomationPeer.CreatePeerForElement(SearchBox);
             peer?.RaiseNotificationEvent(AutomationNotificationKind.ActionCompleted,
                 AutomationNotificationProcessing.ImportantMostRecent, text, "TranscribeResults");
         }
@@ -452,7 +451,7 @@ public sealed partial class TranscribePage : Page
                 SearchBox.Focus(FocusState.Programmatic);
             });
         }
-        ((FrameworkElement)RowsHost).LayoutUpdated += Keep;
+        RowsHost.LayoutUpdated += Keep;
     }
 
     /// <summary>Put focus on a row that's already made, ready to read.</summary>
