@@ -56,10 +56,9 @@ public static class RelaunchPolicy
         {
             return false;
         }
-        foreach (var raw in args)
+        foreach (var arg in args)
         {
             // Accepts -autostart and /autostart as well as the double-dash form.
-            var arg = raw;
             // Null or blank entries are skipped. Every leading dash or slash is trimmed off, so
             // "---autostart" matches as well.
             if (!string.IsNullOrWhiteSpace(arg) && arg.Trim().TrimStart('-', '/').Equals("autostart", StringComparison.OrdinalIgnoreCase))

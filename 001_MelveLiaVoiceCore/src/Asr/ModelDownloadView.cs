@@ -79,8 +79,7 @@ public static class ModelDownloadView
                 {
                     // Null when no percent is known, which falls back to the size-only wording
                     // below instead of showing "0%".
-                    var p = WholePercent(percent);
-                    var progress = p is { } w ? $"Downloading in the background: {w}% of {sizeLabel}." : $"Downloading in the background ({sizeLabel}).";
+                    var progress = WholePercent(percent) is { } w ? $"Downloading in the background: {w}% of {sizeLabel}." : $"Downloading in the background ({sizeLabel}).";
                     return progress + " Dictation starts when it's done.";
                 }
             case ModelDownloadPhase.Failed:

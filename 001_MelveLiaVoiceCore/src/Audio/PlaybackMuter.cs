@@ -446,8 +446,7 @@ public static class PlaybackMuter
                 return;
             }
 
-            var raw = File.ReadAllText(path);
-            var keys = System.Text.Json.JsonSerializer.Deserialize<string[]>(raw);
+            var keys = System.Text.Json.JsonSerializer.Deserialize<string[]>(File.ReadAllText(path));
             // The file's keys are merged into the engine's pending set; a corrupt file is logged
             // and ignored.
             Engine.UnionPending(keys);

@@ -41,8 +41,7 @@ public static class CaptureOutbox
         list.RemoveAll(e => e?.Draft == null);
         foreach (var entry in list)
         {
-            var draft = entry.Draft;
-            draft.ClientId ??= "";
+            entry.Draft.ClientId ??= "";
         }
     }
 

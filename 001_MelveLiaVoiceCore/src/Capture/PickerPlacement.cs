@@ -67,10 +67,8 @@ public static class PickerPlacement
         {
             var cut = full - height;
             // The opening is clamped too, so it cannot exceed the height it is placed at.
-            var placed = Place(anchorTop, anchorBottom, workTop, workBottom,
-                Math.Min(opening, height), height);
-            placed = placed with { BodyCut = cut };
-            return placed;
+            return Place(anchorTop, anchorBottom, workTop, workBottom,
+                Math.Min(opening, height), height) with { BodyCut = cut };
         }
 
         // First choice: directly below the anchor, when the whole body ends inside the work area.

@@ -111,8 +111,7 @@ public static partial class SpokenTaskNormalizer
             }
             // Worked case: with now on Jan 31 and day 30, Jan 30 has passed. Feb has no 30th, so
             // the result is Feb 28, or Feb 29 in a leap year.
-            var next = NextDayOfMonth(now, day);
-            return next.ToString("MMMM d", System.Globalization.CultureInfo.InvariantCulture);
+            return NextDayOfMonth(now, day).ToString("MMMM d", System.Globalization.CultureInfo.InvariantCulture);
         });
 
         // "tag family" / "hashtag family" to "#family".

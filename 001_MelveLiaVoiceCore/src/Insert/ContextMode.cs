@@ -148,7 +148,7 @@ public sealed class ContextMode
     {
         // A fresh config is built each time so a mode never mutates the user's settings; Insert is
         // the same reference as the source's.
-        var c = new VoiceConfig
+        return new VoiceConfig
         {
             RemoveFillers = src.RemoveFillers,
             AutoPunctuate = AutoPunctuate ?? src.AutoPunctuate,
@@ -162,7 +162,6 @@ public sealed class ContextMode
             InsertMode = Id,
             Insert = src.Insert,
         };
-        return c;
     }
 
     /// <summary>Apply the mode's trailing-space posture to finalized text (no-op when off).</summary>

@@ -48,10 +48,9 @@ public static class JournalDay
     /// </summary>
     public static string Heading(DateTimeOffset spokenAt, CultureInfo? culture = null)
     {
-        var t = spokenAt.DateTime;
         // The short time pattern follows the user's culture: "21:30" in one locale, "9:30 PM" in
         // another.
-        return t.ToString("t", culture ?? CultureInfo.CurrentCulture);
+        return spokenAt.DateTime.ToString("t", culture ?? CultureInfo.CurrentCulture);
     }
 
     /// <summary>A block at the very start of the note, where no line is left for it to ride on.</summary>

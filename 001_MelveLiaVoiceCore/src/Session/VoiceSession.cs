@@ -1539,14 +1539,13 @@ public sealed class VoiceSession : IDisposable
         var methods = TakePipeline.InsertAttempts(liveTyped: _liveTyped.Length > 0, effectivePassword, append.UseCopy, append.UsePaste);
         foreach (var method in methods)
         {
-            var ok = method switch
+            deliveredByTyping = method switch
             {
                 InsertMethod.LiveSync => InsertLive(payload, FocusMoved, insertDelay),
                 InsertMethod.Copy => InsertByCopy(payload),
                 InsertMethod.Paste => InsertByPaste(payload),
                 _ => InsertByTyping(payload, FocusMoved, insertDelay, lineBreakEnter, effectivePassword, out typedChars),
             };
-            deliveredByTyping = ok;
             if (deliveredByTyping || focusMoved) break;
         }
         // Keeps only the part that never went out. Typing 12 of 30 characters before focus moved

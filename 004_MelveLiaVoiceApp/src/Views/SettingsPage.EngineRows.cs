@@ -130,7 +130,7 @@ public sealed partial class SettingsPage
 
     private static Button MakeButton(string text, bool secondary)
     {
-        var b = new Button
+        return new Button
         {
             Content = text,
             Style = (Style)Application.Current.Resources[secondary ? "PineOutlineButtonStyle" : "NeutralOutlineButtonStyle"],
@@ -139,12 +139,11 @@ public sealed partial class SettingsPage
             CornerRadius = new CornerRadius(8),
             FontWeight = FontWeights.SemiBold,
         };
-        return b;
     }
 
     private static Button MakeDangerButton(string text)
     {
-        var b = new Button
+        return new Button
         {
             Content = text,
             Style = (Style)Application.Current.Resources["DangerOutlineButtonStyle"],
@@ -153,7 +152,6 @@ public sealed partial class SettingsPage
             CornerRadius = new CornerRadius(8),
             FontWeight = FontWeights.SemiBold,
         };
-        return b;
     }
 
     /// <summary>

@@ -213,7 +213,7 @@ namespace MelveLia.Voice.App.Views
 
         private ContentDialog SignOutWaitingDialog(int waiting)
         {
-            ContentDialog dialog = new()
+            return new ContentDialog
             {
                 Title = "Disconnect MelveLia?",
                 Content = new TextBlock
@@ -229,7 +229,6 @@ namespace MelveLia.Voice.App.Views
                 CloseButtonStyle = (Style)Application.Current.Resources["NeutralOutlineButtonStyle"],
                 XamlRoot = XamlRoot,
             };
-            return dialog;
         }
 
         private void MelveLiaCopy_Click(object sender, RoutedEventArgs e)
