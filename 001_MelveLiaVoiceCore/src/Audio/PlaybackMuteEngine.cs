@@ -35,36 +35,36 @@ sealed class PlaybackMuteEngine
         var r = new MuteApplyReport();
         // Snapshot taken before this pass adds entries of its own.
         var pendingSnapshot = new HashSet<string>(_pending, StringComparer.OrdinalIgnoreCase);
-        foreach (var exe in sessions)
+        foreach (var session in sessions)
         {
-            string exeName = NormalizeExe(exe.ProcessName);
-            string label = Label(exeName, exe.ProcessId);
-            if (!PlaybackMuter.ShouldMuteSession(exe.ProcessId, ours, exe.IsSystemSounds,
-                exe.ProcessName))
+            string exeName = NormalizeExe(session.ProcessName);
+            string label = Label(exeName, session.ProcessId);
+            if (!PlaybackMuter.ShouldMuteSession(session.ProcessId, ours, session.IsSystemSounds,
+                session.ProcessName))
             {
                 r.Skipped.Add(label);
                 continue;
             }
             // A session whose mute state can't be read gets neither a hold nor a report entry.
-            if (!exe.TryGetMute(out bool wasMuted)) continue;
+            if (!session.TryGetMute(out bool wasMuted)) continue;
             // An already-muted session counts as ours only when its exe is still
             // pending unmute and the user has not muted it; otherwise it is the
             // user's mute, which gets a hold with WeMuted false and is kept.
             bool alreadyPending = wasMuted && exeName.Length > 0 && pendingSnapshot.Contains(exeName)
-                && !_userMuted.Contains(exe.Key);
+                && !_userMuted.Contains(session.Key);
             // An unmuted session is always ours to restore; a muted one counts as ours only
             // through the pending rule above.
             bool weMuted = !wasMuted || alreadyPending;
             if (weMuted)
-                _userMuted.Remove(exe.Key);
+                _userMuted.Remove(session.Key);
             else
-                _userMuted.Add(exe.Key);
+                _userMuted.Add(session.Key);
             // If the mute call fails, no hold is recorded, but the user-mute mark set above still
             // stays.
-            if (exe.TrySetMute(true))
+            if (session.TrySetMute(true))
             {
                 if (weMuted && exeName.Length > 0) _pending.Add(exeName);
-                _hold.Add(new Hold(exe.Key, exe.ProcessId, exeName, wasMuted, weMuted));
+                _hold.Add(new Hold(session.Key, session.ProcessId, exeName, wasMuted, weMuted));
                 r.Muted.Add(label);
             }
         }
@@ -139,17 +139,17 @@ sealed class PlaybackMuteEngine
         // Exes healed successfully this pass — pending entries are only
         // removed for these.
         var heals = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var exe in live)
+        foreach (var session in live)
         {
-            string exeName = NormalizeExe(exe.ProcessName);
+            string exeName = NormalizeExe(session.ProcessName);
             if (exeName.Length == 0) continue;
             if (!_pending.Contains(exeName)) continue;
             // A user mute beats the heal.
-            if (exe.IsGone || _userMuted.Contains(exe.Key)) continue;
-            if (skip != null && skip.Contains(exe.Key)) continue;
-            if (exe.TrySetMute(false))
+            if (session.IsGone || _userMuted.Contains(session.Key)) continue;
+            if (skip != null && skip.Contains(session.Key)) continue;
+            if (session.TrySetMute(false))
             {
-                hits.Add(new MuteHealHit(exe.ProcessId, exeName));
+                hits.Add(new MuteHealHit(session.ProcessId, exeName));
                 heals.Add(exeName);
             }
         }

@@ -79,10 +79,10 @@ public static class TakeRewrite
     public static string ModeName(string modeId)
     {
         var label = ContextMode.Named(modeId).Label;
-        var dot = label.IndexOf(' ');
+        var space = label.IndexOf(' ');
         // Example: "Email (formal)" gives "Email". A label with no space, or one starting with a
         // space, is returned whole.
-        return dot <= 0 ? label : label[..dot];
+        return space <= 0 ? label : label[..space];
     }
 
     /// <summary>The line the take's details show after the AI rewrite text.</summary>

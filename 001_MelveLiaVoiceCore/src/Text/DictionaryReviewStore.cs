@@ -195,8 +195,8 @@ public static class DictionaryReviewStore
         if (string.IsNullOrWhiteSpace(entry.RawText)) return null;
         try
         {
-            var parked = Insert.ContextMode.Resolve(entry.ApplicationId, cfg).Overlay(cfg);
-            return TranscriptPost.Apply(entry.RawText, parked, dict, snippets).Text;
+            var modeCfg = Insert.ContextMode.Resolve(entry.ApplicationId, cfg).Overlay(cfg);
+            return TranscriptPost.Apply(entry.RawText, modeCfg, dict, snippets).Text;
         }
         catch (Exception ex)
         {

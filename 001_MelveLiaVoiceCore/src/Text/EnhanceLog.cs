@@ -113,11 +113,11 @@ public static class EnhanceLog
     /// <summary>The row text for the page.</summary>
     public static string Describe(EnhanceLogEntry e)
     {
-        var ago = e.At.ToLocalTime();
+        var local = e.At.ToLocalTime();
         // Today's runs show the time only; other days also show month and day.
-        var today = ago.Date == DateTime.Now.Date
-            ? ago.ToString("h:mm tt", CultureInfo.CurrentCulture)
-            : ago.ToString("M/d, h:mm tt", CultureInfo.CurrentCulture);
+        var when = local.Date == DateTime.Now.Date
+            ? local.ToString("h:mm tt", CultureInfo.CurrentCulture)
+            : local.ToString("M/d, h:mm tt", CultureInfo.CurrentCulture);
         // Any unlisted kind, including empty, is labeled "While dictating".
         var kind = e.Kind switch
         {
@@ -127,7 +127,7 @@ public static class EnhanceLog
             _ => "While dictating",
         };
 
-        return $"{today} · {kind} · {EngineLabel(e.Device, e.Ms)} · {OutcomeLabel(e.Outcome)}";
+        return $"{when} · {kind} · {EngineLabel(e.Device, e.Ms)} · {OutcomeLabel(e.Outcome)}";
     }
 
     /// <summary>

@@ -221,13 +221,13 @@ public static partial class LocalPolish
     private static string LastWord(ReadOnlySpan<char> before)
     {
         var end = before.TrimEnd();
-        var a = end.Length;
-        while (a > 0 && !IsWordChar(end[a - 1])) a--;  // skip punctuation between word and marker
-        var b = a;
-        while (b > 0 && IsWordChar(end[b - 1])) b--;
+        var wordEnd = end.Length;
+        while (wordEnd > 0 && !IsWordChar(end[wordEnd - 1])) wordEnd--;  // skip punctuation between word and marker
+        var wordStart = wordEnd;
+        while (wordStart > 0 && IsWordChar(end[wordStart - 1])) wordStart--;
         // The result is empty when no word character comes before the marker, and LastWordIs
         // treats that empty result as not in the set.
-        return b < a ? end[b..a].ToString() : "";
+        return wordStart < wordEnd ? end[wordStart..wordEnd].ToString() : "";
     }
 
     private static string FirstWord(ReadOnlySpan<char> after)

@@ -106,8 +106,8 @@ public static partial class SnippetStore
     public static string Expand(string? text, IReadOnlyList<SnippetEntry>? snippets,
                                 out IReadOnlyList<string> hits)
     {
-        var n = new List<string>();
-        hits = n;
+        var found = new List<string>();
+        hits = found;
         // Null or empty text comes back unchanged, null included, with an empty hits list.
         if (string.IsNullOrEmpty(text) || snippets is null || snippets.Count == 0)
             return text!;
@@ -156,7 +156,7 @@ public static partial class SnippetStore
             }
 
             sb.Append(pick.Expansion);
-            n.Add(pick.Cue);
+            found.Add(pick.Cue);
             // Scanning resumes after the cue in the source, so an expansion is never scanned again
             // for cues.
             i += pick.Cue.Length;

@@ -211,9 +211,9 @@ public static class SpokenNumber
             var left = core[..dash];
             var right = core[(dash + 1)..];
             // Only tens on the left: "one-three" or "thirteen-two" do not parse.
-            if (Tens.TryGetValue(left, out var hundreds) && TryParseOnesPlace(right, out var ones))
+            if (Tens.TryGetValue(left, out var tens) && TryParseOnesPlace(right, out var ones))
             {
-                value = hundreds + ones;
+                value = tens + ones;
                 force = true; // "twenty-five" is never a sentence fragment worth keeping as words
                 return true;
             }
@@ -804,7 +804,7 @@ public static class SpokenNumber
                             // dollars twenty cents." → "$5.20.".
                             if (trail.Length == 0 && i + 3 < items.Count && IsWord(items[i + 3].Token, "cents"))
                             {
-                                SplitAffix(items[i + 3].Token, out _, out var cl, out trail);
+                                SplitAffix(items[i + 3].Token, out _, out _, out trail);
                                 end = 4;
                             }
                         }

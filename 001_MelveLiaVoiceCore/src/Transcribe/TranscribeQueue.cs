@@ -336,7 +336,7 @@ public sealed class TranscribeQueue : IDisposable
         var removed = Remove(id);
         if (removed is not { } pair) return null;
 
-        var path = pair.Item1.Path;
+        var path = pair.Job.Path;
 
         // The recording goes to the Recycle Bin rather than being deleted, so the
         // remove can be undone like any other file.
@@ -363,7 +363,7 @@ public sealed class TranscribeQueue : IDisposable
         }
 
         VoiceLog.Write($"transcribe remove and delete recycled={recycled}");
-        return (pair.Item1, pair.Item2, recycled);
+        return (pair.Job, pair.Index, recycled);
     }
 
     /// <summary>
@@ -976,12 +976,12 @@ public sealed class TranscribeQueue : IDisposable
         {
             lock (estimate)
             {
-                var count = clock.Elapsed.TotalSeconds;
+                var elapsed = clock.Elapsed.TotalSeconds;
                 // The first callback fixes the time spent segmenting, and everything after it
                 // counts as embedding. For example, a first callback at 5 s followed by one at 8 s
                 // gives 5 s of segmenting and 3 s of embedding.
-                var segment = (segmented ??= count);
-                estimate.Embedding(segment, count - segment, done, total);
+                var segment = (segmented ??= elapsed);
+                estimate.Embedding(segment, elapsed - segment, done, total);
             }
         }, ct);
 

@@ -44,7 +44,7 @@ public sealed class TranscriptNotes : ITranscriptNotesApi
             ["title"] = title, ["folder"] = Folder, ["content"] = content, ["client_id"] = clientId,
         });
         // The first value NoteOf reads from the create response is returned as the new note's id.
-        return JournalClient.NoteOf(await SendAsync(HttpMethod.Post, "/api/vault/notes", body, ct).ConfigureAwait(false)).Item1;
+        return JournalClient.NoteOf(await SendAsync(HttpMethod.Post, "/api/vault/notes", body, ct).ConfigureAwait(false)).Id;
     }
 
     /// <summary>Multipart attach; returns the stored filename the server reports, or the

@@ -200,8 +200,8 @@ public sealed record TryItSetup(
         ArgumentNullException.ThrowIfNull(mode);
         // As with model titles, a label beginning with " /" is kept whole rather than cut to
         // nothing.
-        var keyMeaning = mode.Label.IndexOf(" /", StringComparison.Ordinal);
-        return keyMeaning > 0 ? mode.Label[..keyMeaning] : mode.Label;
+        var slash = mode.Label.IndexOf(" /", StringComparison.Ordinal);
+        return slash > 0 ? mode.Label[..slash] : mode.Label;
     }
 
     /// <summary>One AI rewrite setting, named as Settings names it.</summary>

@@ -319,9 +319,9 @@ public sealed class AppUpdateService : IDisposable
         }
 
         // Raise the floor to the build being handed off.
-        var hybridBuiltAt = AppUpdateClient.ParseBuiltAt(ReadStagedBuiltAt());
-        if (hybridBuiltAt is { } raced)
-            _o.Floor.Accept(raced);
+        var stagedBuiltAt = AppUpdateClient.ParseBuiltAt(ReadStagedBuiltAt());
+        if (stagedBuiltAt is { } builtAt)
+            _o.Floor.Accept(builtAt);
 
         lock (_gate)
         {
