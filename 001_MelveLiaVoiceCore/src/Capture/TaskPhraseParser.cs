@@ -176,9 +176,9 @@ namespace MelveLia.Voice.Core.Capture
                 // Minutes since midnight are compared. With now at 14:30 (870) and "9am" (540),
                 // the due date becomes tomorrow; "5pm" (1020) stays today. An equal time also
                 // moves to tomorrow.
-                int ct = now.Hour * 60 + now.Minute;
+                int nowMinutes = now.Hour * 60 + now.Minute;
                 var today = StartOfDay(now);
-                dueDate = FmtDate((tm.Value.H * 60 + tm.Value.Min) > ct ? today : AddDays(today, 1));
+                dueDate = FmtDate((tm.Value.H * 60 + tm.Value.Min) > nowMinutes ? today : AddDays(today, 1));
             }
     
             // A repeating task with no other due date takes its start from
@@ -324,11 +324,11 @@ namespace MelveLia.Voice.Core.Capture
                 PushMinutes(minutes, more);
                 end += sepLen + more.Length;
             }
-            var tw = Regex.Match(tail[end..],
+            var trailingWord = Regex.Match(tail[end..],
                 @"^\s*(?:before|prior|ahead(?:\s+of\s+time)?|early|in\s+advance)\b",
                 RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             int totalEnd = termStart + end;
-            if (tw.Success) totalEnd += tw.Length;
+            if (trailingWord.Success) totalEnd += trailingWord.Length;
             return new RemHit(trig.Index, totalEnd, minutes);
         }
 
@@ -344,14 +344,14 @@ namespace MelveLia.Voice.Core.Capture
         static int[] DedupeMinutes(List<int> mins)
         {
             var seen = new HashSet<int>();
-            var outL = new List<int>();
+            var kept = new List<int>();
             foreach (int n in mins)
                 if (n >= 0 && n <= MaxOffsetMinutes && seen.Add(n))
                 {
-                    outL.Add(n);
-                    if (outL.Count == ReminderMax) break;
+                    kept.Add(n);
+                    if (kept.Count == ReminderMax) break;
                 }
-            return outL.ToArray();
+            return kept.ToArray();
         }
     
         static string RepeatUnitType(string u)
@@ -484,9 +484,9 @@ namespace MelveLia.Voice.Core.Capture
     
             foreach (Match m in Regex.Matches(s, @"\b(noon|midday|midnight)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
             {
-                bool mn = m.Groups[1].Value.Equals("midnight", StringComparison.OrdinalIgnoreCase);
+                bool isMidnight = m.Groups[1].Value.Equals("midnight", StringComparison.OrdinalIgnoreCase);
     
-                cands.Add(new TimeHit(m.Index, m.Index + m.Length, mn ? 0 : 12, 0));
+                cands.Add(new TimeHit(m.Index, m.Index + m.Length, isMidnight ? 0 : 12, 0));
             }
     
             // In "@ 5", the '@' sits before \b, so the prefix is only captured when whitespace or
@@ -748,7 +748,7 @@ namespace MelveLia.Voice.Core.Capture
             // A 'T' marks a date and time due; without it the due is a date only.
             bool dateTime = dueDate.Contains('T', StringComparison.Ordinal);
             var seen = new HashSet<string>(StringComparer.Ordinal);
-            var outL = new List<TaskReminder>();
+            var kept = new List<TaskReminder>();
             foreach (int n in reminderMinutes)
             {
                 if (n < 0 || n > MaxOffsetMinutes) continue;
@@ -767,11 +767,11 @@ namespace MelveLia.Voice.Core.Capture
                 string key = r.Type == "day" ? $"d{r.Days}@{r.Time}" : $"m{r.Minutes}";
                 if (seen.Add(key))
                 {
-                    outL.Add(r);
-                    if (outL.Count == ReminderMax) break;
+                    kept.Add(r);
+                    if (kept.Count == ReminderMax) break;
                 }
             }
-            return outL;
+            return kept;
         }
 
         /// <summary>Serialize reminder specs as a JSON array in canonical

@@ -11,7 +11,7 @@ public static class VoiceDebug
     public const string SaveRecordingsEnv = "MELVELIA_VOICE_SAVE_RECORDINGS";
     public const string LogTextEnv = "MELVELIA_VOICE_LOG_TEXT";
 
-    private static bool? _cliOverride;
+    private static bool? _saveRecordingsCli;
     private static bool? _logTextCli;
 
     public static void ApplyLaunchArgs(IReadOnlyList<string> args)
@@ -19,30 +19,30 @@ public static class VoiceDebug
         if (args is null) return;
         for (var i = 0; i < args.Count; i++)
         {
-            var a = args[i];
-            if (string.IsNullOrWhiteSpace(a)) continue;
+            var arg = args[i];
+            if (string.IsNullOrWhiteSpace(arg)) continue;
             // Leading dashes and slashes are stripped, so "--log-text", "-log-text" and
             // "/log-text" all match. Unrecognised arguments are ignored, and when two flags
             // conflict the later one wins.
-            var t = a.Trim().TrimStart('-', '/');
-            if (t.Equals("save-recordings", StringComparison.OrdinalIgnoreCase)
-                || t.Equals("save-recordings=on", StringComparison.OrdinalIgnoreCase)
-                || t.Equals("dump-audio", StringComparison.OrdinalIgnoreCase))
+            var flag = arg.Trim().TrimStart('-', '/');
+            if (flag.Equals("save-recordings", StringComparison.OrdinalIgnoreCase)
+                || flag.Equals("save-recordings=on", StringComparison.OrdinalIgnoreCase)
+                || flag.Equals("dump-audio", StringComparison.OrdinalIgnoreCase))
             {
-                _cliOverride = true;
+                _saveRecordingsCli = true;
             }
-            else if (t.Equals("save-recordings=off", StringComparison.OrdinalIgnoreCase)
-                     || t.Equals("no-save-recordings", StringComparison.OrdinalIgnoreCase))
+            else if (flag.Equals("save-recordings=off", StringComparison.OrdinalIgnoreCase)
+                     || flag.Equals("no-save-recordings", StringComparison.OrdinalIgnoreCase))
             {
-                _cliOverride = false;
+                _saveRecordingsCli = false;
             }
-            else if (t.Equals("log-text", StringComparison.OrdinalIgnoreCase)
-                     || t.Equals("log-text=on", StringComparison.OrdinalIgnoreCase))
+            else if (flag.Equals("log-text", StringComparison.OrdinalIgnoreCase)
+                     || flag.Equals("log-text=on", StringComparison.OrdinalIgnoreCase))
             {
                 _logTextCli = true;
             }
-            else if (t.Equals("log-text=off", StringComparison.OrdinalIgnoreCase)
-                     || t.Equals("no-log-text", StringComparison.OrdinalIgnoreCase))
+            else if (flag.Equals("log-text=off", StringComparison.OrdinalIgnoreCase)
+                     || flag.Equals("no-log-text", StringComparison.OrdinalIgnoreCase))
             {
                 _logTextCli = false;
             }
@@ -55,7 +55,7 @@ public static class VoiceDebug
         {
             // A CLI flag takes priority over the environment variable. An env value that is
             // neither truthy nor falsy, such as "maybe", falls through to config.json.
-            if (_cliOverride is { } cli) return cli;
+            if (_saveRecordingsCli is { } cli) return cli;
             var env = Environment.GetEnvironmentVariable(SaveRecordingsEnv);
             if (IsTruthy(env)) return true;
             if (IsFalsy(env)) return false;
@@ -86,7 +86,7 @@ public static class VoiceDebug
     /// </summary>
     public static void ResetForTests()
     {
-        _cliOverride = null;
+        _saveRecordingsCli = null;
         _logTextCli = null;
     }
 

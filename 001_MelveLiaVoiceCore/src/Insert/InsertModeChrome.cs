@@ -104,7 +104,7 @@ public static class InsertModeChrome
         return ContextMode.Normalize(id) switch
         {
             "chat" => "Chat",
-            "email" => EmailIcon,
+            "email" => "Email",
             "code" => "Code",
             _ => "Default"
         };

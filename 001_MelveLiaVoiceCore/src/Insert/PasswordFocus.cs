@@ -53,11 +53,11 @@ public static class PasswordFocus
         _uiaCalls = 0;
         // Probe the most specific handle available: caret, then focus, then the top window.
         var target = caret != 0 ? caret : focus != 0 ? focus : window;
-        var click = ClassName(target);
-        var win = window != 0 && window != target ? ClassName(window) : "";
+        var targetClass = ClassName(target);
+        var windowClass = window != 0 && window != target ? ClassName(window) : "";
         // Skipping is decided from either class name, so a classic Edit inside a browser shell
         // still skips the walks.
-        var skipWalk = SkipDescendantWalk(click) || SkipDescendantWalk(win);
+        var skipWalk = SkipDescendantWalk(targetClass) || SkipDescendantWalk(windowClass);
         try
         {
             // Password fields can identify themselves in the UIA describe strings;
@@ -104,7 +104,7 @@ public static class PasswordFocus
             }
             // The child and descendant walks are costly, so they run only when the target or its
             // window is a known browser or shell host.
-            if (!NeedsBrowserWalk(click) && !NeedsBrowserWalk(win))
+            if (!NeedsBrowserWalk(targetClass) && !NeedsBrowserWalk(windowClass))
             {
                 LastReason = "no";
                 return false;

@@ -127,10 +127,10 @@ public sealed class JournalClient : IJournalApi
     {
         // The token is fetched per request, so each call uses whatever session is current and goes
         // to that session's origin.
-        var s = await _account.EnsureAccessTokenAsync(ct).ConfigureAwait(false);
+        var session = await _account.EnsureAccessTokenAsync(ct).ConfigureAwait(false);
         // A fresh client per request, disposed at the end of it.
         using var http = _account.CreateHttp();
-        return await MelveLiaTaskClient.SendAsync(http, method, s.Origin + path, s.AccessToken, json, ct)
+        return await MelveLiaTaskClient.SendAsync(http, method, session.Origin + path, session.AccessToken, json, ct)
             .ConfigureAwait(false);
     }
 

@@ -1351,15 +1351,15 @@ public sealed class VoiceSession : IDisposable
 
         if (Aborted()) return null;
 
-        var append = VoiceConfig.Load();
+        var baseCfg = VoiceConfig.Load();
         var dict = DictionaryStore.Load();
         var snippets = SnippetStore.Load();
         var targetProc = ForegroundProcess.Name(outcome.Target.Window) ?? ForegroundProcess.Name();
-        var contextMode = ContextMode.Resolve(targetProc, append);
+        var contextMode = ContextMode.Resolve(targetProc, baseCfg);
         // Password is checked twice, once on the hold-start focus and once on the current focus.
         // Either one makes the take a password take.
         var effectivePassword = password || PasswordFocus.IsPassword();
-        var cfg = contextMode.Overlay(append);
+        var cfg = contextMode.Overlay(baseCfg);
         if (effectivePassword)
         {
             // Spoken commands and send-it are turned off for a password field, so a spoken word is
@@ -1387,7 +1387,7 @@ public sealed class VoiceSession : IDisposable
             // scratch-that can empty the payload while a live-typed draft is already on screen.
             if (_liveTyped.Length > 0 && _liveIdle.IsSet)
                 SyncLiveTo("", Aborted, 2);
-            var emptyResult = TakePipeline.OnEmptyPayload(sendAfterEnabled, effectivePassword, append.UseCopy);
+            var emptyResult = TakePipeline.OnEmptyPayload(sendAfterEnabled, effectivePassword, baseCfg.UseCopy);
             if (emptyResult == EmptyPayloadAction.EnterOnly && !Aborted())
             {
                 SendInputTyper.SendEnter();
@@ -1441,9 +1441,9 @@ public sealed class VoiceSession : IDisposable
                     if (!SetTakeState(take, VoiceSessionState.Enhancing)) return null;
                     VoiceLog.Write($"enhance start chars={stored.Length}");
                     // Always the rewriter here, because this branch requires SnippetHits to be 0.
-                    var it = post.SnippetHits > 0 ? null : _rewriter;
+                    var rewriter = post.SnippetHits > 0 ? null : _rewriter;
                     var result = await LocalRewritePipeline
-                        .ApplyWithOutcomeAsync(stored, cfg, contextMode, effectivePassword, it, insertToken, false, "auto")
+                        .ApplyWithOutcomeAsync(stored, cfg, contextMode, effectivePassword, rewriter, insertToken, false, "auto")
                         .ConfigureAwait(false);
                     var enhanced = result.Text;
                     outcome.EnhanceEngine = result.EngineLabel;
@@ -1517,7 +1517,7 @@ public sealed class VoiceSession : IDisposable
         if (!effectivePassword) payload = contextMode.ApplyTrailingSpace(payload);
 
         var deliveredByTyping = false;
-        var insertDelay = append.InsertDelayMs < 0 ? 2 : append.InsertDelayMs;
+        var insertDelay = baseCfg.InsertDelayMs < 0 ? 2 : baseCfg.InsertDelayMs;
         // judges by focus element, window, and process, since one app can swap both behind one hwnd.
         var typingAt = CaptureTypingFocus();
         var focusMoved = false;
@@ -1536,7 +1536,7 @@ public sealed class VoiceSession : IDisposable
 
         // The attempts are tried in the order given, and the loop stops at the first success or at
         // a focus move. A later method never types after focus has left.
-        var methods = TakePipeline.InsertAttempts(liveTyped: _liveTyped.Length > 0, effectivePassword, append.UseCopy, append.UsePaste);
+        var methods = TakePipeline.InsertAttempts(liveTyped: _liveTyped.Length > 0, effectivePassword, baseCfg.UseCopy, baseCfg.UsePaste);
         foreach (var method in methods)
         {
             deliveredByTyping = method switch
@@ -1555,7 +1555,7 @@ public sealed class VoiceSession : IDisposable
 
         // Enter is pressed only after a successful typed delivery, and only if focus has not moved
         // since typing started. Otherwise a send would land in another field.
-        if (TakePipeline.PressEnterAfter(deliveredByTyping, sendAfterEnabled, effectivePassword, append.UseCopy) && !FocusMoved())
+        if (TakePipeline.PressEnterAfter(deliveredByTyping, sendAfterEnabled, effectivePassword, baseCfg.UseCopy) && !FocusMoved())
         {
             PressEnterKey();
             VoiceLog.Write("send-it enter");
@@ -1578,7 +1578,7 @@ public sealed class VoiceSession : IDisposable
                 raw: raw,
                 durationSeconds: durationSeconds,
                 transcriptionMs: transcriptionMs,
-                model: append.ModelId,
+                model: baseCfg.ModelId,
                 hits: post.Hits,
                 enhanced: stored != post.Text,
                 enhanceEngine: stored != post.Text ? outcome.EnhanceEngine : null,

@@ -52,7 +52,7 @@ public sealed class AppUpdateService : IDisposable
     private const int CheckNowDeleteAttempts = 40;
     private static readonly TimeSpan CheckNowDeleteRetry = TimeSpan.FromMilliseconds(50);
 
-    private readonly AppUpdateOptions _o;
+    private readonly AppUpdateOptions _options;
     private readonly CancellationTokenSource _cts = new();
     private readonly Timer _timer;
     private FileSystemWatcher? _checkNow;
@@ -80,9 +80,9 @@ public sealed class AppUpdateService : IDisposable
 
     public AppUpdateService(AppUpdateOptions? options = null)
     {
-        _o = options ?? new AppUpdateOptions();
-        LocalCommit = _o.LocalCommit;
-        LocalBuiltAt = _o.LocalBuiltAt;
+        _options = options ?? new AppUpdateOptions();
+        LocalCommit = _options.LocalCommit;
+        LocalBuiltAt = _options.LocalBuiltAt;
         var stamped = AppUpdateClient.ShortSha(LocalCommit);
         _status = stamped.Length == 0
             ? "Current build is unstamped."
@@ -177,7 +177,7 @@ public sealed class AppUpdateService : IDisposable
         var built = LocalBuiltAt?.ToString("o", System.Globalization.CultureInfo.InvariantCulture) ?? "-";
         UpdateLog.Write("start commit=" + sha + " built_at=" + built);
 
-        if (_o.Floor.SeedFromRunningBuild(LocalBuiltAt, _o.ProcessPath, _o.InstallDir))
+        if (_options.Floor.SeedFromRunningBuild(LocalBuiltAt, _options.ProcessPath, _options.InstallDir))
             UpdateLog.Write("floor seeded from running build");
 
         ArmCheckNowWatch();
@@ -214,16 +214,16 @@ public sealed class AppUpdateService : IDisposable
             pendingCommit = _pendingCommit;
         }
 
-        var processPath = _o.ProcessPath;
+        var processPath = _options.ProcessPath;
         // Only the installed copy may apply. Other builds return false and leave the staged setup
         // in place.
-        if (!AppUpdateClient.RunsFromProgramsInstall(processPath, _o.InstallDir))
+        if (!AppUpdateClient.RunsFromProgramsInstall(processPath, _options.InstallDir))
         {
             UpdateLog.Write("apply skipped: not the installed copy");
             return false;
         }
 
-        var installDir = _o.InstallDir ?? AppUpdateClient.ProgramsInstallDir();
+        var installDir = _options.InstallDir ?? AppUpdateClient.ProgramsInstallDir();
         var relaunch = string.IsNullOrEmpty(installDir)
             ? processPath
             : Path.Combine(installDir, "MelveLia.Voice.App.exe");
@@ -257,7 +257,7 @@ public sealed class AppUpdateService : IDisposable
         ProcessStartInfo psi;
         try
         {
-            Directory.CreateDirectory(_o.UpdatesRoot);
+            Directory.CreateDirectory(_options.UpdatesRoot);
             // Clean up old hand-off files.
             RemoveLegacyApplyFiles();
 
@@ -265,8 +265,8 @@ public sealed class AppUpdateService : IDisposable
             string? badgeStaged = null;
             try
             {
-                var badgeSource = _o.BadgeSource;
-                var staged = Path.Combine(_o.UpdatesRoot, BadgeFileName);
+                var badgeSource = _options.BadgeSource;
+                var staged = Path.Combine(_options.UpdatesRoot, BadgeFileName);
                 if (badgeSource != null && File.Exists(badgeSource))
                 {
                     File.Copy(badgeSource, staged, overwrite: true);
@@ -279,14 +279,14 @@ public sealed class AppUpdateService : IDisposable
 
             // The controller runs from the staged copy, so it holds no handle
             // on the install dir.
-            updaterStaged = Path.Combine(_o.UpdatesRoot, "MelveLia.Voice.Updater.exe");
+            updaterStaged = Path.Combine(_options.UpdatesRoot, "MelveLia.Voice.Updater.exe");
             File.Copy(updaterSource, updaterStaged, overwrite: true);
 
             psi = new ProcessStartInfo(updaterStaged)
             {
                 // No shell.
                 UseShellExecute = false,
-                WorkingDirectory = _o.UpdatesRoot,
+                WorkingDirectory = _options.UpdatesRoot,
             };
             // The controller takes the badge as an argument too.
             var args = new UpdaterArgs
@@ -294,8 +294,8 @@ public sealed class AppUpdateService : IDisposable
                 WaitPid = Environment.ProcessId,
                 Setup = setupPath,
                 Relaunch = relaunch,
-                SetupLog = Path.Combine(_o.UpdatesRoot, SetupLogFileName),
-                UpdateLog = _o.UpdateLogFile,
+                SetupLog = Path.Combine(_options.UpdatesRoot, SetupLogFileName),
+                UpdateLog = _options.UpdateLogFile,
                 Badge = badgeStaged,
                 Sha256 = sha,
             };
@@ -310,7 +310,7 @@ public sealed class AppUpdateService : IDisposable
 
         try
         {
-            _o.StartProcess(psi);
+            _options.StartProcess(psi);
         }
         catch (Exception ex)
         {
@@ -321,7 +321,7 @@ public sealed class AppUpdateService : IDisposable
         // Raise the floor to the build being handed off.
         var stagedBuiltAt = AppUpdateClient.ParseBuiltAt(ReadStagedBuiltAt());
         if (stagedBuiltAt is { } builtAt)
-            _o.Floor.Accept(builtAt);
+            _options.Floor.Accept(builtAt);
 
         lock (_gate)
         {
@@ -338,7 +338,7 @@ public sealed class AppUpdateService : IDisposable
         {
             try
             {
-                File.Delete(Path.Combine(_o.UpdatesRoot, name));
+                File.Delete(Path.Combine(_options.UpdatesRoot, name));
             }
             catch (Exception)
             {
@@ -392,12 +392,12 @@ public sealed class AppUpdateService : IDisposable
         try
         {
             VoicePaths.EnsureRoot();
-            var dir = Path.GetDirectoryName(_o.CheckNowFile)!;
+            var dir = Path.GetDirectoryName(_options.CheckNowFile)!;
             Directory.CreateDirectory(dir);
             _checkNow?.Dispose();
             var watcher = new FileSystemWatcher(dir)
             {
-                Filter = Path.GetFileName(_o.CheckNowFile),
+                Filter = Path.GetFileName(_options.CheckNowFile),
                 NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.CreationTime,
                 EnableRaisingEvents = true,
             };
@@ -415,7 +415,7 @@ public sealed class AppUpdateService : IDisposable
     {
         try
         {
-            var path = _o.CheckNowFile;
+            var path = _options.CheckNowFile;
             // Consume before checking. A delete that races another reader's
             // handle is refused; retry a bounded number of times. When the
             // file is already gone, there is nothing to consume.
@@ -455,15 +455,15 @@ public sealed class AppUpdateService : IDisposable
             SetProgress("Checking for update…", show: true, indeterminate: true, fraction: 0, copied: 0, total: 0);
             RaiseChanged();
 
-            var origin = _o.Origin;
+            var origin = _options.Origin;
             AppUpdateCheck check;
             try
             {
-                using var http = new HttpClient(_o.CreateHandler(), disposeHandler: true)
+                using var http = new HttpClient(_options.CreateHandler(), disposeHandler: true)
                 {
                     Timeout = TimeSpan.FromSeconds(30),
                 };
-                var api = new AppUpdateApi(http, origin, _o.PinnedPublicKeys);
+                var api = new AppUpdateApi(http, origin, _options.PinnedPublicKeys);
                 check = await api.FetchLatestAsync(_cts.Token).ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -492,12 +492,12 @@ public sealed class AppUpdateService : IDisposable
             var remote = check.Manifest;
 
             // One-way floor: never apply same-or-older.
-            if (_o.Floor.IsFromTheFuture(remote.BuiltAt))
+            if (_options.Floor.IsFromTheFuture(remote.BuiltAt))
             {
                 UpdateLog.Write("refused " + origin + " built_at=" + remote.BuiltAt +
                                 ": more than a day past this PC's clock");
             }
-            if (!_o.Floor.Admits(LocalCommit, LocalBuiltAt, remote.Commit, remote.BuiltAt))
+            if (!_options.Floor.Admits(LocalCommit, LocalBuiltAt, remote.Commit, remote.BuiltAt))
             {
                 lock (_gate)
                 {
@@ -528,7 +528,7 @@ public sealed class AppUpdateService : IDisposable
                 }
             }
 
-            if (!AppUpdateClient.RunsFromProgramsInstall(_o.ProcessPath, _o.InstallDir))
+            if (!AppUpdateClient.RunsFromProgramsInstall(_options.ProcessPath, _options.InstallDir))
             {
                 Skip("not staged: not the installed copy commit=" + remote.Commit, userRequested,
                     AppUpdateClient.NotInstalledStatus(remote.Commit));
@@ -553,7 +553,7 @@ public sealed class AppUpdateService : IDisposable
             }
             _lastSkip = null;
             UpdateLog.Write("ready " + origin + " commit=" + remote.Commit);
-            if (_o.AutoUpdate())
+            if (_options.AutoUpdate())
             {
                 UpdateLog.Write("auto-update ready " + shortSha);
                 AutoApplyReady?.Invoke(this, EventArgs.Empty);
@@ -591,16 +591,16 @@ public sealed class AppUpdateService : IDisposable
             return false;
         }
 
-        Directory.CreateDirectory(_o.UpdatesRoot);
-        var setupPath = Path.Combine(_o.UpdatesRoot, remote.Setup);
+        Directory.CreateDirectory(_options.UpdatesRoot);
+        var setupPath = Path.Combine(_options.UpdatesRoot, remote.Setup);
         var shortSha = AppUpdateClient.ShortSha(remote.Commit);
 
         // A cached setup is reused only after its size and sha256 match. Otherwise the part file
         // for this commit is resumed, and parts of other builds are pruned.
         if (!await SetupAlreadyValidAsync(setupPath, remote).ConfigureAwait(false))
         {
-            var partPath = Path.Combine(_o.UpdatesRoot, AppUpdateClient.PartFileName(remote.Setup, remote.Commit));
-            PruneStaleParts(_o.UpdatesRoot, Path.GetFileName(partPath));
+            var partPath = Path.Combine(_options.UpdatesRoot, AppUpdateClient.PartFileName(remote.Setup, remote.Commit));
+            PruneStaleParts(_options.UpdatesRoot, Path.GetFileName(partPath));
 
             if (!await DownloadSetupAsync(setupUrl, partPath, remote, shortSha, userRequested).ConfigureAwait(false))
                 return DiscardUnlessStaged(setupPath);
@@ -686,7 +686,7 @@ public sealed class AppUpdateService : IDisposable
         var transient = 0;
 
         // No client-wide timeout: each chunk carries its own watchdog token.
-        using var http = new HttpClient(_o.CreateHandler(), disposeHandler: true)
+        using var http = new HttpClient(_options.CreateHandler(), disposeHandler: true)
         {
             Timeout = Timeout.InfiniteTimeSpan,
         };
@@ -764,7 +764,7 @@ public sealed class AppUpdateService : IDisposable
                             UpdateLog.Write("setup chunk HTTP " + code + " at " + have + "; retry " + transient);
                             try
                             {
-                                await Task.Delay(_o.RetryDelay(transient), _cts.Token).ConfigureAwait(false);
+                                await Task.Delay(_options.RetryDelay(transient), _cts.Token).ConfigureAwait(false);
                             }
                             catch (OperationCanceledException)
                             {
@@ -855,7 +855,7 @@ public sealed class AppUpdateService : IDisposable
                 {
                     try
                     {
-                        await Task.Delay(_o.RetryDelay(stalled), _cts.Token).ConfigureAwait(false);
+                        await Task.Delay(_options.RetryDelay(stalled), _cts.Token).ConfigureAwait(false);
                     }
                     catch (OperationCanceledException)
                     {
@@ -991,9 +991,9 @@ public sealed class AppUpdateService : IDisposable
         // If the toast cannot be shown, the tray ready-state is the fallback.
         try
         {
-            if (_o.ShowToast == null)
+            if (_options.ShowToast == null)
                 throw new InvalidOperationException("no toast host");
-            _o.ShowToast(shortSha, () =>
+            _options.ShowToast(shortSha, () =>
             {
                 UpdateLog.Write("toast apply accepted " + shortSha);
                 ApplyRequested?.Invoke(this, EventArgs.Empty);

@@ -49,7 +49,7 @@ internal sealed class UpdaterArgs
     {
         // Every value switch is followed by its value as a separate item, which is the pairing
         // Parse expects when it reads the next item.
-        var v = new List<string>
+        var args = new List<string>
         {
             "--wait-pid", WaitPid.ToString(CultureInfo.InvariantCulture),
             "--setup", Setup,
@@ -60,11 +60,11 @@ internal sealed class UpdaterArgs
         };
         // An empty badge is not passed on, because Parse would refuse an empty value as a relative
         // path.
-        if (!string.IsNullOrEmpty(Badge)) { v.Add("--badge"); v.Add(Badge); }
+        if (!string.IsNullOrEmpty(Badge)) { args.Add("--badge"); args.Add(Badge); }
         // This is the only switch with no value, so Parse checks for it before looking for a
         // value.
-        if (NoWindow) v.Add("--no-window");
-        return v;
+        if (NoWindow) args.Add("--no-window");
+        return args;
     }
 
     /// <summary>
