@@ -1149,12 +1149,12 @@ public partial class App : Application
             var paused = _session.HotkeysPaused;
             var busy = OverlayStatus.IsBusy(_session.State);
             // Tray carries the model waiting-state only until the session is ready.
-            var modelPhase = _session.State is VoiceSessionState.NeedsModel
+            var modelTip = _session.State is VoiceSessionState.NeedsModel
                 ? ModelDownloadView.TrayTip(_modelPhase, ModelPercent)
                 : null;
             _tray.SetTip(paused
                 ? "Hotkeys paused. Right-click the tray icon to resume."
-                : (modelPhase ?? _session.StatusText));
+                : (modelTip ?? _session.StatusText));
             _tray.SetListening(busy);
         }
         catch (Exception ex)

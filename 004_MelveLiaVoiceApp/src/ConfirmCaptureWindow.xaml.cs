@@ -373,11 +373,11 @@ public sealed partial class ConfirmCaptureWindow : Window
         timeRow.Children.Add(addTime);
         timeRow.Children.Add(setRow);
         timeRow.Children.Add(entry);
-        var body = CaptureEdits.IsSet(Draft, "due")
+        var clear = CaptureEdits.IsSet(Draft, "due")
             ? () => Apply(flyout!, "due", () => CaptureEdits.Clear(Draft, "due")) : (Action?)null;
         // Done saves the calendar's day with the current time; a preset saves its own day at once.
         flyout = Picker("Date", () => { if (timeOk) Commit(picked); },
-            body, out ok, presets, calendar, timeRow);
+            clear, out ok, presets, calendar, timeRow);
         return flyout;
     }
 
@@ -401,11 +401,11 @@ public sealed partial class ConfirmCaptureWindow : Window
         var calendar = MonthGrid("Deadline", picked, day => picked = day);
         void Commit(DateTime day) => Apply(flyout!, "deadline",
             () => CaptureEdits.SetDeadline(Draft, day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
-        var body = CaptureEdits.IsSet(Draft, "deadline")
+        var clear = CaptureEdits.IsSet(Draft, "deadline")
             ? () => Apply(flyout!, "deadline", () => CaptureEdits.Clear(Draft, "deadline")) : (Action?)null;
         // The deadline picker uses the overload with a subtitle, so it calls PickerParts directly.
         flyout = PickerParts.Picker(Root.Resources, "Deadline", title.Length > 0 ? "“" + title + "”" : null,
-            () => Commit(picked), body, out _, presets, calendar);
+            () => Commit(picked), clear, out _, presets, calendar);
         return flyout;
     }
 
@@ -446,17 +446,17 @@ public sealed partial class ConfirmCaptureWindow : Window
 
     private Flyout RepeatPicker()
     {
-        var items = Draft.Repeat;
+        var repeat = Draft.Repeat;
         var unit = new RadioButtons { Style = (Style)Application.Current.Resources["CheckListStyle"], MinWidth = 200 };
         AutomationProperties.SetName(unit, "Repeat");
         var labels = new List<ChoiceOption> { new("Never", "") };
         foreach (var type in RepeatTypes)
             labels.Add(new(char.ToUpperInvariant(type[0]) + type[1..], type));
         PickOne.Fill(unit, ChoiceKind.CheckList, labels,
-            items is null ? 0 : Math.Max(0, Array.IndexOf(RepeatTypes, items.Type) + 1));
+            repeat is null ? 0 : Math.Max(0, Array.IndexOf(RepeatTypes, repeat.Type) + 1));
         var interval = new NumberBox
         {
-            Minimum = 1, Value = items?.Interval ?? 1,
+            Minimum = 1, Value = repeat?.Interval ?? 1,
             SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline,
             SmallChange = 1, MinWidth = 0,
         };
@@ -476,10 +476,10 @@ public sealed partial class ConfirmCaptureWindow : Window
         var fromDone = new CheckBox
         {
             Content = "Count from when it's done",
-            IsChecked = items?.FromCompletion == true, MinWidth = 0,
+            IsChecked = repeat?.FromCompletion == true, MinWidth = 0,
         };
-        var specific = new CheckBox { Content = "Specific days", IsChecked = !string.IsNullOrEmpty(items?.Days), MinWidth = 0 };
-        var selected = (items?.Days ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)
+        var specific = new CheckBox { Content = "Specific days", IsChecked = !string.IsNullOrEmpty(repeat?.Days), MinWidth = 0 };
+        var selected = (repeat?.Days ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)
             .Select(s => int.TryParse(s.Trim(), out var n) ? n : -1).ToHashSet();
         var days = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         var toggles = new List<ToggleButton>();
@@ -503,16 +503,16 @@ public sealed partial class ConfirmCaptureWindow : Window
             if (BuiltType() is not { } type) return null;
             // An empty NumberBox gives NaN, read as 1; any other value is held between 1 and the
             // unit's maximum and truncated.
-            var built = double.IsNaN(interval.Value) ? 1
+            var count = double.IsNaN(interval.Value) ? 1
                 : (int)Math.Clamp(interval.Value, 1, RepeatIntervalMax(type));
             var done = fromDone.IsChecked == true;
             // Days are kept only for weeks not counted from completion, matching the rows Sync
             // shows; otherwise an empty string is stored. Days are 0 for Sunday to 6 for Saturday,
             // e.g. "1,3" for Monday and Wednesday.
-            var built2 = type == "weeks" && specific.IsChecked == true && done == false
+            var weekdays = type == "weeks" && specific.IsChecked == true && done == false
                 ? string.Join(",", toggles.Select((t, i) => (t, i)).Where(x => x.t.IsChecked == true).Select(x => x.i))
                 : "";
-            return new(type, built, built2, done);
+            return new(type, count, weekdays, done);
         }
         void Sync()
         {
@@ -739,12 +739,12 @@ public sealed partial class ConfirmCaptureWindow : Window
             // clipped by the screen edge.
             var workBottom = (work.Y + work.Height) / scale - PopupShadowRoom;
             // Keep the picker clear of the overlay while it shows
-            if (App.Current.Overlay?.ShownBounds() is { } pig)
+            if (App.Current.Overlay?.ShownBounds() is { } overlay)
             {
                 var anchorLeft = AppWindow.Position.X / scale + origin.X;
                 (workTop, workBottom) = PickerPlacement.AroundOverlay(workTop, workBottom,
                     anchorLeft, anchorLeft + measured.Width,
-                    pig.X / scale, pig.Y / scale, (pig.X + pig.Width) / scale, (pig.Y + pig.Height) / scale);
+                    overlay.X / scale, overlay.Y / scale, (overlay.X + overlay.Width) / scale, (overlay.Y + overlay.Height) / scale);
             }
             var cap = Resource<double>("FlyoutThemeMaxHeight", double.PositiveInfinity);
             var placed = PickerPlacement.Place(anchorTop, anchorTop + anchor.ActualHeight,

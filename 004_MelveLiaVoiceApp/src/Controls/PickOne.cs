@@ -81,11 +81,11 @@ internal static class PickOne
             int target = group.Items.IndexOf(picked);
             // True only when focus came from an element inside the group; focus with no previous
             // element counts as not inside.
-            bool entering = args.OldFocusedElement is { } old && IsInside(old, group);
+            bool fromInside = args.OldFocusedElement is { } old && IsInside(old, group);
             bool pressed = args.InputDevice is Microsoft.UI.Xaml.Input.FocusInputDeviceKind.Mouse
                 or Microsoft.UI.Xaml.Input.FocusInputDeviceKind.Touch
                 or Microsoft.UI.Xaml.Input.FocusInputDeviceKind.Pen;
-            int? redirect = Choosing.FocusRedirect(target, kept.Index, group.Items.Count, entering, pressed);
+            int? redirect = Choosing.FocusRedirect(target, kept.Index, group.Items.Count, fromInside, pressed);
             // No redirect, or a target that is not a RadioButton, leaves focus where it was going.
             if (redirect is not { } to || group.Items[to] is not RadioButton within) return;
             bool moved = args.TrySetNewFocusedElement(within);

@@ -128,12 +128,12 @@ public sealed partial class SettingsPage
         return false;
     }
 
-    private static Button MakeButton(string text, bool secondary)
+    private static Button MakeButton(string text, bool accent)
     {
         return new Button
         {
             Content = text,
-            Style = (Style)Application.Current.Resources[secondary ? "PineOutlineButtonStyle" : "NeutralOutlineButtonStyle"],
+            Style = (Style)Application.Current.Resources[accent ? "PineOutlineButtonStyle" : "NeutralOutlineButtonStyle"],
             MinWidth = 108,
             Padding = new Thickness(16, 8, 16, 8),
             CornerRadius = new CornerRadius(8),

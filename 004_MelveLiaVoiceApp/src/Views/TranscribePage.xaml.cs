@@ -361,12 +361,12 @@ public sealed partial class TranscribePage : Page
     private void Rows_PreviewKeyDown(object sender, KeyRoutedEventArgs e)
     {
         if (RowOf(e.OriginalSource as DependencyObject) is not (var border, var index) || RowAt(index) is not { } row) return;
-        var ctrl = InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Control)
+        var modifiers = InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Control)
                    | InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Menu)
                    | InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Shift);
         // Any of Ctrl, Alt or Shift held leaves the key to its usual handling, which keeps
         // Shift+Tab and such shortcuts working.
-        if (ctrl.HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down)) return;
+        if (modifiers.HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down)) return;
         // When focus is inside a stop rather than on it, -1 is clamped to 0 so arrows start from
         // the first control.
         var current = Math.Max(0, IndexOfStop(row, e.OriginalSource as DependencyObject));

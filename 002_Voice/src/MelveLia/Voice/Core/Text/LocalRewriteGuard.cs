@@ -188,13 +188,13 @@ public static partial class LocalRewriteGuard
         return false;
     }
 
-    private static bool DropsCorrectionSpan(List<Token> a, List<Token> b, int? at, string? movedUnit)
+    private static bool DropsCorrectionSpan(List<Token> source, List<Token> rewrite, int? at, string? movedUnit)
     {
-        var removed = a.Count - b.Count;
+        var removed = source.Count - rewrite.Count;
         // At least two words must go (a corrected word plus a cue), and at most 4 corrected + 3
         // lead-in + 3 cue words, so 10.
         if (removed is < 2 or > MaxCorrectedWords + MaxLeadInWords + MaxCueWords) return false;
-        return RemovedSpanStarts(a, b).Any(s => (at is null || s == at) && IsCorrectionSpan(a, s, removed, movedUnit));
+        return RemovedSpanStarts(source, rewrite).Any(s => (at is null || s == at) && IsCorrectionSpan(source, s, removed, movedUnit));
     }
 
     internal static bool DropsBareCorrectionCue(string input, string output)
