@@ -286,7 +286,7 @@ internal static class AppMenuFlyout
     }
 
     /// <summary>Row height (+ this flyout's card vertical insets) for Stretch sizing.</summary>
-    internal static double ChooserCardHeight(int count) => count * RowHeight + 8 + 2 * GroupEdge().Top;
+    internal static double ChooserCardHeight(int count) => count * RowHeight + 2 * CardInset + 2 * GroupEdge().Top;
 
     /// <summary>Gap between an anchor's flat edge and a chooser's card.</summary>
     internal static double ChooserMargin => CardInset;
