@@ -65,7 +65,7 @@ public sealed class RelayCapture : IMicCapture, IDisposable
             taken = chunk.Length <= remaining ? chunk : chunk.AsSpan(0, remaining).ToArray();
             _samples.AddRange(taken);
         }
-        // Raised outside the gate, mirroring MicCapture.DataAvailable. The chunk
+        // Raised outside the gate, mirroring MicCapture.ChunkAvailable. The chunk
         // may be the caller's own array, so handlers must not stash it.
         try
         {
