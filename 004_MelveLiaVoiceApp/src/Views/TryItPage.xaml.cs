@@ -176,7 +176,7 @@ public sealed partial class TryItPage : Page
     private IEnumerable<Row> AllRows() => new[] { _currentRow, }.Concat(_variants);
 
     private void OnSessionState(object? sender, EventArgs e)
-        => UiQueue.Post(DispatcherQueue, SyncRecordButton, "C:\\Users\\user\\AppData\\Local\\Temp\\dkv-ship-296608109e6f\\src\\MelveLia.Voice.App\\Views\\TryItPage.xaml.cs", nameof(OnSessionState), 162);
+        => UiQueue.Post(DispatcherQueue, SyncRecordButton);
 
     private void SyncRecordButton()
     {
@@ -229,7 +229,7 @@ public sealed partial class TryItPage : Page
             // and the rest queue on the run gate.
             foreach (var row in AllRows()) _ = RunRowAsync(row);
             Rebuild();
-        }, "C:\\Users\\user\\AppData\\Local\\Temp\\dkv-ship-296608109e6f\\src\\MelveLia.Voice.App\\Views\\TryItPage.xaml.cs", nameof(OnTake), 199);
+        });
     }
 
     private async Task RunRowAsync(Row row)
@@ -491,7 +491,7 @@ public sealed partial class TryItPage : Page
             _currentRow.Setup = now;
             _ = RunRowAsync(_currentRow);
             Rebuild();
-        }, "C:\\Users\\user\\AppData\\Local\\Temp\\dkv-ship-296608109e6f\\src\\MelveLia.Voice.App\\Views\\TryItPage.xaml.cs", nameof(OnConfigChanged), 450);
+        });
 
     private void OnDownloadChanged(object? sender, EventArgs e)
         => UiQueue.Post(DispatcherQueue, () =>
@@ -505,7 +505,7 @@ public sealed partial class TryItPage : Page
                 foreach (var row in AllRows().Where(r => r.Result is null && !r.Running
                     && string.Equals(r.Setup.ModelId, id, StringComparison.OrdinalIgnoreCase))) _ = RunRowAsync(row);
             Rebuild();
-        }, "C:\\Users\\user\\AppData\\Local\\Temp\\dkv-ship-296608109e6f\\src\\MelveLia.Voice.App\\Views\\TryItPage.xaml.cs", nameof(OnDownloadChanged), 464);
+        });
 
     private void Download(AsrModel model)
     {
