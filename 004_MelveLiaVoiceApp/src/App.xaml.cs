@@ -434,17 +434,17 @@ public partial class App : Application
 
     private void OnWatchdog(object? state)
     {
-        var nowStalled = Environment.TickCount64;
+        var now = Environment.TickCount64;
         var stampUiProbeAt = Interlocked.Read(in _uiProbeAt);
         if (stampUiProbeAt != 0)
         {
             // An answered probe would already have zeroed the stamp, so this line marks the hang.
-            VoiceLog.Write($"watchdog ui stalled ms={nowStalled - stampUiProbeAt} state={_session?.State} hook={_session?.HookStatus}");
+            VoiceLog.Write($"watchdog ui stalled ms={now - stampUiProbeAt} state={_session?.State} hook={_session?.HookStatus}");
             return;
         }
         // The stamp is set before posting, so the UI callback zeroes it only once it actually
         // runs; a probe still pending at the next tick (30 s later) is logged as a stall.
-        Interlocked.Exchange(ref _uiProbeAt, nowStalled);
+        Interlocked.Exchange(ref _uiProbeAt, now);
         var enqueued = _ui is not null && UiQueue.Post(_ui, () =>
         {
             // Exchange both reads and clears the stamp, so the lag is measured once and the next
@@ -886,8 +886,8 @@ public partial class App : Application
             var cfg = VoiceConfig.Load();
             if (!FirstRunFlow.ShouldOffer(cfg)) return null;
             _setupOffered = true;
-            var claimed = MelveLiaAccount.Default.Snapshot();
-            bool signedIn = claimed.State != MelveLiaSignInState.Disconnected;
+            var account = MelveLiaAccount.Default.Snapshot();
+            bool signedIn = account.State != MelveLiaSignInState.Disconnected;
             return new FirstRunFlow(chord, signedIn, AsrModelStore.IsReady(cfg.ModelId));
         }
         catch (Exception ex)
@@ -970,8 +970,8 @@ public partial class App : Application
                     return;
                 }
                 _tray?.ShowBalloon("MelveLia Voice", $"Voice model ready. Hold {chord} to dictate.");
-                if (showWindow && _window is { IsOnScreen: true } modelPickerWin)
-                    modelPickerWin.ShowReady(chord);
+                if (showWindow && _window is { IsOnScreen: true } downloadWindow)
+                    downloadWindow.ShowReady(chord);
             });
             VoiceLog.Write($"idle, hold {_session.Chord.Display} to dictate");
             // Leave the ready message on screen for 4.5 s before retreating the window.

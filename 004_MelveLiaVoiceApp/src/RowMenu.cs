@@ -4,7 +4,7 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using MelveLia.Voice.App.Controls;
-using AppFlyout = MelveLia.Voice.App.AppMenuFlyout.Command;
+using MenuCommand = MelveLia.Voice.App.AppMenuFlyout.Command;
 
 namespace MelveLia.Voice.App;
 
@@ -16,7 +16,7 @@ internal static class RowMenu
     /// <summary>
     /// Opens the row's action menu from the host's More button, below it and aligned to its right edge.
     /// </summary>
-    internal static void ShowFrom(FrameworkElement more, IReadOnlyList<IReadOnlyList<AppFlyout>> groups)
+    internal static void ShowFrom(FrameworkElement more, IReadOnlyList<IReadOnlyList<MenuCommand>> groups)
     {
         // Opening the menu takes the pointer off the row; the row's hover chrome is told so.
         RowReveal.PointerLeft(more);
@@ -31,7 +31,7 @@ internal static class RowMenu
     /// A request without a position opens the menu under the row. Marks the event handled.
     /// </summary>
     internal static void ShowAt(UIElement row, ContextRequestedEventArgs e,
-        IReadOnlyList<IReadOnlyList<AppFlyout>> groups)
+        IReadOnlyList<IReadOnlyList<MenuCommand>> groups)
     {
         // Opening the menu takes the pointer off the row; the row's hover chrome is told so.
         RowReveal.PointerLeft(row);
