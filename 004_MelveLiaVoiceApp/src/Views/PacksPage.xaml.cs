@@ -85,6 +85,6 @@ public sealed partial class PacksPage : Page
     }
     PackList.ItemsSource = rows;
     // Item switches are realized during a later layout pass, so re-enable only after it has run.
-    DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => _ready = IsLoaded);
+    UiQueue.Post(DispatcherQueue, DispatcherQueuePriority.Low, () => _ready = IsLoaded);
   }
 }
