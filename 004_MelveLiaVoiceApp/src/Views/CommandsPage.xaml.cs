@@ -162,17 +162,25 @@ public sealed partial class CommandsPage : Page
             PathBox.Focus(FocusState.Programmatic);
             return;
         }
+        RunCommandEntry? renamed = null;
         try
         {
-            // Renaming a cue is a remove of the old key followed by an upsert of the new one. A
+            // Renaming a cue is a remove of the old key followed by an upsert of the new one, so a
+            // full list still takes the rename; the old entry is put back when the upsert fails. A
             // change only in letter case keeps the old entry and lets the upsert replace it, so
             // the entry is not removed and then re-added under an equal key.
             if (!string.IsNullOrEmpty(_editingCue) &&
                 !string.Equals(_editingCue, cue, StringComparison.OrdinalIgnoreCase))
+            {
+                renamed = System.Linq.Enumerable.FirstOrDefault(RunCommandStore.List(),
+                    c => c.Cue.Equals(_editingCue, StringComparison.OrdinalIgnoreCase));
                 RunCommandStore.Remove(_editingCue);
+            }
             var window = ShowWindowSwitch.IsOn ? "interactive" : "hidden";
             if (!RunCommandStore.Upsert(cue, path, args, window, HandsFreeSwitch.IsOn))
             {
+                if (renamed is not null)
+                    RunCommandStore.Upsert(renamed.Cue, renamed.Path, renamed.Arguments, renamed.Window, renamed.HandsFree);
                 ShowFormError("Could not save that command.");
                 return;
             }
@@ -190,6 +198,8 @@ public sealed partial class CommandsPage : Page
         {
             VoiceLog.Write("command save failed", ex);
             ShowFormError("Save failed: " + ex.Message);
+            if (renamed is not null)
+                RunCommandStore.Upsert(renamed.Cue, renamed.Path, renamed.Arguments, renamed.Window, renamed.HandsFree);
         }
     }
 

@@ -119,19 +119,19 @@ public sealed partial class SnippetsPage : Page
         }
         try
         {
-            // The old entry is removed only when the cue was renamed. A change in case alone
-            // compares equal here, so Upsert alone overwrites that entry and no second copy is
-            // left behind.
-            if (_editingCue is not null && _editingCue.Length > 0 &&
-                !string.Equals(_editingCue, cue, StringComparison.OrdinalIgnoreCase))
-                SnippetStore.Remove(_editingCue);
-            // This runs after any removal of the renamed cue. A false result keeps the form open
-            // with the error and skips the refresh.
+            // A false result keeps the form open with the error and skips the refresh, and a
+            // renamed snippet keeps its old cue.
             if (!SnippetStore.Upsert(cue, expansion))
             {
                 ShowFormError("Could not save that cue.");
                 return;
             }
+            // The old entry is removed only when the cue was renamed and the new one is saved. A
+            // change in case alone compares equal here, so Upsert alone overwrites that entry and
+            // no second copy is left behind.
+            if (_editingCue is not null && _editingCue.Length > 0 &&
+                !string.Equals(_editingCue, cue, StringComparison.OrdinalIgnoreCase))
+                SnippetStore.Remove(_editingCue);
             VoiceLog.Write($"snippet save cue={cue} chars={expansion.Length}");
             _editingCue = null;
             FormTitle.Text = "New snippet";
